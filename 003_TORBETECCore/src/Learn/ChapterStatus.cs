@@ -9,4 +9,5 @@ public enum ChapterStatus
     Ready,
     Draft,
     Placeholder,
+    Planned,
 }

@@ -59,7 +59,7 @@ public static class MetricLogReader
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or DecoderFallbackException)
         {
-            return new(Array.Empty<RunMetricEvent>(), new("io", Message: exception.Message));
+            return new(Array.Empty<RunMetricEvent>(), new("io", Detail: exception.Message));
         }
     }
 }

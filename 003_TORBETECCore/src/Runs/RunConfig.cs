@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using TORBETEC.Core.Models;
-using TORBETEC.Core.Persistence;
 using TORBETEC.Core.Validation;
 
 namespace TORBETEC.Core.Runs;

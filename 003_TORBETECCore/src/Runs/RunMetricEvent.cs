@@ -1,3 +1,5 @@
+using TORBETEC.Core.Metrics;
+
 namespace TORBETEC.Core.Runs;
 
 /// <summary>

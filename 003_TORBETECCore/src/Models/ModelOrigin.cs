@@ -1,0 +1,7 @@
+namespace TORBETEC.Core.Models;
+
+public enum ModelOrigin
+{
+    Trained,
+    Imported,
+}

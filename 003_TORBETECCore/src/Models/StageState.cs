@@ -1,0 +1,8 @@
+namespace TORBETEC.Core.Models;
+
+public enum StageState
+{
+    Done,
+    Current,
+    Ahead,
+}

@@ -1,0 +1,8 @@
+namespace TORBETEC.Core.Sampling;
+
+public enum ContextPressure
+{
+    Fits,
+    WillSlide,
+    AlreadySliding,
+}

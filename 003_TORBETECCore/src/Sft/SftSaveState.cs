@@ -1,0 +1,8 @@
+namespace TORBETEC.Core.Sft;
+
+public enum SftSaveState
+{
+    NeverSaved,
+    Modified,
+    Saved,
+}

@@ -1,0 +1,7 @@
+namespace TORBETEC.Core.Trace;
+
+public enum TraceScaling
+{
+    WholeGrid,
+    PerLayer,
+}
