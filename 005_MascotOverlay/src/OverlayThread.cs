@@ -90,7 +90,7 @@ internal sealed class OverlayThread : IDisposable
                 var deltaSeconds = currentSeconds - previousSeconds;
                 previousSeconds = currentSeconds;
                 var frame = _frameSource.Tick(deltaSeconds);
-                if (frame.Moved) window.MoveTo(frame.ScreenX, frame.ScreenY);
+                if (frame.Moved) window.MoveTo(frame.WindowX, frame.WindowY);
                 if (_frameSource.IsVisible)
                 {
                     // No frame may be ready yet, in which case the window keeps its last image and

@@ -12,7 +12,7 @@ namespace Mascot.Overlay.Render;
 /// <summary>
 /// GLB モデル(SharpGLTF + Silk.NET)を描く。
 /// </summary>
-internal sealed class GlbFrameSource : IFrameSource
+internal sealed class GlbFrameSource : IFrameSource, IDisposable
 {
     private readonly string _glbPath;
     private readonly string? _anchorPath;
@@ -285,7 +285,7 @@ internal sealed class GlbFrameSource : IFrameSource
             $"visibilityShift=({shift.X:0.###},{shift.Y:0.###}) error={plan.ContactErrorPixels:0.###}px");
     }
 
-    private OverlayPlacementSolver.Result SolvePlacement(ScreenRect target, Win32.RECT work,
+    internal OverlayPlacementSolver.Result SolvePlacement(ScreenRect target, Win32.RECT work,
         ScreenRect? avoid = null, double avoidanceGap = 0)
     {
         var contacts = new List<OverlayPlacementSolver.Contact>(6);
@@ -310,7 +310,7 @@ internal sealed class GlbFrameSource : IFrameSource
 
         return OverlayPlacementSolver.Solve(
             safeTarget, safeWork, exclusion, contacts, EdgeFineTune, allowVisibilityFallback: AllowVisibilityFallback, avoid: avoidBounds, avoidanceGap: avoidanceGap,
-            probe: probe =>
+            onProbe: probe =>
             {
                 var candidate = probe.Candidate;
                 var prepared = probe.Prepared;
@@ -440,7 +440,7 @@ internal sealed class GlbFrameSource : IFrameSource
     /// </summary>
     private bool TryProjectAnchor(Vector3 world, out Vector2 canvas)
     {
-        canvas = _projection!.ToCanvas(world, out bool behind);
+        canvas = _projection!.Value.ToCanvas(world, out bool behind);
         if (behind || !float.IsFinite(canvas.X) || !float.IsFinite(canvas.Y))
         {
             canvas = default;

@@ -3,7 +3,7 @@ namespace Mascot.Overlay.Render;
 internal interface IFrameSource
 {
     void Initialize(int width, int height);
-    (bool changed, int width, int height) Tick(double deltaSeconds);
+    (bool Moved, int WindowX, int WindowY) Tick(double deltaSeconds);
     bool TryGetFrame(out ReadOnlySpan<byte> bgraPremultiplied);
     bool IsVisible { get; }
     byte Opacity { get; }
