@@ -109,7 +109,7 @@ public sealed class EnvironmentProvisioner
         // A verdict that can train but is not Ok is reported as a warning rather than a success.
         progress?.Report(new ProvisioningUpdate(
             ProvisioningStep.ProbeHardware,
-            verdict.Severity == RequirementSeverity.Ok ? StepState.Succeeded : StepState.Warning,
+            verdict.Severity == RequirementSeverity.Ok ? StepState.Done : StepState.Warning,
             verdict.Summary, verdict.Advice));
 
         // ----------------------------------------------------------------- //

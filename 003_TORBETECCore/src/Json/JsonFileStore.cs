@@ -15,6 +15,9 @@ public static class JsonFileStore
     private const string TempSuffix = ".tmp";
     private const string CorruptSuffix = ".corrupt";
 
+    /// <summary>The record, or null/default when it is absent or unreadable.</summary>
+    public static T? Read<T>(string path) => Read<T?>(path, default);
+
     public static T Read<T>(string path, T fallback)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
