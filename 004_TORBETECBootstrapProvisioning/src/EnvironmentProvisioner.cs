@@ -334,7 +334,7 @@ public sealed class EnvironmentProvisioner
             PythonExecutable = pythonExecutable,
             PythonVersion = outcome.PythonVersion ?? string.Empty,
             TorchVersion = outcome.TorchVersion ?? string.Empty,
-            CudaBuildVersion = outcome.CudaBuildVersion,
+            CudaBuildVersion = outcome.CudaBuildVersion ?? string.Empty,
             RequirementsHash = requirements.Sha256,
             UvVersion = uv.Version,
             Gpu = outcome.Gpu ?? probe.PrimaryDevice,
