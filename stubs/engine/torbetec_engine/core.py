@@ -32,7 +32,7 @@ JobCancelled, which ctx.check() does once job.cancel was asked).
     def tokenizer_train(params, ctx):                 # answered (BadParams -> error response);
                                                       # id_from="run_id": the job id is that param
         for i, f in enumerate(files):
-            ctx.check()                     # or: if ctx.cancelled: ...; raises JobCancelled
+            ctx.check()                     # JobCancelled once cancel was asked; ctx.cancelled reads the flag
             ctx.progress(stage="reading", fraction=i / len(files))  # job.progress, throttled
             ctx.log("read " + f)            # "log" {message}
             ctx.emit("run.metrics", {...})  # any other event, sent as given
