@@ -191,13 +191,20 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
                 code.AppendLine($"                    var element = ({Full(types[element]!)})target;");
                 foreach (var (found, attribute) in events)
                 {
-                    code.AppendLine($"#line {attribute.Line} \"{path}\"");
-                    code.AppendLine($"                    element.{found.Name} += {attribute.Value.Trim()};");
+                    // The span maps the handler's name onto the attribute's value (Name="Value").
+                    var handler = attribute.Value.Trim();
+                    var statement = $"                    element.{found.Name} += ";
+                    var column = attribute.Column + attribute.Name.Length + 2;
+                    code.AppendLine($"#line ({attribute.Line}, {column}) - ({attribute.Line}, {column + handler.Length}) "
+                        + $"{statement.Length + 1} \"{path}\"");
+                    code.AppendLine(statement + handler + ";");
                     code.AppendLine("#line default");
                 }
                 code.AppendLine("                    break;");
                 code.AppendLine("                }");
             }
+            code.AppendLine("                default:");
+            code.AppendLine("                    break;");
             code.AppendLine("            }");
             code.AppendLine("        }");
         }
