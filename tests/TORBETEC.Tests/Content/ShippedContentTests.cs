@@ -34,7 +34,9 @@ public class ShippedContentTests
             Assert.True(chapter.IsReady, chapter.Id);
             Assert.Equal(ChapterChecks.QuestionsPerChapter, ChapterChecks.All(language)[chapter.Id].Count);
         });
-        // The chapters use every playground kind the app builds.
+        // The chapters use every callout kind and every playground kind the app builds.
+        Assert.Equal(Enum.GetValues<CalloutKind>(),
+            catalogue.Chapters.SelectMany(chapter => chapter.Blocks).OfType<Callout>().Select(c => c.Kind).Distinct().Order());
         Assert.Equal(["next-token", "parameters", "tokenizer"],
             catalogue.Chapters.SelectMany(chapter => chapter.Playgrounds).Select(p => p.Kind).Distinct().Order());
     }
