@@ -171,6 +171,7 @@ public sealed class EngineClient : IAsyncDisposable
         client._errorReader = Task.Run(client.ReadErrorsAsync);
         client._reader = Task.Run(client.ReadAsync);
 
+        var watch = Stopwatch.StartNew();
         try
         {
             var pong = await client.CallAsync("ping", new { protocol = EngineProtocol.Version }, options.ConnectTimeout, cancellationToken).ConfigureAwait(false);
@@ -180,6 +181,7 @@ public sealed class EngineClient : IAsyncDisposable
                 throw new EngineProtocolException($"The engine speaks protocol {protocol}, the client {EngineProtocol.Version}.");
             }
             client.EngineVersion = pong.TryGetProperty("engine_version", out var version) ? version.GetString() : null;
+            client.RoundTrip = watch.Elapsed;
         }
         catch (Exception e)
         {
