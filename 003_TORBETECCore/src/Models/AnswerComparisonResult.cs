@@ -29,7 +29,9 @@ public sealed record AnswerComparisonResult
     public required bool Partial { get; init; }
     /// <summary>
     /// Nullable yet required: every initializer must assign Error explicitly, even when the value
-    /// is null.
+    /// is null. Written even when null, because the shared options leave nulls out and a
+    /// required member missing from the file would fail to read back.
     /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.Never)]
     public required string? Error { get; init; }
 }
