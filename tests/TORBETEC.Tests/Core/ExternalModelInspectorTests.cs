@@ -42,7 +42,7 @@ public class ExternalModelInspectorTests
         file.Write(new byte[offset + extraBytes]);
     }
 
-    private static string Model(TempFolder temp, string config = Config)
+    internal static string Model(TempFolder temp, string config = Config)
     {
         File.WriteAllText(temp.File("config.json"), config);
         File.WriteAllText(temp.File("tokenizer_config.json"), "{\"chat_template\":\"{{ messages }}\"}");
