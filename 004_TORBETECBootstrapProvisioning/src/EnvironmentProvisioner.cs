@@ -109,7 +109,7 @@ public sealed class EnvironmentProvisioner
         // A verdict that can train but is not Ok is reported as a warning rather than a success.
         progress?.Report(new ProvisioningUpdate(
             ProvisioningStep.ProbeHardware,
-            verdict.Severity == RequirementSeverity.Ok ? StepState.Succeeded : StepState.Warning,
+            verdict.Severity == RequirementSeverity.Ok ? StepState.Done : StepState.Warning,
             verdict.Summary, verdict.Advice));
 
         // ----------------------------------------------------------------- //
@@ -334,7 +334,7 @@ public sealed class EnvironmentProvisioner
             PythonExecutable = pythonExecutable,
             PythonVersion = outcome.PythonVersion ?? string.Empty,
             TorchVersion = outcome.TorchVersion ?? string.Empty,
-            CudaBuildVersion = outcome.CudaBuildVersion,
+            CudaBuildVersion = outcome.CudaBuildVersion ?? string.Empty,
             RequirementsHash = requirements.Sha256,
             UvVersion = uv.Version,
             Gpu = outcome.Gpu ?? probe.PrimaryDevice,
