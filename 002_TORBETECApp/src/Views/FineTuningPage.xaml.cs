@@ -450,7 +450,7 @@ public sealed partial class FineTuningPage : Page
                             context = exerciseContext.Select(message => new { role = message.Role, content = message.Content }).ToArray(),
                             chosen = exerciseAnswer,
                             rejected = exerciseRejected
-                        }, ct: default);
+                        }, cancellationToken: default);
                         // The engine answered for text that has since changed; showing it would
                         // label the new text with the old masks.
                         if (revision != inputRevision || !exerciseContext.SequenceEqual(Context())
@@ -478,7 +478,7 @@ public sealed partial class FineTuningPage : Page
                     try
                     {
                         var result = await _engine.CallAsync<MaskingPreview>("sft.preview",
-                            new { tokenizerDir = tokenizer.Directory, system = exerciseSystem, prompt = exercisePrompt, answer = exerciseAnswer }, ct: default);
+                            new { tokenizerDir = tokenizer.Directory, system = exerciseSystem, prompt = exercisePrompt, answer = exerciseAnswer }, cancellationToken: default);
                         if (revision != inputRevision || exerciseSystem != system.Text || exercisePrompt != prompt.Text || exerciseAnswer != answer.Text) return;
                         if (result is not null) AddMaskingLesson(preview, result, Strings["Runs.P2.Answer"]);
                     }
@@ -642,7 +642,7 @@ public sealed partial class FineTuningPage : Page
     }
 
     private void ApplyStatus()
-        => RunStatus.Show(StatusPillState.For(_engine.Status.State == EngineState.Connected, _engine.CurrentJob?.OwnerTag, "fine-tuning", _runs.FineTuningRun?.Phase));
+        => RunStatus.Show(StatusPillState.For(_engine.Status.State == EngineState.Ready, _engine.CurrentJob?.OwnerTag, "fine-tuning", _runs.FineTuningRun?.Phase));
 
     private void UpdateControls()
     {

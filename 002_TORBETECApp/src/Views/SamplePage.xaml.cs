@@ -389,7 +389,7 @@ public sealed partial class SamplePage : Page
         }
         ShowCandidates();
         SampleStatus.Show(StatusPillState.ForGeneration(
-            _engine.Status.State == EngineState.Running,
+            _engine.Status.State == EngineState.Ready,
             _engine.CurrentJob?.OwnerTag,
             "sample",
             CheckpointBox.SelectedItem is not null,

@@ -222,7 +222,7 @@ public sealed partial class TracePage : Page
 		// Whether the shared one is this page's own job, or the other page's while
 		// this one is kept and being revisited from the cache.
 		TraceStatus.Show(StatusPillState.For(
-			_engine.Status.State == EngineState.Busy, _engine.CurrentJob?.OwnerTag,
+			_engine.Status.State == EngineState.Ready, _engine.CurrentJob?.OwnerTag,
 			"trace", null));
 	}
 
