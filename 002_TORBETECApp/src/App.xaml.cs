@@ -78,6 +78,7 @@ public partial class App : Application
         services.AddSingleton<AppLog>();
         services.AddSingleton<LanguageService>();
         services.AddSingleton<ThemeService>();
+        services.AddSingleton<ReadingLevelService>();
         services.AddSingleton<WorkflowMatrixService>();
         services.AddSingleton<DraftRecoveryService>();
         services.AddSingleton<NavigationService>();

@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window
                 $"The next guided step could not be resolved: {ex.Message}");
             // On any failure, the tip falls back to pointing at Learn, with an Open action that
             // navigates there.
-            _guidedStep = new GuidedNextStep(GuidedNextStepKind.LearnChapter, "learn", null, null);
+            _guidedStep = new GuidedNextStep(GuidedNextStepKind.ContinueReading, "learn", null, null);
             GlobalToerkenTip.Title = _strings["Toerken.Global.Title"];
             GlobalToerkenTip.Subtitle = _strings["Toerken.Global.Unavailable"];
             GlobalToerkenTip.ActionButtonContent = _strings["Toerken.Global.Open"];
@@ -351,8 +351,8 @@ public sealed partial class MainWindow : Window
 
     private string DescribeGuidedStep(GuidedNextStep step, OnboardingPlan plan) => step.Kind switch
     {
-        GuidedNextStepKind.OnboardingStep when step.StepId is { } id => DescribeOnboardingStep(plan, id),
-        GuidedNextStepKind.LearnChapter when _learn.Find(step.ChapterId) is { } chapter =>
+        GuidedNextStepKind.Onboarding when step.StepId is { } id => DescribeOnboardingStep(plan, id),
+        GuidedNextStepKind.ContinueReading when _learn.Find(step.ChapterId) is { } chapter =>
             _strings.Format("Toerken.Global.Reading", chapter.Title, chapter.Summary),
         GuidedNextStepKind.Chat => _strings["Toerken.Global.Chat"],
         _ => _strings["Toerken.Global.Unavailable"],
@@ -675,7 +675,7 @@ public sealed partial class MainWindow : Window
     private void OnNavigationItemInvoked(NavigationView sender, NavigationViewItemInvokedEventArgs args)
     {
         if ((args.InvokedItemContainer as NavigationViewItem)?.Tag as string == ExplorerItemTag)
-            _ = _explorer.Open();
+            _explorer.Open();
     }
 
     private void OnNavigationSelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)

@@ -38,6 +38,10 @@ public sealed class AppLog : ILogger, IDisposable
     // The full path of the live file, or null when it could not be opened.
     public string? Path => _file?.Path;
 
+    // Shows the log folder in the system's file browser.
+    public void OpenFolder() =>
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Directory) { UseShellExecute = true });
+
     // Debug and Trace stay out: only Information and above are written, and nothing
     // at all when the file could not be opened.
     public bool IsEnabled(LogLevel logLevel) => _file is not null && logLevel >= LogLevel.Information;

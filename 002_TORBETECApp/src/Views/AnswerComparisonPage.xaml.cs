@@ -66,7 +66,7 @@ public sealed partial class AnswerComparisonPage : Page
         _draft = App.Services.GetRequiredService<DraftRecoveryService>().Bind(
             "answer-comparison",
             [ModeBox, SystemBox, InputBox, TemperatureBox, TopKBox, TopPBox, MaxTokensBox, SeedBox],
-            extras: () => new Dictionary<string, string>
+            captureExtras: () => new Dictionary<string, string>
             {
                 ["model_a"] = Selected(ModelABox)?.Key ?? "",
                 ["model_b"] = Selected(ModelBBox)?.Key ?? ""

@@ -146,7 +146,7 @@ public sealed partial class DataPage : Page
         _draft = App.Services.GetRequiredService<DraftRecoveryService>().Bind("data",
             controls: [SeedBox, CrawlDepthBox, CrawlPagesBox, CrawlDelayBox, SameHostBox,
                 DatasetNameBox, ValFractionBox],
-            read: () => new Dictionary<string, string>
+            captureExtras: () => new Dictionary<string, string>
             {
                 ["selected_paths"] = JsonSerializer.Serialize(_selectedPaths, File),
                 ["dataset_tokenizer_id"] =

@@ -67,12 +67,12 @@ public sealed partial class ModelsPage : Page
         // stand for no selection and are read back as null.
         _draft = App.Services.GetRequiredService<DraftRecoveryService>().Bind("models",
             [],
-            customExtras: () => new Dictionary<string, string>
+            captureExtras: () => new Dictionary<string, string>
             {
                 ["node_key"] = SelectedNode?.Key ?? "",
                 ["external_id"] = ExternalSelected?.Id ?? ""
             },
-            applyCustom: extras =>
+            restoreExtras: extras =>
             {
                 _draftNodeKey = extras.GetValueOrDefault("node_key") is { Length: > 0 } key ? key : null;
                 _draftExternalId = extras.GetValueOrDefault("external_id") is { Length: > 0 } id ? id : null;

@@ -100,12 +100,12 @@ public sealed partial class TokenizerPage : Page
         _draft = draft.Bind(
             "tokenizer",
             [TokenizerNameBox, TokenizerKindBox, VocabSizeBox, PlaygroundBox],
-            snapshot: () => new Dictionary<string, string>
+            captureExtras: () => new Dictionary<string, string>
             {
                 ["selected_paths"] = JsonSerializer.Serialize(_selectedPaths, TorbetecJson.File),
                 ["selected_tokenizer_id"] = (TokenizerList.SelectedItem as TokenizerInfo)?.TokenizerId ?? _restoredTokenizerId ?? string.Empty
             },
-            apply: extras =>
+            restoreExtras: extras =>
             {
                 // Blank entries and paths differing only in case are dropped, matching the
                 // case-insensitive checks used when paths are added.

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using TORBETEC.App.Services;
-using TORBETEC.App.ViewModels;
 using TORBETEC.Core;
 using TORBETEC.Core.Localisation;
 using TORBETEC.Core.Models;
