@@ -463,7 +463,7 @@ public sealed partial class MainWindow : Window
         // Saving is refused while the engine is busy, which keeps the window open.
         if (_engine.IsBusy) return false;
         var result = _sftEditor.Save();
-        if (result.Status == SftSaveStatus.NeedsLocation)
+        if (result.Status == SftSaveStatus.NeedsPath)
         {
             var picker = new FileSavePicker { FileTypeChoices = { { _strings["SftEditor.FileType"], new List<string> { ".jsonl" } } },
                 SuggestedFileName = _strings["SftEditor.DefaultName"] };

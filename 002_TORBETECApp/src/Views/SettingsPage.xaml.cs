@@ -198,7 +198,7 @@ public sealed partial class SettingsPage : Page
                 break;
             case "job.failed":
                 DemoStatus.Text = Strings.Format("Settings.Engine.DemoFailed",
-                    data.TryGetProperty("message", out var message) ? message.GetString() : "");
+                    data.TryGetProperty("message", out var message) ? message.GetString() ?? "" : "");
                 break;
             case "job.cancelled":
                 DemoStatus.Text = Strings["Settings.Engine.DemoCancelled"];
