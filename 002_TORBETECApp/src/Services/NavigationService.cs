@@ -107,11 +107,9 @@ public sealed class NavigationService
     public void Reload()
     {
         if (_frame is null || CurrentTag is not { } tag || PageType(tag) is not { } type) return;
+        // A page whose cache mode drops to Disabled is flushed from the frame's cache, so the
+        // navigation below builds a new one.
         PageSession.ReleaseAll();
-        // Emptying the cache drops the instances the frame holds for released pages.
-        var size = _frame.CacheSize;
-        _frame.CacheSize = 0;
-        _frame.CacheSize = size;
         _frame.Navigate(type, tag);
         // The rebuilt page replaces the old one rather than stacking on top of it.
         if (_frame.BackStackDepth > 0) _frame.BackStack.RemoveAt(_frame.BackStackDepth - 1);
