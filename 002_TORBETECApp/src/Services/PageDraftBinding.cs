@@ -11,7 +11,7 @@ namespace TORBETEC.App.Services;
 /// <summary>
 /// Keeps one page's unsaved input in its page draft: the named controls (by their x:Name in
 /// snake_case) and the page's own extras (as <c>extra:&lt;name&gt;</c>). Changes are written after
-/// a short quiet period; every write is also shown to the workflow matrix.
+/// a short quiet period (all on the UI thread); every write is also shown to the workflow matrix.
 /// </summary>
 public sealed class PageDraftBinding
 {
@@ -25,10 +25,8 @@ public sealed class PageDraftBinding
     private readonly Func<IReadOnlyDictionary<string, string>>? _captureExtras;
     private readonly Action<IReadOnlyDictionary<string, string>>? _restoreExtras;
     private readonly Action<PageDraftDocument> _observe;
-    private readonly Lock _gate = new();
-    private PageDraftDocument? _pending;
     private CancellationTokenSource? _delay;
-    private int _version;
+    private bool _pending;
     private bool _restoring;
 
     public PageDraftBinding(PageDraftStore store, AppLog log, string page, IReadOnlyList<FrameworkElement> controls,
@@ -70,67 +68,43 @@ public sealed class PageDraftBinding
         _observe(draft);
     }
 
-    /// <summary>Captures the page now and writes it once the input has been quiet for a moment.</summary>
+    /// <summary>Writes the page once its input has been quiet for a moment.</summary>
     public void Schedule()
     {
         if (_restoring) return;
-        var draft = Capture();
-        int version;
-        CancellationToken token;
-        lock (_gate)
-        {
-            _delay?.Cancel();
-            _delay?.Dispose();
-            _delay = new CancellationTokenSource();
-            _pending = draft;
-            version = ++_version;
-            token = _delay.Token;
-        }
-        _ = WriteLaterAsync(version, token);
+        _delay?.Cancel();
+        _delay?.Dispose();
+        _delay = new CancellationTokenSource();
+        _pending = true;
+        _ = WriteLaterAsync(_delay.Token);
     }
 
-    /// <summary>Writes a pending capture now.</summary>
+    /// <summary>Writes a pending change now.</summary>
     public void Flush()
     {
-        PageDraftDocument? draft;
-        lock (_gate)
-        {
-            _delay?.Cancel();
-            _delay?.Dispose();
-            _delay = null;
-            draft = _pending;
-            _pending = null;
-            _version++;
-        }
-        if (draft is not null) Write(draft);
+        if (!_pending) return;
+        ClearPending();
+        Write(Capture());
     }
 
-    /// <summary>Drops a pending capture without writing it.</summary>
+    /// <summary>Drops a pending change without writing it.</summary>
     public void ClearPending()
     {
-        lock (_gate)
-        {
-            _delay?.Cancel();
-            _delay?.Dispose();
-            _delay = null;
-            _pending = null;
-            _version++;
-        }
+        _delay?.Cancel();
+        _delay?.Dispose();
+        _delay = null;
+        _pending = false;
     }
 
-    private async Task WriteLaterAsync(int version, CancellationToken token)
+    // Runs on the UI thread throughout: the controls are read when the write happens, so the
+    // draft holds the page as it is then, extras included.
+    private async Task WriteLaterAsync(CancellationToken token)
     {
-        try { await Task.Delay(Quiet, token).ConfigureAwait(false); }
+        try { await Task.Delay(Quiet, token); }
         catch (OperationCanceledException) { return; }
-        PageDraftDocument? draft;
-        lock (_gate)
-        {
-            // A newer capture, a flush or a clear took over.
-            if (version != _version) return;
-            draft = _pending;
-            _pending = null;
-        }
-        if (draft is not null) Write(draft);
+        if (token.IsCancellationRequested || !_pending) return;
+        _pending = false;
+        Write(Capture());
     }
 
     private void Write(PageDraftDocument draft)
