@@ -27,7 +27,7 @@ public sealed partial class SettingsPage : Page
     private readonly EngineService _engine = App.Services.GetRequiredService<EngineService>();
     private readonly DraftRecoveryService _drafts = App.Services.GetRequiredService<DraftRecoveryService>();
     private readonly AppLog _log = App.Services.GetRequiredService<AppLog>();
-    private readonly JobEventScope _demoEvents = new("job.demo");
+    private readonly JobEventScope _demoEvents = new(EngineMethods.JobDemo);
     /// <summary>True while the controls are being filled from the saved settings, so no handler writes them back.</summary>
     private bool _filling = true;
 
@@ -136,7 +136,7 @@ public sealed partial class SettingsPage : Page
     {
         StartEngineButton.IsEnabled = false;
         // Any call starts the engine; the handshake's own ping is the lightest.
-        try { await _engine.CallAsync<JsonElement>("ping", new { protocol = 1 }); }
+        try { await _engine.CallAsync<JsonElement>(EngineMethods.Ping, new { protocol = EngineProtocol.Version }); }
         catch (Exception exception) when (exception is EngineStartException or EngineGoneException or EngineCallException or EngineProtocolException)
         {
             DemoStatus.Text = exception.Message;
@@ -159,7 +159,7 @@ public sealed partial class SettingsPage : Page
         ShowEngine();
         try
         {
-            var jobId = await _engine.StartJobAsync("job.demo", new { steps = 5 }, ownerTag: JobLabels.SettingsTag);
+            var jobId = await _engine.StartJobAsync(EngineMethods.JobDemo, new { steps = 5 }, ownerTag: JobLabels.SettingsTag);
             _demoEvents.Bind(generation, jobId);
         }
         catch (Exception exception) when (exception is EngineStartException or EngineGoneException or EngineCallException or EngineProtocolException)
