@@ -44,8 +44,8 @@ public sealed partial class SettingsPage : Page
         ChartPointsBox.Value = _theme.Settings.ChartPointBudget;
         CpuInferenceSwitch.IsOn = _engine.UsesCpuInferenceProfile;
         LogFolderText.Text = _log.Directory;
-        VersionText.Text = Strings.Format("Settings.About.Version",
-            Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "");
+        VersionText.Text = Strings["Settings.About.Version"] + " "
+            + Assembly.GetExecutingAssembly().GetName().Version?.ToString(3);
         _filling = false;
 
         Loaded += (_, _) =>
@@ -155,7 +155,7 @@ public sealed partial class SettingsPage : Page
     {
         var generation = _demoEvents.Begin();
         DemoProgress.Value = 0;
-        DemoStatus.Text = Strings.Format("Settings.Engine.DemoProgress", 0, 5);
+        DemoStatus.Text = Strings.Format("Settings.Demo.Progress", 0, 5);
         ShowEngine();
         try
         {
@@ -165,7 +165,7 @@ public sealed partial class SettingsPage : Page
         catch (Exception exception) when (exception is EngineStartException or EngineGoneException or EngineCallException or EngineProtocolException)
         {
             _demoEvents.Abandon(generation);
-            DemoStatus.Text = Strings.Format("Settings.Engine.DemoFailed", exception.Message);
+            DemoStatus.Text = Strings.Format("Settings.Demo.Failed", exception.Message);
         }
         ShowEngine();
     }
@@ -188,20 +188,20 @@ public sealed partial class SettingsPage : Page
         {
             case "job.progress":
                 DemoProgress.Value = data.TryGetProperty("fraction", out var fraction) ? fraction.GetDouble() : 0;
-                DemoStatus.Text = Strings.Format("Settings.Engine.DemoProgress",
+                DemoStatus.Text = Strings.Format("Settings.Demo.Progress",
                     data.TryGetProperty("step", out var step) ? step.GetInt32() : 0,
                     data.TryGetProperty("steps", out var steps) ? steps.GetInt32() : 0);
                 break;
             case "job.completed":
                 DemoProgress.Value = 1;
-                DemoStatus.Text = Strings["Settings.Engine.DemoDone"];
+                DemoStatus.Text = Strings["Settings.Demo.Done"];
                 break;
             case "job.failed":
-                DemoStatus.Text = Strings.Format("Settings.Engine.DemoFailed",
+                DemoStatus.Text = Strings.Format("Settings.Demo.Failed",
                     data.TryGetProperty("message", out var message) ? message.GetString() ?? "" : "");
                 break;
             case "job.cancelled":
-                DemoStatus.Text = Strings["Settings.Engine.DemoCancelled"];
+                DemoStatus.Text = Strings["Settings.Demo.Cancelled"];
                 break;
         }
         ShowEngine();
