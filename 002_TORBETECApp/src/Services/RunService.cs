@@ -41,7 +41,7 @@ public sealed class RunService
         engine.EngineExited += (_, status) => OnEngineExited(status);
     }
 
-    private TORBETEC.Core.Runs.RunKind fineTuningKind = TORBETEC.Core.Runs.RunKind.FineTuning;
+    private TORBETEC.Core.Runs.RunKind fineTuningKind = TORBETEC.Core.Runs.RunKind.Sft;
     /// <summary>The stage the fine-tuning session runs next. Defaults to
     /// FineTuning for a new session.</summary>
     public TORBETEC.Core.Runs.RunKind FineTuningKind
@@ -171,7 +171,7 @@ public sealed class RunService
         return new RunConfig
         {
             Name = $"{dataset.DisplayName} run",
-            Kind = TORBETEC.Core.Runs.RunKind.PreTraining,
+            Kind = TORBETEC.Core.Runs.RunKind.Pretrain,
             Model = model,
             Optimizer = CudaRequirements.RecommendedOptimizer(gpu),
             Data = new DataConfig { DatasetId = dataset.DatasetId, TokenizerId = tokenizer.TokenizerId }
@@ -182,7 +182,7 @@ public sealed class RunService
     /// that checkpoint and its logged history is restored first.</summary>
     public async Task<ActiveRun> StartPretrainAsync(RunConfig config, DatasetInfo dataset, TokenizerInfo tokenizer,
         CheckpointInfo? resumeFrom = null, CancellationToken cancellationToken = default,
-        TrainingCaptureReview? captureReview = null)
+        TrainingCaptureReview? trainingCaptureReview = null)
     {
         var validation = config.Validate();
         if (!validation.IsValid)
@@ -201,8 +201,8 @@ public sealed class RunService
             // not inherited by Continue.
             if (resumeFrom is not null || engine.UsesCpuInferenceProfile || engine.IsBusy ||
                 config.Data.DatasetId != dataset.DatasetId ||
-                config.Data.TokenizerId != tokenizer.TokenizerId || captureReview is null ||
-                !captureReview.Consume(config, dataset.Directory, tokenizer.Directory, outputDir))
+                config.Data.TokenizerId != tokenizer.TokenizerId || trainingCaptureReview is null ||
+                !trainingCaptureReview.Consume(config, dataset.Directory, tokenizer.Directory, outputDir))
                 throw new InvalidOperationException(
                     "Review this exact fresh capture plan before starting it.");
             // The directories are checked again right before starting, not only at review time.
@@ -210,7 +210,7 @@ public sealed class RunService
             RequireOwned(tokenizer.Directory, paths.Tokenizers);
             // From here the job uses the reviewed config and payload unchanged. Consume must have
             // succeeded, so a review cannot start a second run.
-            config = captureReview.Config; payload = captureReview.Payload;
+            config = trainingCaptureReview.Config; payload = trainingCaptureReview.Payload;
         }
         else
             payload = TrainingCaptureReview.Wire(config, dataset.Directory,
@@ -297,9 +297,9 @@ public sealed class RunService
     public void SetFineTuningKind(TORBETEC.Core.Runs.RunKind kind)
     {
         // Only the three fine-tuning stages are accepted here; pretraining is rejected.
-        if (kind is not (TORBETEC.Core.Runs.RunKind.FineTuning
-            or TORBETEC.Core.Runs.RunKind.Preference
-            or TORBETEC.Core.Runs.RunKind.ReferenceFree))
+        if (kind is not (TORBETEC.Core.Runs.RunKind.Sft
+            or TORBETEC.Core.Runs.RunKind.Dpo
+            or TORBETEC.Core.Runs.RunKind.Orpo))
             throw new ArgumentOutOfRangeException(nameof(kind));
         FineTuningKind = kind;
         FineTuningSessionChanged?.Invoke(this, EventArgs.Empty);

@@ -213,7 +213,7 @@ public sealed partial class FineTuningPage : Page
         => await ShowTrainingLessonAsync(null);
 
     private async void OnDpoLesson(object sender, RoutedEventArgs e)
-        => await ShowTrainingLessonAsync(RunKind.Preference);
+        => await ShowTrainingLessonAsync(RunKind.Dpo);
 
     private async void OnOrpoLesson(object sender, RoutedEventArgs e)
         => await ShowTrainingLessonAsync(RunKind.Orpo);
@@ -658,7 +658,7 @@ public sealed partial class FineTuningPage : Page
         StartSftButton.IsEnabled = ModePivot.SelectedIndex == 0 && hasBase && _runs.PreparedSftDirectory is not null;
         PrepareDpoButton.IsEnabled = ModePivot.SelectedIndex == 1 && hasBase && _runs.PreferenceSourceFiles.Count > 0;
         var readyPreference = ModePivot.SelectedIndex == 1 && hasBase && _runs.PreparedPreferenceDirectory is not null;
-        StartDpoButton.IsEnabled = readyPreference && SelectedPreferenceKind() == RunKind.Preference;
+        StartDpoButton.IsEnabled = readyPreference && SelectedPreferenceKind() == RunKind.Dpo;
         StartOrpoButton.IsEnabled = readyPreference && SelectedPreferenceKind() == RunKind.Orpo;
 
         var selected = CheckpointList.SelectedItem as CheckpointInfo;
@@ -789,7 +789,7 @@ public sealed partial class FineTuningPage : Page
     /// Index 0, or a box that is not yet connected, means DPO.
     /// </summary>
     private RunKind SelectedPreferenceKind()
-        => PreferenceObjectiveBox?.SelectedIndex == 1 ? RunKind.Orpo : RunKind.Preference;
+        => PreferenceObjectiveBox?.SelectedIndex == 1 ? RunKind.Orpo : RunKind.Dpo;
 
     private void ApplyModePresentation()
     {
@@ -864,10 +864,10 @@ public sealed partial class FineTuningPage : Page
         };
         // The placeholder names are used only while nothing is prepared, which lets a plan be
         // shown early. DatasetId receives just the last path segment.
-        var dataset = kind is RunKind.Preference or RunKind.Orpo ? _runs.PreparedPreferenceDirectory ?? "preferences" : _runs.PreparedSftDirectory ?? "conversations";
+        var dataset = kind is RunKind.Dpo or RunKind.Orpo ? _runs.PreparedPreferenceDirectory ?? "preferences" : _runs.PreparedSftDirectory ?? "conversations";
         return new RunConfig
         {
-            Name = kind switch { RunKind.Preference => $"{checkpoint.DisplayName} DPO", RunKind.Orpo => $"{checkpoint.DisplayName} ORPO", _ => $"{checkpoint.DisplayName} SFT" },
+            Name = kind switch { RunKind.Dpo => $"{checkpoint.DisplayName} DPO", RunKind.Orpo => $"{checkpoint.DisplayName} ORPO", _ => $"{checkpoint.DisplayName} SFT" },
             Kind = kind,
             Model = _model,
             Optimizer = optimizer,
@@ -1034,7 +1034,7 @@ public sealed partial class FineTuningPage : Page
     {
         if (_runs.PreparedPreferenceDirectory is not { } directory || _tokenizer is null
             || BaseModelBox.SelectedItem is not CheckpointInfo checkpoint
-            || BuildConfig(RunKind.Preference) is not { } config) return;
+            || BuildConfig(RunKind.Dpo) is not { } config) return;
         try
         {
             var data = await _runs.InspectPreferenceDataAsync(directory) ??
@@ -1229,7 +1229,7 @@ public sealed partial class FineTuningPage : Page
     private void OnRunChanged(object? sender, RunChange change)
     {
         // Runs of other kinds share the service and are ignored here.
-        if (change.Run.Config.Kind is not (RunKind.Sft or RunKind.Preference or RunKind.Orpo)) return;
+        if (change.Run.Config.Kind is not (RunKind.Sft or RunKind.Dpo or RunKind.Orpo)) return;
         if (change.Method == "run.metrics" && change.Run.Latest is { } latest)
             _lossChart.Append(latest);
         // Metrics events already appended their point; other events rebuild the chart from the
@@ -1240,7 +1240,7 @@ public sealed partial class FineTuningPage : Page
 
     private void ApplyRun(ActiveRun? run, bool restoreChart = true)
     {
-        if (run is null || run.Config.Kind is not (RunKind.Sft or RunKind.Preference or RunKind.Orpo))
+        if (run is null || run.Config.Kind is not (RunKind.Sft or RunKind.Dpo or RunKind.Orpo))
         {
             _lossChart.Clear(true);
             RunProgress.Value = 0;
@@ -1260,7 +1260,7 @@ public sealed partial class FineTuningPage : Page
                 metrics.ValLoss is { } val ? LocalNumber(val, "0.0000") : "—", metrics.TokensPerSecond.ToString("N0"));
             // Preference lines appear only when both figures are present. The margin format keeps
             // the sign: 0.25 → "+0.250", -0.1 → "-0.100", 0 → "0.000".
-            if (run.Config.Kind == RunKind.Preference && metrics.PreferenceAccuracy is { } accuracy
+            if (run.Config.Kind == RunKind.Dpo && metrics.PreferenceAccuracy is { } accuracy
                 && metrics.RewardMargin is { } margin)
                 MetricText.Text += "\n" + Strings.Format("FineTuning.PreferenceMetrics", accuracy.ToString("P0"),
                     LocalNumber(margin, "+0.000;-0.000;0.000"), metrics.PairsSeen is { } pairs ? pairs.ToString("N0") : "—");
