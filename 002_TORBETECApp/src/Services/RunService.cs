@@ -412,7 +412,7 @@ public sealed class RunService
         config = config with { };
         // Any model in the given config is ignored; the architecture always comes from the base
         // checkpoint.
-        config.Model = await BaseArchitectureAsync(baseModel, cancellationToken).ConfigureAwait(false);
+        config = config with { Model = await BaseArchitectureAsync(baseModel, cancellationToken).ConfigureAwait(false) };
 
         var outputDir = OutputDirectory(config.RunId);
         Directory.CreateDirectory(outputDir);
@@ -478,7 +478,7 @@ public sealed class RunService
         // The model mirrors the base checkpoint's own architecture and is
         // assigned to the run's own copy of the config.
         config = config with { };
-        config.Model = await BaseArchitectureAsync(baseModel, cancellationToken).ConfigureAwait(false);
+        config = config with { Model = await BaseArchitectureAsync(baseModel, cancellationToken).ConfigureAwait(false) };
 
         var outputDir = OutputDirectory(config.RunId);
         Directory.CreateDirectory(outputDir);
@@ -503,7 +503,7 @@ public sealed class RunService
             throw new InvalidOperationException(string.Join(" ", orpoProblems));
 
         config = config with { };
-        config.Model = await BaseArchitectureAsync(baseModel, cancellationToken).ConfigureAwait(false);
+        config = config with { Model = await BaseArchitectureAsync(baseModel, cancellationToken).ConfigureAwait(false) };
 
         var outputDir = OutputDirectory(config.RunId);
         Directory.CreateDirectory(outputDir);

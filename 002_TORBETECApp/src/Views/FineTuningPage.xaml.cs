@@ -1472,7 +1472,7 @@ public sealed partial class FineTuningPage : Page
             var generation = _download.Begin();
             try
             {
-                var jobId = await _data.StartDownloadAsync(selected, owner: "fine-tuning");
+                var jobId = await _data.StartDownloadAsync(selected, ownerTag: "fine-tuning");
                 _download.Bind(generation, jobId);
             }
             catch

@@ -1457,7 +1457,7 @@ public sealed partial class RunsPage : Page
     private void ResetPlot()
     {
         LossAdvice.IsOpen = false;
-        _lossChart.Clear(empty: true);
+        _lossChart.Clear(redraw: true);
         RunProgress.Value = 0;
         (StepValue.Value, TrainLossValue.Value, ValLossValue.Value, LearningRateValue.Value, ThroughputValue.Value, ElapsedValue.Value) = ("-", "-", "-", "-", "-", "-");
     }

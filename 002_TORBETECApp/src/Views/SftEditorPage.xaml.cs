@@ -164,7 +164,7 @@ public sealed partial class SftEditorPage : Page
         // Saved and any other state fall to the default arm.
         string state = _strings[document.SaveState switch
         {
-            SftSaveState.Unsaved => "SftEditor.StatusUnsaved",
+            SftSaveState.NeverSaved => "SftEditor.StatusUnsaved",
             SftSaveState.Modified => "SftEditor.Modified",
             _ => "SftEditor.StatusSaved",
         }];
@@ -406,7 +406,7 @@ public sealed partial class SftEditorPage : Page
                 return true;
 
             // An untitled document has no path to write to, so saving becomes save as.
-            case SftSaveStatus.NoFile:
+            case SftSaveStatus.NeedsPath:
                 return await SaveAsAsync();
 
             case SftSaveStatus.Conflict:
@@ -524,7 +524,7 @@ public sealed partial class SftEditorPage : Page
         }
 
         // The handoff: the saved file becomes the fine-tuning source.
-        _runs.SetSftSource(new Optional<string>(path));
+        _runs.SetSftSource([path]);
         _navigation.Navigate("fine-tuning");
     }
 
