@@ -43,7 +43,7 @@ public sealed class RunService
 
     private TORBETEC.Core.Runs.RunKind fineTuningKind = TORBETEC.Core.Runs.RunKind.Sft;
     /// <summary>The stage the fine-tuning session runs next. Defaults to
-    /// FineTuning for a new session.</summary>
+    /// Sft for a new session.</summary>
     public TORBETEC.Core.Runs.RunKind FineTuningKind
     {
         get => fineTuningKind;
