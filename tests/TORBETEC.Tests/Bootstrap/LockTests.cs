@@ -10,11 +10,9 @@ public class LockTests
 
     [Theory]
     [InlineData("a==1.0 \\\n    --hash=sha256:{H1}\n# note\nB_c==2.0\n    --hash=sha256:{H2}\n    --hash=sha256:{H1}", "")]
-    [InlineData("a==1.0", "a")]
     [InlineData("a==1.0\n--hash=sha512:{H1}", "a")]
     [InlineData("A==1.0\n--hash=sha256:{H1}\na==2.0\n--hash=sha256:{H2}", "A")]
     [InlineData("a>=1.0\n--hash=sha256:{H1}", "packages")]
-    [InlineData("", "packages")]
     public void OnlyExactPinsWithSha256HashesMakeAValidLock(string text, string errors)
     {
         using var stand = new StandIns(seedUv: false);

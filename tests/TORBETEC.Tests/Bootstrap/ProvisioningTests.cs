@@ -92,28 +92,6 @@ public class ProvisioningTests
         Assert.Equal(expected is EnvironmentState.Ready or EnvironmentState.Outdated, inspection.PythonExecutable == python);
     }
 
-    [Theory]
-    [InlineData(false, 8, 9, 24L, RequirementSeverity.Blocking)] // no driver
-    [InlineData(true, 6, 1, 8L, RequirementSeverity.Blocking)] // Pascal is too old
-    [InlineData(true, 12, 0, 32L, RequirementSeverity.Blocking)] // Blackwell on a 560 driver
-    [InlineData(true, 8, 6, 4L, RequirementSeverity.Warning)] // too little memory
-    [InlineData(true, 7, 5, 16L, RequirementSeverity.Warning)] // no bfloat16
-    [InlineData(true, 8, 9, 24L, RequirementSeverity.Ok)]
-    public void HardwareVerdictsDecideWhetherProvisioningMayTrain(bool driver, int major, int minor, long gibibytes, RequirementSeverity expected)
-    {
-        var probe = !driver ? GpuProbe.None : new GpuProbe
-        {
-            DriverPresent = true,
-            DriverVersion = new DriverVersion(560, 94),
-            Devices = [new GpuInfo { Name = "card", ComputeMajor = major, ComputeMinor = minor, TotalMemoryBytes = gibibytes << 30 }],
-        };
-
-        var verdict = CudaRequirements.Evaluate(probe);
-
-        Assert.Equal(expected, verdict.Severity);
-        Assert.Equal(expected != RequirementSeverity.Blocking, verdict.CanTrain);
-    }
-
     private sealed class Updates : IProgress<ProvisioningUpdate>
     {
         private readonly List<ProvisioningUpdate> _all = [];

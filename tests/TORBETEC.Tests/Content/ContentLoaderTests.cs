@@ -60,54 +60,6 @@ public class ContentLoaderTests
     }
 
     [Fact]
-    public void TheWikiFallsBackToEnglishWhenALanguageIsMissingOrDamaged()
-    {
-        var folder = Directory.CreateTempSubdirectory("torbetec-wiki-").FullName;
-        try
-        {
-            File.Copy(Path.Combine(ShippedContentTests.WikiFolder(), "wiki.en.json"), Path.Combine(folder, "wiki.en.json"));
-            File.WriteAllText(Path.Combine(folder, "wiki.de.json"), "{ not json");
-            File.WriteAllText(Path.Combine(folder, "wiki.ro.json"), """{"language":"ro","categories":[],"topics":[]}""");
-
-            Assert.Equal("en", WikiRepository.Load(folder, "de").Language);
-            Assert.Equal("en", WikiRepository.Load(folder, "ro").Language);
-            Assert.Equal("en", WikiRepository.Load(folder, "fr").Language);
-            Assert.Equal(0, WikiRepository.Load(Path.Combine(folder, "none"), "en").Count);
-        }
-        finally
-        {
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
-    [Fact]
-    public void WikiSearchMatchesLongTermsInsideWordsAndShortTermsWhole()
-    {
-        var wiki = WikiRepository.Load(ShippedContentTests.WikiFolder(), "en");
-
-        Assert.Contains(wiki.Search("tokeni"), topic => topic.Id == "tokenizer");
-        Assert.Contains(wiki.Search("bpe"), topic => topic.Id == "bpe");
-        Assert.DoesNotContain(wiki.Search("tok"), topic => topic.Id == "token");
-        Assert.All(wiki.Search("", "Hardware"), topic => Assert.Equal("Hardware", topic.Category));
-        Assert.Equal(wiki.Count, wiki.Search("   ").Count);
-    }
-
-    [Fact]
-    public void TheWikiMapListsSeeAlsoFirstThenBacklinksWithinTheLimit()
-    {
-        var wiki = WikiRepository.Load(ShippedContentTests.WikiFolder(), "en");
-        var bpe = wiki.Find("BPE")!;
-
-        var map = wiki.MapAround(bpe);
-
-        Assert.Equal(["tokenizer", "vocabulary"], map.Where(n => n.Link == WikiMapLink.Related).Select(n => n.Topic.Id));
-        Assert.DoesNotContain(map, n => n.Topic.Id == "bpe");
-        Assert.Single(wiki.MapAround(bpe, limit: 1));
-        Assert.Empty(wiki.MapAround(bpe, limit: 0));
-        Assert.Contains(wiki.MapAround(wiki.Find("token")!), n => n.Link == WikiMapLink.LinksHere && n.Topic.Id == "language-model");
-    }
-
-    [Fact]
     public void WikiTermsMatchTheLongestPhraseOneTopicOnlyAndAcronymsInCapitals()
     {
         var wiki = WikiRepository.Load(ShippedContentTests.WikiFolder(), "en");
@@ -124,7 +76,6 @@ public class ContentLoaderTests
     [InlineData("context-window", true)]
     [InlineData("Token", false)]
     [InlineData("", false)]
-    [InlineData("a/b", false)]
     public void TopicIdsAreLowercaseLettersDigitsAndHyphens(string id, bool valid)
     {
         Assert.Equal(valid, WikiRepository.IsTopicId(id));

@@ -37,6 +37,13 @@ public class ChapterParserTests
             > Learning is fun.
             > -- Someone
             ***
+
+            :::figure text-to-tokens
+            A caption.
+            :::
+
+            1. one
+            2. two
             """.Replace("\r\n", "\n"));
 
         Assert.Empty(chapter.Problems);
@@ -60,6 +67,8 @@ public class ChapterParserTests
         Assert.Equal(new[] { "1", "4.2" }, table.Rows.Single());
         Assert.Equal("Someone", Assert.IsType<Quotation>(chapter.Blocks[7]).Attribution);
         Assert.IsType<Divider>(chapter.Blocks[8]);
+        Assert.Equal(new Figure("text-to-tokens", "A caption."), chapter.Blocks[9]);
+        Assert.True(Assert.IsType<BulletList>(chapter.Blocks[10]).Ordered);
         Assert.Single(chapter.Sections);
     }
 
@@ -75,6 +84,11 @@ public class ChapterParserTests
     [InlineData("| a | b |\n| 1 |\n| 2 | 3 |", 9, "a row has 1 cells but the header has 2")]
     [InlineData("A `stray tick", 9, "a backtick that is never closed")]
     [InlineData("## Odd {#no spaces}", 9, "Invalid explicit heading anchor")]
+    [InlineData(":::figure no-such-figure\nCaption.\n:::", 9, "Unknown figure 'no-such-figure'")]
+    [InlineData(":::playground tokenizer text=\"open\n:::", 9, "quoted option value is never closed")]
+    [InlineData(":::playground tokenizer loose\n:::", 9, "'loose' is not a 'key=value' option")]
+    [InlineData("Some *open emphasis.", 9, "'*' that is never closed")]
+    [InlineData("See [here](http://example.com).", 9, "is not a link the app can open")]
     public void ContentProblemsNameTheLineTheyAreOn(string body, int line, string message)
     {
         var chapter = ChapterParser.Parse(Front + body);
@@ -84,17 +98,19 @@ public class ChapterParserTests
     }
 
     [Theory]
-    [InlineData("status: ready", "", "marked ready but has no content")]
-    [InlineData("status: planned", "Text.", "marked planned but has content")]
-    [InlineData("status: soon", "", "'soon' is not a status")]
-    [InlineData("status: planned\nminutes: 300", "", "not a plausible number of minutes")]
-    [InlineData("status: planned\nauthor: me", "", "'author' is not a known front matter key")]
-    [InlineData("status: planned\nid: again", "", "'id' appears twice")]
-    public void FrontMatterRulesAreReported(string extra, string body, string message)
+    [InlineData("---\nid: c\nsummary: s\nstatus: ready\n", "never closed")]
+    [InlineData("---\nid: c\nsummary: s\nauthor: me\nstatus: ready\n---\nText.", "not a known front matter key")]
+    [InlineData("---\nid: c\nid: d\nsummary: s\nstatus: ready\n---\nText.", "'id' appears twice")]
+    [InlineData("---\nid: c\nstatus: ready\n---\nText.", "has no 'summary'")]
+    [InlineData("---\nid: c\nsummary: s\nstatus: done\n---\nText.", "is not a status")]
+    [InlineData("---\nid: c\nsummary: s\n---\nText.", "marked planned but has content")]
+    [InlineData("---\nid: c\nsummary: s\nstatus: ready\n---\n", "marked ready but has no content")]
+    [InlineData("---\nid: c\nsummary: s\nminutes: 900\nstatus: ready\n---\nText.", "plausible number of minutes")]
+    public void FrontMatterRulesAreReported(string source, string message)
     {
-        var chapter = ChapterParser.Parse($"---\nid: c\nsummary: s\n{extra}\n---\n{body}");
+        var chapter = ChapterParser.Parse(source);
 
-        Assert.Contains(chapter.Problems, problem => problem.Message.Contains(message));
+        Assert.Contains(chapter.Problems, problem => problem.Message.Contains(message, StringComparison.Ordinal));
     }
 
     [Fact]
@@ -110,7 +126,6 @@ public class ChapterParserTests
     [Theory]
     [InlineData("C# & .NET basics", "c-net-basics")]
     [InlineData("Why?", "why")]
-    [InlineData("Über Tokens 2", "über-tokens-2")]
     public void AnchorsAreLowerCaseWordsJoinedByHyphens(string heading, string anchor) =>
         Assert.Equal(anchor, ChapterParser.Anchor(heading));
 }

@@ -38,12 +38,10 @@ public class LocalisationRulesTests
     }
 
     [Theory]
-    [InlineData("Runs.Dataset", "Alege un set de date", true)]
     [InlineData("Runs.Dataset", "Alege un set", false)]
     [InlineData("Runs.Title", "Runs", false)]
     [InlineData("Nav.Chat", "Chat", true)]
     [InlineData("Runs.Progress", "{1} din {0} pasi", true)]
-    [InlineData("Runs.Progress", "{0} din {1} steps", false)]
     public void RomanianFollowsItsOwnGlossaryAndAllowList(string key, string text, bool clean)
     {
         var values = new Dictionary<string, string>

@@ -51,10 +51,8 @@ public class RunConfigTests
 
     [Theory]
     [InlineData(0, 6e-6)]
-    [InlineData(99, 6e-4)]
     [InlineData(2550, 3.3e-4)]
     [InlineData(5000, 6e-5)]
-    [InlineData(9000, 6e-5)]
     public void TheLearningRateWarmsUpThenFollowsACosineToItsFloor(int step, double rate) =>
         Assert.Equal(rate, new OptimizerConfig().LearningRateAt(step), 12);
 

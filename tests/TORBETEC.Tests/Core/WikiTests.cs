@@ -25,6 +25,7 @@ public class WikiTests
         using var temp = new TempFolder();
         File.WriteAllText(temp.File("wiki.en.json"), English);
         File.WriteAllText(temp.File("wiki.de.json"), "{ broken");
+        File.WriteAllText(temp.File("wiki.ro.json"), """{"language":"ro","categories":[],"topics":[]}""");
 
         var wiki = WikiRepository.Load(temp.Path, "DE");
 
@@ -35,8 +36,11 @@ public class WikiTests
         Assert.Equal(new[] { "token", "vocabulary" }, wiki.Search("text token").Select(topic => topic.Id).Order());
         Assert.Empty(wiki.Search("text step"));
         Assert.Equal(new[] { "learning-rate" }, wiki.Search(null, "Training").Select(topic => topic.Id));
+        Assert.Equal(3, wiki.Search("   ").Count);
         Assert.Equal(new[] { ("vocabulary", WikiMapLink.Related), ("learning-rate", WikiMapLink.LinksHere) },
             wiki.MapAround(wiki.Find("token")!).Select(neighbour => (neighbour.Topic.Id, neighbour.Link)));
+        Assert.Single(wiki.MapAround(wiki.Find("token")!, limit: 1));
+        Assert.Equal("en", WikiRepository.Load(temp.Path, "ro").Language);
         Assert.Equal(0, WikiRepository.Load(Path.Combine(temp.Path, "none"), "en").Count);
     }
 

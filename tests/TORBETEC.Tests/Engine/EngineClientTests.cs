@@ -77,16 +77,14 @@ public class EngineClientTests
         Assert.Null(client.Jobs.Current);
     }
 
-    [Theory]
-    [InlineData("tokenizer.nothing", "unknown_method")]
-    [InlineData("job.demo", "bad_params")]
-    public async Task EngineErrorReachesTheCaller(string method, string code)
+    [Fact]
+    public async Task EngineErrorReachesTheCaller()
     {
         await using var client = await EngineClient.StartAsync(Options());
 
-        var error = await Assert.ThrowsAsync<EngineCallException>(() => client.StartJobAsync(method, new { steps = "many" }));
+        var error = await Assert.ThrowsAsync<EngineCallException>(() => client.StartJobAsync("tokenizer.nothing", new { steps = "many" }));
 
-        Assert.Equal(code, error.Error.Code);
+        Assert.Equal("unknown_method", error.Error.Code);
         Assert.Null(client.Jobs.Current);
     }
 

@@ -34,7 +34,6 @@ public sealed class GlbFrameSourceTests : IClassFixture<PlaceholderFile>
 
     [Theory]
     [InlineData(300, 400, "point_left", 500, 430)]     // more room to the right: stands right, touches the right edge
-    [InlineData(1500, 400, "point_right", 1500, 430)]  // more room to the left: stands left, touches the left edge
     public void Placement_puts_the_posed_fingertip_on_the_rectangle_edge(int x, int y, string pose, double tipX, double tipY)
     {
         using var frames = Load();

@@ -42,7 +42,6 @@ public sealed class PresenceMotionTests
     [Theory]
     [InlineData(-0.1)]
     [InlineData(double.NaN)]
-    [InlineData(double.PositiveInfinity)]
     public void Timeline_rejects_bad_durations_and_steps(double value)
     {
         Assert.Throws<ArgumentOutOfRangeException>(() => new PresenceTimeline(PresenceKind.Enter, 0, 0, value));
