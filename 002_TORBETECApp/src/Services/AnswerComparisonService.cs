@@ -410,7 +410,8 @@ public sealed class AnswerComparisonService
                 ? loadSeconds.GetDouble()
                 : totalLoad.Elapsed.TotalSeconds,
             GenerationSeconds = result.GetProperty("generation_seconds").GetDouble(),
-            Partial = result.GetProperty("stop_reason").GetString() == "cancelled"
+            Partial = result.GetProperty("stop_reason").GetString() == "cancelled",
+            Error = null
         };
     }
 
@@ -753,7 +754,8 @@ public sealed class AnswerComparisonService
             ContextLimit = loaded.BlockSize,
             LoadSeconds = loadSeconds,
             GenerationSeconds = generationSeconds,
-            Partial = partial
+            Partial = partial,
+            Error = null
         };
     }
 

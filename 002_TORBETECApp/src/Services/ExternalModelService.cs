@@ -184,7 +184,7 @@ public sealed class ExternalModelService
         finally { _gate.Release(); }
     }
 
-    public async Task UnloadAsync(CancellationToken ct, string? ownerTag = null)
+    public async Task UnloadAsync(CancellationToken ct = default, string? ownerTag = null)
     {
         if (!await _gate.WaitAsync(0, ct))
             throw new InvalidOperationException("An external model operation is active.");
@@ -202,7 +202,7 @@ public sealed class ExternalModelService
         finally { _gate.Release(); }
     }
 
-    public async Task<JsonElement?> StatusAsync(CancellationToken ct)
+    public async Task<JsonElement?> StatusAsync(CancellationToken ct = default)
     {
         var result = await engine.CallAsync<JsonElement>("external.status", null, ct);
         // Any non-object reply means no session is loaded.

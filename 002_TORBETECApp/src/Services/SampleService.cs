@@ -23,6 +23,9 @@ public sealed class SampleService
     }
 
     public CheckpointInfo? Selected { get; private set; }
+
+    /// <summary>Raised on the UI thread after a load or an unload changes the engine's model.</summary>
+    public event EventHandler? SelectedChanged;
     public LoadedModelInfo? Loaded { get; private set; }
 
     public async Task<IReadOnlyList<CheckpointInfo>> ListCheckpointsAsync(
@@ -76,6 +79,7 @@ public sealed class SampleService
         Loaded = await _engine.CallAsync<LoadedModelInfo>(
             "sample.model", Target(checkpoint), cancellationToken, ownerTag).ConfigureAwait(false);
         Selected = checkpoint;
+        UiThread.Post(() => SelectedChanged?.Invoke(this, EventArgs.Empty));
         return Loaded;
     }
 
@@ -143,6 +147,7 @@ public sealed class SampleService
         // Cleared even if the engine reports nothing was unloaded: the local view must not claim a
         // resident model.
         Loaded = null;
+        UiThread.Post(() => SelectedChanged?.Invoke(this, EventArgs.Empty));
         // Freeing VRAM is exactly the kind of state change that otherwise leaves no local trace:
         // the engine allocation disappears while the checkpoint identity and the unload request
         // live on opposite sides of a subprocess boundary.

@@ -198,7 +198,7 @@ public sealed partial class AnswerComparisonPage : Page
             if (boundChoice.External is { } external)
             {
                 var outcome = await new ExternalMemoryDialog(XamlRoot, Strings, external, ExternalDeviceTarget.Automatic)
-                    .ShowAsync(onApproved: value => approval = value);
+                    .ShowAsync(false, null, CancellationToken.None, approved: value => approval = value);
                 // approval is set only inside onApproved. If the dialog is dismissed, approval
                 // stays null and no review is stored.
                 if (approval is null) return;

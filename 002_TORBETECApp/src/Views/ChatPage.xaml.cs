@@ -827,9 +827,9 @@ public sealed partial class ChatPage : Page
                 Text = segment.Text,
                 Foreground = Brush(segment.Part switch
                 {
-                    PromptPart.Context => "AccentTextFillColorPrimaryBrush",
+                    PromptPart.System => "AccentTextFillColorPrimaryBrush",
                     PromptPart.Assistant => "TextFillColorPrimaryBrush",
-                    PromptPart.Instruction => "TextFillColorSecondaryBrush",
+                    PromptPart.User => "TextFillColorSecondaryBrush",
                     _ => "TextFillColorTertiaryBrush",
                 }),
             });

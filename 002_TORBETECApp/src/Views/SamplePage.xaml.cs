@@ -663,7 +663,7 @@ public sealed partial class SamplePage : Page
         try
         {
             await Task.Delay(250, cancellation.Token);
-            var distribution = await _sampling.NextTokensAsync(checkpoint, PromptBox.Text, CurrentOptions(), cancellation: cancellation.Token);
+            var distribution = await _sampling.NextTokensAsync(checkpoint, PromptBox.Text, CurrentOptions(), cancellationToken: cancellation.Token);
             // A reply to a query that has since been superseded is thrown away, so it cannot
             // overwrite a newer distribution.
             if (cancellation.IsCancellationRequested || distribution is null) return;

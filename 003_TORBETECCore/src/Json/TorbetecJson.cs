@@ -44,4 +44,8 @@ public static class TorbetecJson
 
     /// <summary>Returns null when the text parses to a literal null, which a read path must treat as missing rather than as a value.</summary>
     public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, Wire);
+
+    /// <summary>A number a JSON field can carry: finite values as they are, anything else the fallback.</summary>
+    public static double BoundedDiagnosticNumber(double value, double fallback) =>
+        double.IsFinite(value) ? value : fallback;
 }

@@ -7,12 +7,12 @@ namespace TORBETEC.Core.Models;
 public sealed record AnswerComparisonDocument
 {
     /// <summary>
-    /// These defaults apply when an initializer omits the member; only Id, CreatedUtc and Input
-    /// must be supplied.
+    /// These defaults apply when an initializer omits the member; only Input must be supplied.
+    /// A new document leaves Id and CreatedUtc blank and AnswerComparisonStore.Save fills them.
     /// </summary>
     public int SchemaVersion { get; init; } = 1;
-    public required string Id { get; init; }
-    public required DateTimeOffset CreatedUtc { get; init; }
+    public string Id { get; init; } = "";
+    public DateTimeOffset CreatedUtc { get; init; }
     public string Mode { get; init; } = "continuation";
     public required string Input { get; init; }
     public string SystemMessage { get; init; } = "";

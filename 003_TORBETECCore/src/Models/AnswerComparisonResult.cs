@@ -3,29 +3,29 @@ using TORBETEC.Core.Sampling;
 namespace TORBETEC.Core.Models;
 
 /// <summary>
-/// Every member is required, so a result cannot be built without its model, options, token counts
-/// and timings.
+/// Side, Model, Partial and Error are required. A failed side may end before anything was loaded
+/// or generated, so the rest default to empty text, zero and the default options.
 /// </summary>
 public sealed record AnswerComparisonResult
 {
     public required string Side { get; init; }
     public required AnswerComparisonModel Model { get; init; }
-    public required string RenderedInput { get; init; }
-    public required string Template { get; init; }
-    public required SamplingOptions Options { get; init; }
-    public required string Answer { get; init; }
-    public required string StopReason { get; init; }
-    public required int PromptTokens { get; init; }
-    public required int GeneratedTokens { get; init; }
-    public required string Backend { get; init; }
-    public required string BackendVersion { get; init; }
-    public required string Device { get; init; }
-    public required string WeightDtype { get; init; }
-    public required string ComputeDtype { get; init; }
-    public required string CacheDtype { get; init; }
-    public required int ContextLimit { get; init; }
-    public required double LoadSeconds { get; init; }
-    public required double GenerationSeconds { get; init; }
+    public string RenderedInput { get; init; } = "";
+    public string Template { get; init; } = "";
+    public SamplingOptions Options { get; init; } = new();
+    public string Answer { get; init; } = "";
+    public string StopReason { get; init; } = "";
+    public int PromptTokens { get; init; }
+    public int GeneratedTokens { get; init; }
+    public string Backend { get; init; } = "";
+    public string BackendVersion { get; init; } = "";
+    public string Device { get; init; } = "";
+    public string WeightDtype { get; init; } = "";
+    public string ComputeDtype { get; init; } = "";
+    public string CacheDtype { get; init; } = "";
+    public int ContextLimit { get; init; }
+    public double LoadSeconds { get; init; }
+    public double GenerationSeconds { get; init; }
     public required bool Partial { get; init; }
     /// <summary>
     /// Nullable yet required: every initializer must assign Error explicitly, even when the value
