@@ -62,7 +62,7 @@ public sealed class SetupService
         if (EngineRoot is null)
         {
             var verdict = new HardwareVerdict(
-                RequirementSeverity.Fail,
+                RequirementSeverity.Blocking,
                 "This installation is missing its engine files.",
                 "Reinstall the app.");
             return new ProvisioningResult(

@@ -50,7 +50,7 @@ public sealed record ChapterCard
   /// <summary>
   /// <paramref name="strings"/> supplies the words built here — the reading time and the spoken name.
   /// </summary>
-  public static ChapterCard From(Chapter chapter, bool read, StringCatalogue strings)
+  public static ChapterCard From(Chapter chapter, bool read, StringCatalogue strings, string? summary = null)
     {
     // The status is worked out once so the visible second line and the spoken name cannot
     // disagree.
@@ -63,7 +63,7 @@ public sealed record ChapterCard
       Id        = chapter.Id,
       Number    = chapter.Number,
       Title     = chapter.Title,
-      Summary   = chapter.Summary,
+      Summary   = summary ?? chapter.Summary,
 
       CanOpen = chapter.IsReady,
       IsRead  = read ? Visibility.Visible : Visibility.Collapsed,

@@ -33,10 +33,10 @@ public sealed partial class SetupPage : Page
 
     private static readonly (ProvisioningStep Step, string TitleKey)[] StepTitles =
     [
-        (ProvisioningStep.Hardware, "Setup.Steps.Hardware"),
-        (ProvisioningStep.Installer, "Setup.Steps.Installer"),
-        (ProvisioningStep.Python, "Setup.Steps.Python"),
-        (ProvisioningStep.PyTorch, "Setup.Steps.PyTorch"),
+        (ProvisioningStep.ProbeHardware, "Setup.Steps.Hardware"),
+        (ProvisioningStep.AcquireInstaller, "Setup.Steps.Installer"),
+        (ProvisioningStep.CreateEnvironment, "Setup.Steps.Python"),
+        (ProvisioningStep.InstallPackages, "Setup.Steps.PyTorch"),
         (ProvisioningStep.SmokeTest, "Setup.Steps.SmokeTest")
     ];
 
@@ -176,10 +176,10 @@ public sealed partial class SetupPage : Page
     }
 
     private void ShowStatus() => SetupStatus.Show(_cancellation is not null
-        ? new StatusPillState(LocalisationKey: "Status.Installing", Variant: "Live")
+        ? new StatusPillState(LabelKey: "Status.Installing", Appearance: "Live")
         : _environmentReady
-            ? new StatusPillState(LocalisationKey: "Status.Ready", Variant: "Done")
-            : new StatusPillState(LocalisationKey: "Status.NotInstalled", Variant: "Off"));
+            ? new StatusPillState(LabelKey: "Status.Ready", Appearance: "Done")
+            : new StatusPillState(LabelKey: "Status.NotInstalled", Appearance: "Off"));
 
     private void ShowExistingEnvironment()
     {
@@ -243,7 +243,7 @@ public sealed partial class SetupPage : Page
             var repair = _setup.Inspect().State is not EnvironmentState.Missing;
             // When the hardware verdict says training is not possible, the button reads "install
             // anyway" and the GPU check is skipped to match.
-            var result = await _setup.ProvisionAsync(repair, skipGpuCheck: !_hardwareCanTrain, progress, _cancellation.Token);
+            var result = await _setup.ProvisionAsync(repair, allowWithoutGpu: !_hardwareCanTrain, progress, _cancellation.Token);
             if (result.Success)
             {
                 OverallProgress.Value = 1;

@@ -302,12 +302,12 @@ public sealed partial class WikiPage : Page
             var from = Edge(centreX, centreY, dirX, dirY, CentreWidth + 8, CentreHeight + 8);
             var to = Edge(nodeX, nodeY, -dirX, -dirY, NodeWidth + 8, NodeHeight + 8); // a little clearance around each box
             var edge = new Line { X1 = from.X, Y1 = from.Y, X2 = to.X, Y2 = to.Y, Stroke = lineBrush, StrokeThickness = 1.5 };
-            if (neighbour.Link == WikiMapLink.Incoming)
+            if (neighbour.Link == WikiMapLink.LinksHere)
                 edge.StrokeDashArray = [4, 3]; // dashed reads as "this page links here"
             MapCanvas.Children.Add(edge);
 
             // The node shows the title only; the relation goes into the tooltip and the accessible name.
-            var relation = strings[neighbour.Link == WikiMapLink.Outgoing ? "Wiki.Map.Related" : "Wiki.Map.LinksHere"];
+            var relation = strings[neighbour.Link == WikiMapLink.Related ? "Wiki.Map.Related" : "Wiki.Map.LinksHere"];
             var node = new Button
             {
                 Content = new TextBlock { Text = neighbour.Topic.Title, TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis, TextAlignment = TextAlignment.Center },
