@@ -369,7 +369,7 @@ public sealed partial class TracePage : Page
 	{
 		// Any scaling other than WholeLabel gets the per-label wording. Only the whole-grid scale
 		// has one peak to quote.
-		if (fingerprint.Scaling != TraceScaling.WholeLabel)
+		if (fingerprint.Scaling != TraceScaling.WholeGrid)
 			return _strings["Trace.Fingerprint.ScalePerLabel"];
 		return _strings.Format("Trace.Fingerprint.ScaleWholeLabel",
 			fingerprint.Peak.ToString("0.###"),
@@ -538,7 +538,7 @@ public sealed partial class TracePage : Page
 				: _strings["Trace.Footer.BusiestEnd"];
 		}
 
-		string neighbour = _signal == TraceSignalKind.NeighbourSimilarity ? _strings["Trace.Footer.NeighbourBlank"] : string.Empty;
+		string neighbour = _signal == TraceSignalKind.NeighbourChange ? _strings["Trace.Footer.NeighbourBlank"] : string.Empty;
 
 		string compared = comparing ? _strings["Trace.Footer.Comparing"] : string.Empty;
 		return busiest + neighbour + compared;
@@ -610,11 +610,11 @@ public sealed partial class TracePage : Page
 			// this handler with ScalingBox as sender, which recomputes _scaling and redraws. A
 			// scale picked by hand is therefore left alone.
 			if (ReferenceEquals(sender, SignalBox))
-				ScalingBox.SelectedIndex = row.Signal.NaturalScaling == TraceScaling.PerCell ? 1 : 0;
+				ScalingBox.SelectedIndex = row.Signal.NaturalScaling == TraceScaling.PerLayer ? 1 : 0;
 		}
 		// Index 1 is the second ComboBoxItem in the XAML ("Each row on its own scale"). Reordering
 		// those items changes this mapping.
-		_scaling = ScalingBox.SelectedIndex == 1 ? TraceScaling.PerCell : TraceScaling.WholeLabel;
+		_scaling = ScalingBox.SelectedIndex == 1 ? TraceScaling.PerLayer : TraceScaling.WholeGrid;
 
 		ShowFingerprint();
 	}

@@ -176,7 +176,7 @@ public sealed record FingerprintRowView(
     /// What the row is, reckoned as a short string for its tooltip
     /// </summary>
     public string Tooltip
-        => Scaling == TraceScaling.OwnScale
+        => Scaling == TraceScaling.PerLayer
             ? $"block {Row.Layer}, its own scale: brightest = {Row.Peak:0.###}"
             : $"block {Row.Layer}, largest here = {Row.Peak:0.###}";
 }
