@@ -575,6 +575,23 @@ def _record(model, prompts, options, ctx, kind, extra=None):
     return recording
 
 
+def _runs(recording, head=0):
+    """The two lanes as a version-2 brain recording lays them out (what BrainReplayFile checks):
+    per lane the prompt, the scene (tokens, and per state - the embedding, then each block - the
+    size of every position's numbers) and the rounds."""
+    runs = []
+    for scene in recording["scenes"]:
+        p = _round_pass(recording, scene, len(scene["rounds"]))
+        p.ids, tokens = p.ids[-2048:], scene["pieces"][-2048:]
+        states = [[v.norm() for v in layer[-len(tokens):]] for layer in p.states]
+        states = states[:max(2, 300000 // (8 * max(1, len(tokens))))]
+        runs.append({"prompt": scene["prompt"], "rounds": scene["rounds"],
+                     "scene": {"block": "%d-gram counts, %d block(s) x %d head(s)" % (
+                         p.model.ngram.order, recording["n_layer"], recording["n_head"]),
+                               "tokens": tokens, "states": states, "prompt_tokens": scene["prompt_tokens"]}})
+    return {"version": 2, "recording_id": recording["recording_id"], "head": head, "runs": runs}
+
+
 def _scene(recording, params, name="scene"):
     scene = param(params, name, int, param(params, "side", int, 0))
     if not 0 <= scene < len(recording["scenes"]):
@@ -661,7 +678,7 @@ def trace_generation(params, ctx):
     with _lock:
         _recordings.clear()  # one local recording at a time, as the window holds one
         _recordings[recording["recording_id"]] = recording
-    return recording
+    return dict(recording, **_runs(recording))
 
 
 @method("trace.generation_detail")
@@ -770,9 +787,8 @@ def external_brain_view(params):
             rounds.append(dict(r, strongest=strongest))
         scenes.append({"prompt": scene["prompt"], "text": scene["text"], "pieces": scene["pieces"],
                        "prompt_tokens": scene["prompt_tokens"], "rounds": rounds})
-    return {"recording_id": recording["recording_id"], "head": head, "n_layer": recording["n_layer"],
-            "n_head": recording["n_head"], "prompts": recording["prompts"], "created_utc": recording["created_utc"],
-            "scenes": scenes}
+    return dict(_runs(recording, head), n_layer=recording["n_layer"], n_head=recording["n_head"],
+                prompts=recording["prompts"], created_utc=recording["created_utc"], scenes=scenes)
 
 
 def _final_pass(recording, params):
