@@ -569,8 +569,8 @@ public sealed partial class TracePage : Page
 			var cells = new List<FingerprintCellView>();
 			cells.AddRange(row.Cells.Select(cell => new FingerprintCellView(
 				cell, palette,
-				selectable: selectable,
-				selected: selectable && cell.Layer == _layer && cell.Position == _position)));
+				Selectable: selectable,
+				Selected: selectable && cell.Layer == _layer && cell.Position == _position)));
 			return new FingerprintRowView(row, cells, fingerprint.Scaling);
 		}).ToList();
 	}
@@ -679,7 +679,7 @@ public sealed partial class TracePage : Page
 			AttentionSummary.Text = _strings.Format("Trace.AttentionSummary",
 				attention.Position + 1, attention.Layer + 1, attention.Head + 1, attention.Summary);
 			foreach (TraceAttentionWeight weight in attention.AttendsTo)
-				_attention.Add(new AttentionRow(weight, attended: true, string.Empty));
+				_attention.Add(new AttentionRow(weight, Allowed: true, string.Empty));
 
 			// Greyed out rather than omitted: the later positions are listed as the
 			// ones this token is not allowed to look at.
