@@ -44,5 +44,8 @@ public sealed record ExternalModelLink
     /// </summary>
     public string Fingerprint =>
         Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(Files)));
+    /// <summary>Reviews a local model folder; the same audit as <see cref="ExternalModelInspector.Inspect"/>.</summary>
+    public static ExternalModelLink FromFolder(string folder, System.Threading.CancellationToken cancellationToken = default)
+        => ExternalModelInspector.Inspect(folder, cancellationToken);
     public override string ToString() => Name;
 }
