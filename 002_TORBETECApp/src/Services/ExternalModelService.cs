@@ -184,7 +184,7 @@ public sealed class ExternalModelService
         finally { _gate.Release(); }
     }
 
-    public async Task UnloadAsync(CancellationToken ct, string? ownerTag = null)
+    public async Task UnloadAsync(CancellationToken ct = default, string? ownerTag = null)
     {
         if (!await _gate.WaitAsync(0, ct))
             throw new InvalidOperationException("An external model operation is active.");
@@ -202,7 +202,7 @@ public sealed class ExternalModelService
         finally { _gate.Release(); }
     }
 
-    public async Task<JsonElement?> StatusAsync(CancellationToken ct)
+    public async Task<JsonElement?> StatusAsync(CancellationToken ct = default)
     {
         var result = await engine.CallAsync<JsonElement>("external.status", null, ct);
         // Any non-object reply means no session is loaded.
@@ -309,6 +309,18 @@ public sealed class ExternalModelService
                 entry, result.GetProperty("folder").GetString() ?? "", ct);
         }
         finally { _gate.Release(); }
+    }
+
+    /// <summary>The fraction (0..1) a catalogue download's progress reports, from its byte counts.</summary>
+    public bool TryProgress(JsonElement progress, out double fraction)
+    {
+        fraction = 0;
+        if (progress.ValueKind != JsonValueKind.Object ||
+            !progress.TryGetProperty("downloaded_bytes", out var done) || !done.TryGetInt64(out var bytes) ||
+            !progress.TryGetProperty("total_bytes", out var total) || !total.TryGetInt64(out var all) || all <= 0)
+            return false;
+        fraction = Math.Clamp((double)bytes / all, 0, 1);
+        return true;
     }
 
     /// <summary>Manifest verification and hashing are blocking CPU work; keep them off the UI.</summary>

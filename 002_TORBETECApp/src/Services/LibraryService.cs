@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using TORBETEC.Core;
 using TORBETEC.Core.Checkpoints;
-using TORBETEC.Core.Input;
 using TORBETEC.Core.Models;
 using TORBETEC.Core.Trace;
 

@@ -1,11 +1,5 @@
-using TORBETEC.App.Runtime;
 using TORBETEC.App.Services;
-using TORBETEC.App.ViewModels;
-using TORBETEC.App.Chat;
 using TORBETEC.Core.Checkpoints;
-using TORBETEC.Core.Datasets;
-using TORBETEC.Core.Evaluation;
-using TORBETEC.Core.Exports;
 using TORBETEC.Core.Models;
 using TORBETEC.Engine.Client;
 using Microsoft.UI.Xaml;

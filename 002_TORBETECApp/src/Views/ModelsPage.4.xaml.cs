@@ -27,7 +27,7 @@ public sealed partial class ModelsPage
         var listing = await service.CatalogAsync(ct);
         var links = ExternalStore.List();
         // Offer only the models that are not linked yet.
-        var offered = listing.Models.Where(m => !links.Any(l => l.Id == m.Id)).ToArray();
+        var offered = listing.Models.Where(m => ExternalCatalogLinker.LinkFor(links, m, service.DownloadRoot) is null).ToArray();
         if (offered.Length == 0)
         {
             Notify(InfoBarSeverity.Informational, _strings["Models.Catalog.Button"],
@@ -71,8 +71,8 @@ public sealed partial class ModelsPage
             entry.Name, ExternalCatalogModel.Bytes(entry.PartialBytes), entry.SizeLabel);
         try
         {
-            // Verify artifacts already on disk rather than blindly reuse them.
-            var link = await service.DownloadAsync(entry, verifyCached: true,
+            // The licence was accepted in the catalogue dialog above.
+            var link = await service.DownloadAsync(entry, licenceAccepted: true,
                 progress: p => DispatcherQueue.TryEnqueue(() =>
                 {
                     if (service.TryProgress(p, out var f))
@@ -91,7 +91,7 @@ public sealed partial class ModelsPage
         {
             // Handles -1 so the summary clears when nothing is selected.
             var selected = choice.SelectedIndex < 0 ? null : offered[choice.SelectedIndex];
-            summary.Text = selected?.Summary ?? string.Empty;
+            summary.Text = selected?.SummaryFor(_strings.Language) ?? string.Empty;
         }
     }
 

@@ -161,10 +161,10 @@ public sealed partial class ModelsPage
         ExternalDownloadProgress.IsIndeterminate = false;
         ExternalDownloadProgress.Visibility = Visibility.Visible;
         ExternalDownloadStatus.Visibility = Visibility.Visible;
-        ExternalDownloadStatus.Text = _strings.Format("Models.Catalog.Progress", entry.Name, ExternalCatalogModel.Bytes(0), ExternalCatalogModel.Bytes(entry.DownloadBytes));
+        ExternalDownloadStatus.Text = _strings.Format("Models.Catalog.Progress", entry.Name, ExternalCatalogModel.Bytes(0), ExternalCatalogModel.Bytes(entry.SizeBytes));
         try
         {
-            await _engine.DownloadExternalModelAsync(entry.RepositoryId, entry.Revision, entry.LocalFolderName, value =>
+            await _engine.DownloadExternalModelAsync(entry.Repo, entry.Revision, entry.FolderName, value =>
                 DispatcherQueue.TryEnqueue(() =>
                 {
                     // Updates missing either byte count, carrying a non-integer value, or

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using TORBETEC.App.Services;
-using TORBETEC.Core.Abstractions;
 using TORBETEC.Core.Localisation;
 using TORBETEC.Core.Models;
 using TORBETEC.Core.Settings;
@@ -20,7 +19,7 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 using UIColor = Windows.UI.Color;
-using UIColorHelper = Windows.UI.ColorHelper;
+using UIColorHelper = Microsoft.UI.ColorHelper;
 
 namespace TORBETEC.App.Views;
 

@@ -45,7 +45,7 @@ namespace TORBETEC.App.Views
                     Notify(InfoBarSeverity.Error, "That is not a model package", file.Path);
                     return;
                 }
-                if (!await ConfirmImportAsync(inspection, manifest))
+                if (!await ConfirmImportAsync(manifest, inspection))
                     return;
                 _exporting = false;
                 // Begin a tracked import before the job id exists, so import events that arrive

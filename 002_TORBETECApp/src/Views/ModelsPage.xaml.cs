@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
-using TORBETEC.App.Controls;
-using TORBETEC.App.Notifications;
 using TORBETEC.Core;
 using TORBETEC.Core.Localisation;
 using TORBETEC.Core.Models;
@@ -208,32 +206,13 @@ public sealed partial class ModelsPage : Page
     private async void OnExternalRename(object sender, RoutedEventArgs e)
     {
         if (ExternalSelected is not { } model) return;
-        await ExternalWork(async ct =>
-        {
-            if (await InputDialog.GetTextAsync(_strings["Models.External.Name"], _strings["App.Save"],
-                model.Name, _strings["Models.External.Name"], required: true, maxLength: 160, cancellationToken: ct) is { } name)
-            {
-                ct.ThrowIfCancellationRequested();
-                await Task.Run(() => ExternalStore.Rename(model.Id, name), ct);
-            }
-        });
+        await ExternalWork(ct => RenameModelAsync(model, ct));
     }
 
     private async void OnExternalRemove(object sender, RoutedEventArgs e)
     {
         if (ExternalSelected is not { } model) return;
-        await ExternalWork(async ct =>
-        {
-            // The stored popup type must parse as a DialogKind name; otherwise Enum.Parse throws
-            // and ExternalWork reports it as an error.
-            var kind = Enum.Parse<DialogKind>(App.Services.GetRequiredService<IUiPreferenceService>().Ui.PopupType);
-            if (await DialogKindService.ConfirmAsync(_strings["Models.External.Forget"], _strings["Models.External.ConfirmForget"],
-                _strings["Models.External.ForgetAction"], _strings["App.Cancel"], kind))
-            {
-                ct.ThrowIfCancellationRequested();
-                await Task.Run(() => ExternalStore.Remove(model.Id), ct);
-            }
-        });
+        await ExternalWork(ct => RemoveModelRegistrationAsync(model, ct));
     }
 
     private async void OnExternalHash(object sender, RoutedEventArgs e)
@@ -260,4 +239,29 @@ public sealed partial class ModelsPage : Page
 
     private async void OnExternalUseCpu(object sender, RoutedEventArgs e) => await SwitchExternalRuntime(true);
     private async void OnExternalUseTraining(object sender, RoutedEventArgs e) => await SwitchExternalRuntime(false);
+
+    private async void OnDownloadModel(object sender, RoutedEventArgs e) => await ExternalWork(DownloadExternalAsync);
+
+    private Task<ExternalModelLink?> PickExternal(CancellationToken ct) => ConfirmExternalLinkAsync(ct);
+
+    private Task ShowExternalMemory() => ExternalSelected is { } model
+        ? ExternalWork(ct => ContinueExternalMemoryAsync(model, ct)) : Task.CompletedTask;
+
+    /// <summary>Offers the switch; the CPU runtime is set up first when it is not there yet.</summary>
+    private Task SwitchExternalRuntime(bool cpu) => ExternalWork(async ct =>
+    {
+        try { await new RuntimeSwitchPrompt(this).OfferAsync(cpu, ct); }
+        catch (System.IO.InvalidDataException) when (cpu) { await SetupCpuInferenceAsync(ct); }
+    });
+
+    private TreeViewNode BuildTreeNode(CheckpointBrowserNode node, ISet<string> expanded, string? selected)
+    {
+        // A node stays open when it was open before, or when the selection lies below it.
+        bool Holds(CheckpointBrowserNode n) => n.Key == selected || n.Children.Any(Holds);
+        var item = new TreeViewNode { Content = node.Name, IsExpanded = expanded.Contains(node.Key) || node.Children.Any(Holds) };
+        foreach (var child in node.Children)
+            item.Children.Add(BuildTreeNode(child, expanded, selected));
+        _treeItems[item] = node;
+        return item;
+    }
 }
