@@ -311,6 +311,18 @@ public sealed class ExternalModelService
         finally { _gate.Release(); }
     }
 
+    /// <summary>The fraction (0..1) a catalogue download's progress reports, from its byte counts.</summary>
+    public bool TryProgress(JsonElement progress, out double fraction)
+    {
+        fraction = 0;
+        if (progress.ValueKind != JsonValueKind.Object ||
+            !progress.TryGetProperty("downloaded_bytes", out var done) || !done.TryGetInt64(out var bytes) ||
+            !progress.TryGetProperty("total_bytes", out var total) || !total.TryGetInt64(out var all) || all <= 0)
+            return false;
+        fraction = Math.Clamp((double)bytes / all, 0, 1);
+        return true;
+    }
+
     /// <summary>Manifest verification and hashing are blocking CPU work; keep them off the UI.</summary>
     public Task<ExternalModelLink> LinkDownloadAsync(
         ExternalCatalogModel entry, string folder, CancellationToken ct)
