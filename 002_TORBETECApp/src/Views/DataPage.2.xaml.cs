@@ -100,7 +100,7 @@ public sealed partial class DataPage : Page
         _localText.Clear();
         foreach (var source in LocalTextSources.From(_catalogListing, _corpusListing))
         {
-            var origin = _strings[source.Origin == LocalTextOrigin.Catalog ? "Data.Local.Downloaded" : "Data.Local.Crawled"];
+            var origin = _strings[source.Origin == LocalTextOrigin.Catalogue ? "Data.Local.Downloaded" : "Data.Local.Crawled"];
             var language = source.Language.Length > 0 ? LanguageName(source.Language) : string.Empty;
             // Empty parts are dropped so no stray separators appear, e.g. a crawled source without
             // language shows "Crawled · 2 MB".
@@ -139,7 +139,7 @@ public sealed partial class DataPage : Page
             // Removes every entry that names the same file, not only an exact string match.
             _selectedPaths.RemoveAll(selected => LocalTextSources.SamePath(selected, path));
         }
-        await RefreshPreviewAsync();
+        await RefreshFilesAsync();
     }
     private void OnOpenSourceText(object sender, RoutedEventArgs e) => App.Services.GetRequiredService<NavigationService>().Navigate("raw-data");
     private async void OnCancelDownload(object sender, RoutedEventArgs e)
@@ -175,7 +175,7 @@ public sealed partial class DataPage : Page
             if (match is not null) DatasetTokenizerBox.SelectedItem = match;
         }
         CatalogStatus.Text = _strings.Format("Data.Catalog.Added", entry.Name);
-        await RefreshPreviewAsync();
+        await RefreshFilesAsync();
     }
     private void FinishDownload()
     {
@@ -256,7 +256,7 @@ public sealed partial class DataPage : Page
         if (Corpus(sender) is not CorpusEntry entry || string.IsNullOrEmpty(entry.CorpusPath)) return;
         if (!LocalTextSources.IsSelected(_selectedPaths, entry.CorpusPath)) _selectedPaths.Add(entry.CorpusPath);
         CrawlStatus.Text = _strings.Format("Data.Crawl.Added", entry.CorpusId);
-        await RefreshPreviewAsync();
+        await RefreshFilesAsync();
     }
     private async void OnDeleteCorpus(object sender, RoutedEventArgs e)
     {

@@ -21,7 +21,7 @@ public sealed partial class DataPage : Page
     /// Chooses, without reading. The chosen files are added to the selection
     /// and the preview is refreshed.
     /// </summary>
-    private async void OnAddFile(object? sender, RoutedEventArgs e)
+    private async void OnAddFiles(object? sender, RoutedEventArgs e)
     {
         var picker = new FileOpenPicker { FileTypeFilter = { ".txt", ".text", ".jsonl", ".ndjson" } };
         InitializeWithWindow(picker);
@@ -31,12 +31,12 @@ public sealed partial class DataPage : Page
         if (chosen is { Count: > 0 })
         {
             _selectedPaths.AddRange(chosen.Select(file => file.Path));
-            await RefreshPreviewAsync();
+            await RefreshFilesAsync();
         }
     }
 
     /// <summary>Picks a folder and adds it to the selection.</summary>
-    private async void OnChooseFolder(object sender, RoutedEventArgs e)
+    private async void OnAddFolder(object sender, RoutedEventArgs e)
     {
         var picker = new FolderPicker { FileTypeFilter = { "*" } };
         InitializeWithWindow(picker);
@@ -46,7 +46,7 @@ public sealed partial class DataPage : Page
         if (folder is not null)
         {
             _selectedPaths.Add(folder.Path);
-            await RefreshPreviewAsync();
+            await RefreshFilesAsync();
         }
     }
 
@@ -54,7 +54,7 @@ public sealed partial class DataPage : Page
     /// Pastes text and says how much the scrubbing would remove, and whether
     /// the text would be kept.
     /// </summary>
-    private async void OnAssess(object? sender, RoutedEventArgs e)
+    private async void OnAssessText(object? sender, RoutedEventArgs e)
     {
         var text = new TextBox
         {
@@ -132,7 +132,7 @@ public sealed partial class DataPage : Page
     }
 
     /// <summary>Shows the description and details for the pressed catalogue row.</summary>
-    private async void ShowEntry(object? sender, RoutedEventArgs e)
+    private async void OnCatalogDetails(object? sender, RoutedEventArgs e)
     {
         var entry = Entry(sender);
 
@@ -144,8 +144,8 @@ public sealed partial class DataPage : Page
         // LabelledLines aligns the value on every line of the block, so the
         // values start in one column.
         var detail = new StackPanel { Spacing = 10 };
-        _ = detail.Children.Add(new TextBlock { Text = entry.Description, TextWrapping = TextWrapping.Wrap });
-        _ = detail.Children.Add(new TextBlock
+        detail.Children.Add(new TextBlock { Text = entry.Description, TextWrapping = TextWrapping.Wrap });
+        detail.Children.Add(new TextBlock
         {
             Text = LabelledLines.Format(
                  ("size", entry.SizeLabel),
@@ -172,7 +172,7 @@ public sealed partial class DataPage : Page
     /// Starts downloading the pressed catalogue entry, asking first when it is
     /// a large download.
     /// </summary>
-    private async void AddToCorpus(object sender, RoutedEventArgs e)
+    private async void OnCatalogDownload(object sender, RoutedEventArgs e)
     {
         var entry = Entry(sender);
 
@@ -239,7 +239,7 @@ public sealed partial class DataPage : Page
     }
 
     /// <summary>Shows the crawl report of the pressed corpus row, with a count per reason.</summary>
-    private async void ShowCrawlReport(object sender, RoutedEventArgs e)
+    private async void OnCorpusReport(object sender, RoutedEventArgs e)
     {
         var corpus = Corpus(sender);
 

@@ -80,7 +80,7 @@ public sealed partial class DataPage : Page
             _datasets.Clear();
             foreach (var d in ds.Datasets) _datasets.Add(d);
             if (prior is not null)
-                DatasetList.SelectedItem = _datasets.FirstOrDefault(d => d.DatasetDir == prior.DatasetDir);
+                DatasetList.SelectedItem = _datasets.FirstOrDefault(d => d.Directory == prior.Directory);
         }
         catch (Exception ex) when (ex is EngineCallException or EngineGoneException or EngineStartException)
         {

@@ -61,6 +61,9 @@ public sealed partial class DataPage : Page
     /// <summary>The entry being downloaded.</summary>
     private CatalogEntry? _downloading;
 
+    /// <summary>The catalogue entry whose download the page follows, if there is one.</summary>
+    private string? _activeCatalogEntryId;
+
     /// <summary>The live crawl, for progress.</summary>
     private string? _crawlJobId;
 
@@ -148,9 +151,9 @@ public sealed partial class DataPage : Page
                 DatasetNameBox, ValFractionBox],
             captureExtras: () => new Dictionary<string, string>
             {
-                ["selected_paths"] = JsonSerializer.Serialize(_selectedPaths, File),
+                ["selected_paths"] = JsonSerializer.Serialize(_selectedPaths, TorbetecJson.File),
                 ["dataset_tokenizer_id"] =
-                    (DatasetTokenizerBox.SelectedItem as TokenizerInfo)?.Id ?? string.Empty,
+                    (DatasetTokenizerBox.SelectedItem as TokenizerInfo)?.TokenizerId ?? string.Empty,
             }, extras =>
             {
                 // The order the user had, minus blank entries and minus a second entry for
@@ -238,8 +241,8 @@ public sealed partial class DataPage : Page
             HasFiles: _selectedPaths.Count > 0,
             HasTokenizer: DatasetTokenizerBox.SelectedItem is TokenizerInfo,
             HasDataset: _datasets.Count > 0);
-        FilesEmpty.Show(DataStepAdvice.For(DataStep.Sources, progress));
-        DatasetEmpty.Show(DataStepAdvice.For(DataStep.Assemble, progress));
+        FilesEmpty.Show(DataStepAdvice.For(DataStep.Files, progress));
+        DatasetEmpty.Show(DataStepAdvice.For(DataStep.Dataset, progress));
     }
 
     private void OnBusyChanged(object? sender, EngineJob job) => ApplyBusy();
@@ -353,7 +356,7 @@ public sealed partial class DataPage : Page
             // A restored draft has files on it. Rebuild the preview from those paths.
             if (_selectedPaths.Count > 0)
             {
-                await RefreshPreviewAsync();
+                await RefreshFilesAsync();
             }
         }
         else if (CurrentSectionTag == "data" && !_busy.IsBusy)
