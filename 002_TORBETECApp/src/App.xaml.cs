@@ -55,7 +55,7 @@ public partial class App : Application
         catch { /* logging must never throw */ }
     }
 
-    private static ServiceProvider ConfigureServices()
+    internal static ServiceProvider ConfigureServices()
     {
         var services = new ServiceCollection();
 
