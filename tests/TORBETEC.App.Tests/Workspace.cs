@@ -13,7 +13,7 @@ namespace TORBETEC.App.Tests;
 /// <c>var ws = await Workspace.CreateAsync(host);</c> writes <see cref="TextFile"/> under the
 /// host's root, trains a BPE <see cref="Tokenizer"/> on it (DataService), tokenizes it into
 /// <see cref="Dataset"/> (DataService) and runs a short pre-training (RunService, <see cref="Config"/>:
-/// 4 steps, checkpoints at 2 and 4) into <see cref="RunFolder"/>; <see cref="Checkpoint"/> is its
+/// 4 steps of 128 tokens, context 64, checkpoints at 2 and 4) into <see cref="RunFolder"/>; <see cref="Checkpoint"/> is its
 /// newest (final) checkpoint, as RunService.ListCheckpointsAsync lists it.
 /// <c>await Workspace.RunJobAsync(host, () => startReturningJobId)</c> waits for any engine job
 /// the start began and returns job.completed's result (throws with the engine's message on
@@ -53,14 +53,14 @@ public sealed record Workspace(string TextFile, TokenizerInfo Tokenizer, Dataset
             listing!.Checkpoints[0]);
     }
 
-    /// <summary>A tiny pre-training config for the dataset and tokenizer: 4 steps of 64 tokens.</summary>
+    /// <summary>A tiny pre-training config for the dataset and tokenizer: 4 steps of 128 tokens.</summary>
     public static RunConfig ShortRun(DatasetInfo dataset, TokenizerInfo tokenizer) => new()
     {
         Name = "Story run",
-        Model = ModelConfig.Tiny with { VocabSize = tokenizer.VocabSize, BlockSize = 16 },
+        Model = ModelConfig.Tiny with { VocabSize = tokenizer.VocabSize, BlockSize = 64 },
         Optimizer = new OptimizerConfig
         {
-            MaxSteps = 4, WarmupSteps = 1, MicroBatchSize = 4, TargetTokensPerStep = 64,
+            MaxSteps = 4, WarmupSteps = 1, MicroBatchSize = 2, TargetTokensPerStep = 64,
             EvalEverySteps = 2, EvalBatches = 1, CheckpointEverySteps = 2, SampleEverySteps = 2,
         },
         Data = new DataConfig { DatasetId = dataset.DatasetId, TokenizerId = tokenizer.TokenizerId, ValidationFraction = 0.1 },
