@@ -7,12 +7,13 @@ Texts. A file is one document, except JSON Lines (.jsonl/.ndjson), where each re
 is one; records without a text are skipped. A folder stands for the text files in it
 (.txt/.text/.jsonl/.ndjson/.md, recursively). Bytes that are not UTF-8 are replaced and counted.
 
-Catalogue. The stand-in carries no texts: the setting TORBETEC_CATALOG_URL (an environment
-variable of the engine process) names a catalogue, a JSON object {"datasets": [entry, ...]} (or
-a bare list) of Core CatalogEntry objects in snake_case, e.g. served on http://127.0.0.1:PORT/.
+Catalogue. A catalogue is a JSON object {"datasets": [entry, ...]} (or a bare list) of Core
+CatalogEntry objects in snake_case. The stand-in carries a small one of its own texts
+(../catalog/catalog.json); the setting TORBETEC_CATALOG_URL (an environment variable of the engine
+process) names another, a local path or an address such as http://127.0.0.1:PORT/catalog.json.
 An entry's "url" may be relative to the catalogue's. Downloads go to <directory>/<file_name>,
 through <file_name>.part, resume with an HTTP Range request, and are checked against "sha256"
-when the entry has one. Without the setting the catalogue is empty and its note says why.
+when the entry has one.
 
 Quality check (corpus.assess, and every crawled page). The text (tags stripped for HTML) is
 cleaned of boilerplate lines and runs of blank space, then measured; it is kept when it has at
@@ -47,6 +48,7 @@ from . import _tok
 
 TEXT_EXTENSIONS = (".txt", ".text", ".jsonl", ".ndjson", ".md")
 CATALOG_SETTING = "TORBETEC_CATALOG_URL"
+BUILT_IN_CATALOG = os.path.join(os.path.dirname(os.path.dirname(os.path.abspath(__file__))), "catalog", "catalog.json")
 USER_AGENT = "TORBETEC-engine-standin/0.1"
 UNK = "<|unk|>"
 EOT = "<|endoftext|>"
@@ -471,10 +473,8 @@ def _fetch(url, timeout=30, headers=None):
 
 
 def _catalog_entries():
-    """(entries, catalogue url or None). Raises EngineError when the catalogue cannot be read."""
-    source = os.environ.get(CATALOG_SETTING, "").strip()
-    if not source:
-        return [], None
+    """(entries, catalogue url). Raises EngineError when the catalogue cannot be read."""
+    source = os.environ.get(CATALOG_SETTING, "").strip() or BUILT_IN_CATALOG
     if "://" not in source:
         source = urllib.parse.urljoin("file:", urllib.request.pathname2url(os.path.abspath(source)))
     try:
@@ -518,8 +518,7 @@ def catalog_list(params):
             downloaded.append({"dataset_id": entry["dataset_id"], "path": os.path.abspath(path),
                                "size_bytes": os.path.getsize(path), "complete": entry["downloaded"],
                                "partial_bytes": entry["partial_bytes"]})
-    note = ("Texts from the catalogue at %s." % source if source else
-            "No catalogue is set: the engine reads its catalogue from the address in %s." % CATALOG_SETTING)
+    note = "Texts from the catalogue at %s." % source
     return {"note": note, "count": len(datasets), "datasets": datasets, "downloaded": downloaded,
             "directory": os.path.abspath(directory)}
 
@@ -529,8 +528,7 @@ def _find_entry(entry_id):
     for entry in entries:
         if entry["dataset_id"] == entry_id:
             return entry
-    raise EngineError("not_found", "The catalogue has no text '%s'." % entry_id if source else
-                      "No catalogue is set (%s)." % CATALOG_SETTING)
+    raise EngineError("not_found", "The catalogue at %s has no text '%s'." % (source, entry_id))
 
 
 @job("catalog.download")
