@@ -77,4 +77,22 @@ public class LearnAndWikiTests
         Assert.True(restarted.GetRequiredService<WikiModeService>().Enabled);
         Assert.True(restarted.GetRequiredService<ReadingLevelService>().IsPlain);
     }
+
+    [Fact]
+    public async Task PlainReadingLevelShowsThePlainGuideTextsAndChapterSummaries()
+    {
+        await using var host = new AppHost();
+        var reading = host.Get<ReadingLevelService>();
+        var strings = host.Get<LanguageService>().Strings;
+        var chapter = host.Get<LearnService>().Catalogue.Ready[0];
+        Assert.Equal(chapter.Summary, reading.ChapterSummary(strings, chapter));
+        var standard = reading.Text(strings, "Toerken.Guide.Revisit");
+
+        reading.SetLevel(ReadingLevel.Plain);
+
+        Assert.NotEqual(chapter.Summary, reading.ChapterSummary(strings, chapter));
+        Assert.NotEqual(standard, reading.Text(strings, "Toerken.Guide.Revisit"));
+        // A key with no plain variant keeps its main text.
+        Assert.Equal(strings["Common.Cancel"], reading.Text(strings, "Common.Cancel"));
+    }
 }

@@ -1,5 +1,6 @@
 using TORBETEC.Core.About;
 using TORBETEC.Core.Learn;
+using TORBETEC.Core.Localisation;
 using TORBETEC.Core.Wiki;
 
 namespace TORBETEC.Tests.Content;
@@ -69,6 +70,7 @@ public class ShippedContentTests
         {
             Assert.NotEmpty(component.LicenseFiles);
             Assert.False(string.IsNullOrWhiteSpace(ComponentCatalogue.Notices(component)));
+            Assert.True(StringCatalogue.For("en").TryGet(component.PurposeKey, out _), component.PurposeKey);
             Assert.True(Uri.IsWellFormedUriString(component.ProjectUrl, UriKind.Absolute));
             Assert.True(Uri.IsWellFormedUriString(component.LicenseUrl, UriKind.Absolute));
         });

@@ -56,10 +56,13 @@ public class StringTableTests
     }
 
     private static readonly Regex Key = new("\"([A-Z][A-Za-z0-9]*(?:\\.[A-Z][A-Za-z0-9]*)+)\"");
+    private static readonly Regex XamlKeys = new("LiveStrings\\.Keys=\"([^\"]*)\"");
+    private static readonly Regex StrKey = new("Str\\s+Key=([A-Za-z0-9.]+)");
 
     /// <summary>
     /// Quoted strings shaped like a key in the code of the five parts (comments, attributes and
-    /// the generated XamlTypeInfo files left out), with the first file each appears in.
+    /// the generated XamlTypeInfo files left out) and the keys the app's XAML names, with the first
+    /// file each appears in.
     /// </summary>
     private static Dictionary<string, string> LiteralKeys()
     {
@@ -91,6 +94,16 @@ public class StringTableTests
                     }
                 }
             }
+        }
+
+        // XAML names its keys in LiveStrings.Keys="Text=Key;Header=Key" and {loc:Str Key=Key}.
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "002_TORBETECApp", "src"), "*.xaml", SearchOption.AllDirectories))
+        {
+            var text = File.ReadAllText(file);
+            var named = XamlKeys.Matches(text).SelectMany(match => match.Groups[1].Value.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                .Select(pair => pair.Split('=', 2)[^1].Trim())
+                .Concat(StrKey.Matches(text).Select(match => match.Groups[1].Value));
+            foreach (var key in named) keys.TryAdd(key, Path.GetRelativePath(root, file));
         }
 
         Assert.True(keys.Count > 900, "Too few keys found: " + keys.Count);
