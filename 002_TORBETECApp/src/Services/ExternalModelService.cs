@@ -36,7 +36,7 @@ public sealed class ExternalModelService
         {
             // The session lives in the engine process, so any state other than Running or Starting
             // forgets it.
-            if (status.State is not (EngineState.Ready or EngineState.Starting))
+            if (status.State is not (EngineState.Ready or EngineState.Unresponsive or EngineState.Starting))
                 Loaded = null;
         };
         // A training start may inherit a user-loaded model. The native trainer replaces it
