@@ -34,8 +34,10 @@ public class ExternalModelServiceTests
         var link = await DownloadAsync(host, chat: false);
 
         await external.LoadAsync(link, await PlanAsync(host, link), true, null, CancellationToken.None);
-        var result = await external.GenerateAsync(link, "once upon a time", null, Options, _ => { }, CancellationToken.None);
+        var result = await external.GenerateAsync(link, "once upon a time", null, Options with { Stop = [" "] }, _ => { }, CancellationToken.None);
 
+        // The stop reason is one the pages describe (GenerationDisplay.StopDescription).
+        Assert.Equal(StopReason.StopSequence, result.GetProperty("stop_reason").GetString());
         Assert.Equal(link.Id, external.Loaded!.Value.GetProperty("source_id").GetString());
         Assert.True(result.GetProperty("generated_tokens").GetInt32() > 0);
         Assert.Equal(["linked", "load", "generate", "generate"],

@@ -576,7 +576,7 @@ def _generate(params, ctx, chat):
             choice = rng.choices(list(kept), weights=list(kept.values()))[0]
             raw_p = dict(zip(candidates, probs))
             if options.get("stop_at_eot", True) and choice in weights["eos"]:
-                stop_reason = "eos"
+                stop_reason = "end_of_text"
                 break
             ids.append(choice)
             piece = vocab.text(choice)
@@ -594,7 +594,7 @@ def _generate(params, ctx, chat):
             hit = next((s for s in stops if s in text), None)
             if hit is not None:
                 text = text[:text.index(hit)]
-                stop_reason = "stop"
+                stop_reason = "stop_sequence"
                 break
     finally:
         _state.update(state="idle")
