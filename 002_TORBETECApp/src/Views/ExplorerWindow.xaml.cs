@@ -1286,7 +1286,7 @@ public sealed class ExplorerWindow : Window
         try
         {
             var files = await App.Services.GetRequiredService<VisionRunCoordinator>().RunAsync(
-                [request], runs =>
+                new VisionCoordinatorRequest(request), runs =>
                 new VisionRunDialog(_root.XamlRoot, LanguageService.Current.Strings).ConfirmAsync(runs),
                 (step, total, run) => Send(new { version = 1, action = "generation-progress", payload = new {
                     kind = "vision-step", step, steps = total, run } }), cancel.Token);
