@@ -36,6 +36,22 @@ public sealed class AppHost : IAsyncDisposable
         try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
     }
 
+    /// <summary>The uv stand-in (stubs/uv/uv.py) seeded as the cached uv, &lt;Tools&gt;/uv/uv.exe.</summary>
+    internal static void SeedUv(TORBETEC.Core.AppPaths paths)
+    {
+        var uv = Path.Combine(paths.Tools, "uv", "uv.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(uv)!);
+        File.Copy(Path.Combine(Repository(), "stubs", "uv", "uv.py"), uv);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(uv, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+
+    private static string Repository()
+    {
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
+            if (File.Exists(Path.Combine(folder.FullName, "stubs", "uv", "uv.py"))) return folder.FullName;
+        throw new DirectoryNotFoundException("The repository with stubs/ was not found above the test output.");
+    }
+
     private static string MakePythonFolder()
     {
         var folder = Directory.CreateTempSubdirectory("torbetec-python-").FullName;

@@ -70,10 +70,7 @@ public class SetupServiceTests
         {
             _paths = paths;
             _lock = Path.Combine(engineRoot, "requirements.lock");
-            var uv = Path.Combine(paths.Tools, "uv", "uv.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(uv)!);
-            File.Copy(Path.Combine(Repository(), "stubs", "uv", "uv.py"), uv);
-            File.SetUnixFileMode(uv, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            AppHost.SeedUv(paths);
         }
 
         public void Lock(params (string Name, string Version, string Sha256)[] pins) =>
@@ -92,13 +89,6 @@ public class SetupServiceTests
                 metadata.Write($"Metadata-Version: 2.1\nName: {name}\nVersion: {version}\n");
             }
             return Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
-        }
-
-        private static string Repository()
-        {
-            for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
-                if (File.Exists(Path.Combine(folder.FullName, "stubs", "uv", "uv.py"))) return folder.FullName;
-            throw new DirectoryNotFoundException("The repository with stubs/ was not found above the test output.");
         }
 
         public void Dispose() => File.Delete(_lock);

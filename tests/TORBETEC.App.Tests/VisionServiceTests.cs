@@ -98,10 +98,7 @@ public sealed class VisionServiceTests : IDisposable
     /// </summary>
     private async Task<VisionService> ReadyAsync(AppHost host)
     {
-        var uv = Path.Combine(host.Get<TORBETEC.Core.AppPaths>().Tools, "uv", "uv.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(uv)!);
-        File.Copy(Path.Combine(Repository(), "stubs", "uv", "uv.py"), uv);
-        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(uv, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        AppHost.SeedUv(host.Get<TORBETEC.Core.AppPaths>());
         Lock("requirements.lock", "torch==2.9.0+cu128");
         Lock(VisionRuntimeLock.FileName(VisionRuntimeProfile.Training), "safetensors==0.6.2");
         var provisioned = await host.Get<SetupService>().ProvisionAsync(false, true);
@@ -132,13 +129,6 @@ public sealed class VisionServiceTests : IDisposable
         if (File.Exists(path)) return;
         File.WriteAllText(path, pin + " \\\n    --hash=sha256:" + new string('0', 64) + "\n");
         _written.Add(path);
-    }
-
-    private static string Repository()
-    {
-        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
-            if (File.Exists(Path.Combine(folder.FullName, "stubs", "uv", "uv.py"))) return folder.FullName;
-        throw new DirectoryNotFoundException("The repository with stubs/ was not found above the test output.");
     }
 
     public void Dispose()

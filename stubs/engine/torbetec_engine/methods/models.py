@@ -41,6 +41,7 @@ import uuid
 import zipfile
 
 from . import _state
+from .residency import _meminfo
 from ..core import ENGINE_VERSION, EngineError, job, method, param
 
 MAX_CANDIDATES = 512
@@ -77,18 +78,6 @@ def _files_under(folder):
             if os.path.isfile(p) and not os.path.islink(p):
                 found.append((os.path.relpath(p, folder).replace(os.sep, "/"), p))
     return found
-
-
-def _meminfo(key):
-    try:
-        with open("/proc/meminfo", encoding="ascii") as f:
-            for line in f:
-                name, _, rest = line.partition(":")
-                if name == key:
-                    return int(rest.split()[0]) * 1024
-    except (OSError, ValueError, IndexError):
-        pass
-    return None
 
 
 # --- model packages ---------------------------------------------------------------------------
