@@ -126,29 +126,8 @@ public sealed partial class SettingsPage : Page
     {
         var status = _engine.Status;
         EngineStatusText.Text = status.PythonPath is null ? status.Headline : status.Headline + Environment.NewLine + status.PythonPath;
-        StartEngineButton.IsEnabled = !status.IsRunning;
-        StopEngineButton.IsEnabled = status.IsRunning && !_engine.IsBusy;
         DemoButton.IsEnabled = !_engine.IsBusy && !_demoEvents.IsActive;
         CancelDemoButton.IsEnabled = _demoEvents.IsActive;
-    }
-
-    private async void OnStartEngine(object sender, RoutedEventArgs e)
-    {
-        StartEngineButton.IsEnabled = false;
-        // Any call starts the engine; the handshake's own ping is the lightest.
-        try { await _engine.CallAsync<JsonElement>(EngineMethods.Ping, new { protocol = EngineProtocol.Version }); }
-        catch (Exception exception) when (exception is EngineStartException or EngineGoneException or EngineCallException or EngineProtocolException)
-        {
-            DemoStatus.Text = exception.Message;
-        }
-        ShowEngine();
-    }
-
-    private async void OnStopEngine(object sender, RoutedEventArgs e)
-    {
-        StopEngineButton.IsEnabled = false;
-        await _engine.StopAsync();
-        ShowEngine();
     }
 
     private async void OnRunDemo(object sender, RoutedEventArgs e)
