@@ -66,6 +66,43 @@ public class RunServiceTests
     }
 
     [Fact]
+    public async Task StopsARunAndKeepsACheckpointItCanContinueFrom()
+    {
+        await using var host = new AppHost();
+        var ws = await Workspace.CreateAsync(host);
+        var runs = host.Get<RunService>();
+        var endless = ws.Config with { RunId = Guid.NewGuid().ToString("n"), Optimizer = ws.Config.Optimizer with
+            { MaxSteps = 1_000_000, EvalEverySteps = 1_000_000, CheckpointEverySteps = 1_000_000 } };
+        var asked = 0;
+        runs.RunChanged += (_, change) =>
+        {
+            if (change.Method == "run.metrics" && Interlocked.Exchange(ref asked, 1) == 0) _ = runs.CancelAsync();
+        };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Workspace.RunJobAsync(host, async () =>
+            (await runs.StartPretrainAsync(endless, ws.Dataset, ws.Tokenizer)).RunId));
+        var kept = Assert.Single((await runs.ListCheckpointsAsync(endless.RunId))!.Checkpoints);
+
+        Assert.Equal("cancelled", runs.PretrainRun!.Phase);
+        Assert.Equal(CheckpointReason.Cancelled, kept.Reason);
+        Assert.True(kept.CanResume);
+    }
+
+    [Fact]
+    public async Task DeletesAnOlderCheckpointOfARun()
+    {
+        await using var host = new AppHost();
+        var ws = await Workspace.CreateAsync(host);
+        var runs = host.Get<RunService>();
+        var older = (await runs.ListCheckpointsAsync(ws.Config.RunId))!.Checkpoints[1];
+
+        var deleted = await runs.DeleteCheckpointAsync(older);
+
+        Assert.True(deleted.Deleted);
+        Assert.Equal([4], (await runs.ListCheckpointsAsync(ws.Config.RunId))!.Checkpoints.Select(c => c.Step));
+    }
+
+    [Fact]
     public async Task PreparesConversationsFromTheEditorAndFineTunesOnThem()
     {
         await using var host = new AppHost();
