@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml;
 namespace TORBETEC.App.Localisation;
 
 /// <summary>
-/// Localised text that follows the language. In XAML, <c>LiveStrings.Keys="Text=Nav.Learn;ToolTipService.ToolTip=..."</c>
+/// Localised text that follows the language. In XAML, <c>LiveStrings.Keys="Header=Settings.Theme.Header;PlaceholderText=..."</c>
 /// names, per property, the key whose text it shows; in code, <see cref="Track"/> does the same for
 /// one property. The text is set at once and again on every language change.
 /// </summary>
@@ -40,22 +40,14 @@ public sealed class LiveStrings
         }
     }
 
-    /// <summary>The dependency property a name in Keys stands for: a property of the element's type, or Owner.Property for an attached one.</summary>
+    /// <summary>The dependency property a name in Keys stands for: a property of the element's type.</summary>
     private static DependencyProperty? Property(DependencyObject target, string name)
     {
-        var dot = name.LastIndexOf('.');
-        var owner = dot < 0 ? target.GetType() : OwnerType(name[..dot]);
-        var member = (dot < 0 ? name : name[(dot + 1)..]) + "Property";
-        for (var type = owner; type is not null; type = type.BaseType)
-            if (type.GetProperty(member, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+        for (var type = target.GetType(); type is not null; type = type.BaseType)
+            if (type.GetProperty(name + "Property", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
                 ?.GetValue(null) is DependencyProperty property) return property;
         return null;
     }
-
-    private static Type? OwnerType(string name) =>
-        new[] { "Microsoft.UI.Xaml.Controls.", "Microsoft.UI.Xaml.Automation.", "Microsoft.UI.Xaml." }
-            .Select(prefix => typeof(DependencyObject).Assembly.GetType(prefix + name))
-            .FirstOrDefault(type => type is not null);
 
     private static void Subscribe()
     {

@@ -41,7 +41,6 @@ public sealed class EngineService
     private readonly Lock _gate = new();
     private EngineClient? _client;
     private PythonSource? _pythonSource;
-    private DispatcherQueue? _dispatcher;
     private EngineJob? _reservation;
 
     /// <param name="options">
@@ -92,7 +91,7 @@ public sealed class EngineService
     public event EventHandler<NativeModelUse>? NativeModelUsed;
 
     /// <summary>From now on events are raised on <paramref name="dispatcher"/>.</summary>
-    public void AttachDispatcher(DispatcherQueue dispatcher) => _dispatcher = dispatcher;
+    public void AttachDispatcher(DispatcherQueue dispatcher) => UiThread.Attach(dispatcher);
 
     /// <summary>
     /// Sends one request and reads its result with <see cref="TorbetecJson.Wire"/>. A call that
@@ -450,7 +449,7 @@ public sealed class EngineService
         }
         var status = StatusOf(client) with { State = EngineState.Exited, Message = message };
         SetStatus(status);
-        Post(() => EngineExited?.Invoke(this, status));
+        UiThread.Post(() => EngineExited?.Invoke(this, status));
     }
 
     private void OnJobsChanged(object? sender, EngineJob? job) => RaiseBusyChanged();
@@ -463,9 +462,9 @@ public sealed class EngineService
             method.GetString() is { } name && NativeModelMethods.Contains(name))
         {
             var use = new NativeModelUse(engineEvent.Method == "job.started", name, engineEvent.JobId);
-            Post(() => NativeModelUsed?.Invoke(this, use));
+            UiThread.Post(() => NativeModelUsed?.Invoke(this, use));
         }
-        Post(() => EngineEventReceived?.Invoke(this, engineEvent));
+        UiThread.Post(() => EngineEventReceived?.Invoke(this, engineEvent));
     }
 
     private void SetStatus(EngineStatus status)
@@ -478,23 +477,10 @@ public sealed class EngineService
             }
             Status = status;
         }
-        Post(() => StatusChanged?.Invoke(this, status));
+        UiThread.Post(() => StatusChanged?.Invoke(this, status));
     }
 
-    private void RaiseBusyChanged() => Post(() => BusyChanged?.Invoke(this, CurrentJob));
-
-    private void Post(Action action)
-    {
-        var dispatcher = _dispatcher;
-        if (dispatcher is null || dispatcher.HasThreadAccess)
-        {
-            action();
-        }
-        else
-        {
-            dispatcher.TryEnqueue(() => action());
-        }
-    }
+    private void RaiseBusyChanged() => UiThread.Post(() => BusyChanged?.Invoke(this, CurrentJob));
 
     private EngineCallException Busy(string method)
     {

@@ -163,12 +163,7 @@ public sealed class NavigationService
         Navigate("runs");
     }
 
-    public TrainingDatasetRequest? TakeTrainingDatasetRequest()
-    {
-        var request = _trainingDataset;
-        _trainingDataset = null;
-        return request;
-    }
+    public TrainingDatasetRequest? TakeTrainingDatasetRequest() => Take(ref _trainingDataset);
 
     /// <summary>Opens the tokenizer page with the given source files.</summary>
     public void OpenTokenizerSources(IReadOnlyList<string> paths)
@@ -177,12 +172,7 @@ public sealed class NavigationService
         Navigate("tokenizer");
     }
 
-    public IReadOnlyList<string>? TakeTokenizerSourceRequest()
-    {
-        var paths = _tokenizerSources;
-        _tokenizerSources = null;
-        return paths;
-    }
+    public IReadOnlyList<string>? TakeTokenizerSourceRequest() => Take(ref _tokenizerSources);
 
     /// <summary>Opens the wiki on a topic; false when the wiki page is not shown or has no such topic.</summary>
     public bool OpenWikiTopic(string id)
@@ -196,7 +186,7 @@ public sealed class NavigationService
 
     public string? TakeWikiTopicRequest() => Take(ref _wikiTopic);
 
-    private static string? Take(ref string? field)
+    private static T? Take<T>(ref T? field) where T : class
     {
         var value = field;
         field = null;

@@ -1,5 +1,5 @@
 using System.Globalization;
-using System.Text;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -178,18 +178,5 @@ public sealed class PageDraftBinding
     }
 
     /// <summary>The control's x:Name in snake_case: TokenizerNameBox gives tokenizer_name_box, TopKBox top_k_box.</summary>
-    internal static string FieldName(FrameworkElement control)
-    {
-        var name = control.Name;
-        var field = new StringBuilder(name.Length + 4);
-        for (var i = 0; i < name.Length; i++)
-        {
-            var character = name[i];
-            if (char.IsUpper(character) && i > 0
-                && (!char.IsUpper(name[i - 1]) || i + 1 < name.Length && char.IsLower(name[i + 1])))
-                field.Append('_');
-            field.Append(char.ToLowerInvariant(character));
-        }
-        return field.ToString();
-    }
+    internal static string FieldName(FrameworkElement control) => JsonNamingPolicy.SnakeCaseLower.ConvertName(control.Name);
 }

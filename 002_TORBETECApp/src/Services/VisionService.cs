@@ -54,7 +54,6 @@ public sealed class VisionService
     public bool HasPython => _engine.TrainingPython() is not null;
     public bool HasTrainingRuntime => RuntimeReady(VisionRuntimeProfile.Training);
     public bool HasGenerationRuntime => RuntimeReady(VisionRuntimeProfile.Generation);
-    public bool HasCaptionRuntime => RuntimeReady(VisionRuntimeProfile.Captions);
 
     private string RuntimeFolder(VisionRuntimeProfile profile) =>
         Path.Combine(Root, "runtime", profile.ToString().ToLowerInvariant());
