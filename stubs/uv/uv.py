@@ -10,9 +10,9 @@ It does, for real, the commands the provisioning code runs:
                                 the code expects: Scripts/python.exe and Lib/site-packages
   uv pip install --python PY [--target DIR] [--require-hashes] [--reinstall] -r LOCK [index options]
                                 downloads nothing: a pinned wheel found in the cache
-                                ($UV_CACHE_DIR/wheels or --find-links DIR) must match one of the
-                                lock's sha256 hashes and is unpacked; any other pin is recorded as
-                                an installed dist-info marked "not downloaded".
+                                ($UV_CACHE_DIR/wheels) must match one of the lock's sha256 hashes
+                                and is unpacked; any other pin is recorded as an installed
+                                dist-info marked "not downloaded".
 """
 import glob
 import hashlib
@@ -24,8 +24,8 @@ import sys
 import zipfile
 
 VERSION = "0.12.10"
-VALUED = {"--python", "--target", "-r", "--requirement", "--index-url", "--extra-index-url",
-          "--index-strategy", "--only-binary", "--find-links", "-f"}
+VALUED = {"--python", "--target", "-r", "--index-url", "--extra-index-url", "--index-strategy",
+          "--only-binary"}
 
 
 def fail(message, code=2):
@@ -37,10 +37,7 @@ def options(args):
     flags, values, positional, i = set(), {}, [], 0
     while i < len(args):
         a = args[i]
-        if "=" in a and a.split("=", 1)[0] in VALUED:
-            a, v = a.split("=", 1)
-            values.setdefault(a, []).append(v)
-        elif a in VALUED:
+        if a in VALUED:
             if i + 1 >= len(args):
                 fail("%s needs a value" % a)
             values.setdefault(a, []).append(args[i + 1])
@@ -153,13 +150,11 @@ def pip_install(args):
     target = values.get("--target", [None])[0]
     # An interpreter at <env>/Scripts/python.exe installs into <env>/Lib/site-packages.
     site = os.path.abspath(target) if target else os.path.join(os.path.dirname(os.path.dirname(python)), "Lib", "site-packages")
-    locks = values.get("-r", []) + values.get("--requirement", [])
+    locks = values.get("-r", [])
     if not locks:
         fail("pip install needs -r LOCK")
     pins = [p for lock in locks for p in parse_lock(lock, "--require-hashes" in flags)]
-    caches = values.get("--find-links", []) + values.get("-f", [])
-    if os.environ.get("UV_CACHE_DIR"):
-        caches.append(os.path.join(os.environ["UV_CACHE_DIR"], "wheels"))
+    caches = [os.path.join(os.environ["UV_CACHE_DIR"], "wheels")] if os.environ.get("UV_CACHE_DIR") else []
     # Everything is resolved and checked before anything is installed.
     plan = []
     for name, version, hashes in pins:
@@ -195,7 +190,7 @@ def pip_install(args):
 
 
 def main(argv):
-    if argv[:1] in (["--version"], ["-V"], ["version"]):
+    if argv[:1] == ["--version"]:
         print("uv %s (TORBETEC stand-in)" % VERSION)
     elif argv[:1] == ["venv"]:
         venv(argv[1:])

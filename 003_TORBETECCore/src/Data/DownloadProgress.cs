@@ -40,5 +40,5 @@ public sealed record DownloadProgress
     [JsonIgnore]
     public string Label => BytesTotal > 0
         ? $"{Models.Formatting.Bytes(BytesDownloaded)} of {Models.Formatting.Bytes(BytesTotal)}"
-        : $"{Models.Formatting.Bytes(BytesDownloaded)}";
+        : Models.Formatting.Bytes(BytesDownloaded);
 }
