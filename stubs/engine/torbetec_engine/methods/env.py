@@ -10,6 +10,7 @@ import random
 import sys
 import time
 
+from .residency import _meminfo
 from ..core import ENGINE_VERSION, PROTOCOL_VERSION, job, method, param
 
 NO_TORCH = "PyTorch is not installed in this interpreter; the stand-in engine computes in pure Python on the CPU."
@@ -23,13 +24,6 @@ def _torch():
         return importlib.import_module("torch")
     except Exception as e:  # a broken install counts as none
         print("engine: torch is present but does not import: %s" % e, file=sys.stderr, flush=True)
-        return None
-
-
-def _memory_bytes():
-    try:
-        return os.sysconf("SC_PAGE_SIZE") * os.sysconf("SC_PHYS_PAGES")
-    except (AttributeError, ValueError, OSError):
         return None
 
 
@@ -93,7 +87,7 @@ def env_smoke(params):
         "matrix_size": n,
         "matmul_milliseconds": seconds * 1000.0,
         "matmul_tflops": 2.0 * n ** 3 / seconds / 1e12 if seconds > 0 else None,
-        "total_memory_bytes": _memory_bytes(),
+        "total_memory_bytes": _meminfo("MemTotal"),
     }
 
 

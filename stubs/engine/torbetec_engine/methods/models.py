@@ -40,8 +40,9 @@ import time
 import uuid
 import zipfile
 
-from . import _state
+from . import _state, _tok
 from .residency import _meminfo
+from .sampling import _filter, _options
 from ..core import ENGINE_VERSION, EngineError, job, method, param
 
 MAX_CANDIDATES = 512
@@ -53,11 +54,6 @@ _DTYPE_NAMES = {"F32": "float32", "F16": "float16", "BF16": "bfloat16"}
 
 def _now():
     return datetime.datetime.now(datetime.timezone.utc).isoformat().replace("+00:00", "Z")
-
-
-def _read_json(path):
-    with open(path, encoding="utf-8") as f:
-        return json.load(f)
 
 
 def _sha256_file(path):
@@ -97,10 +93,10 @@ def _parameters(config):
 def _manifest_for(model_dir, tokenizer_dir, name, notes):
     trainer = {}
     if os.path.isfile(os.path.join(model_dir, "trainer.json")):
-        trainer = _read_json(os.path.join(model_dir, "trainer.json"))
+        trainer = _tok.read_json(os.path.join(model_dir, "trainer.json"))
     tokenizer = None
     if os.path.isfile(os.path.join(tokenizer_dir, "tokenizer.json")):
-        tokenizer = _read_json(os.path.join(tokenizer_dir, "tokenizer.json"))
+        tokenizer = _tok.read_json(os.path.join(tokenizer_dir, "tokenizer.json"))
         tokenizer.pop("directory", None)
     config = (trainer.get("settings") or {}).get("model") or None
     metrics = trainer.get("metrics") or {}
@@ -251,7 +247,7 @@ def model_imported(params):
             if name.startswith(".") or not os.path.isdir(folder):
                 continue
             try:
-                manifest = _read_json(os.path.join(folder, "manifest.json"))
+                manifest = _tok.read_json(os.path.join(folder, "manifest.json"))
                 if not isinstance(manifest, dict):
                     raise ValueError("manifest.json is not an object")
                 tokenizer = os.path.join(folder, "tokenizer")
@@ -327,7 +323,7 @@ class _Vocabulary:
     def __init__(self, folder, vocab_size):
         self.pieces, self.special = {}, set()
         try:
-            data = _read_json(os.path.join(folder, "tokenizer.json"))
+            data = _tok.read_json(os.path.join(folder, "tokenizer.json"))
             vocab = (data.get("model") or {}).get("vocab")
             if isinstance(vocab, dict):
                 self.pieces = {i: p for p, i in vocab.items() if isinstance(i, int)}
@@ -374,15 +370,15 @@ def _check_files(folder, files, ctx):
     """Each linked file still there at its size; small files and safetensors headers by hash."""
     for i, f in enumerate(files):
         ctx.check()
-        name = f.get("name") or f.get("Name")
+        name = f["name"]
         path = os.path.join(folder, name)
         ctx.progress(stage="weights" if name.endswith(".safetensors") else "files", file=name, completed=i, total=len(files))
         _state.update(stage="files", file=name, completed=i, total=len(files))
-        expected_bytes = f.get("bytes", f.get("Bytes"))
+        expected_bytes = f.get("bytes")
         if not os.path.isfile(path) or (expected_bytes is not None and os.path.getsize(path) != expected_bytes):
             raise EngineError("source_changed", "%s changed since it was linked." % name)
-        expected = (f.get("fingerprint") or f.get("Fingerprint") or "").lower()
-        header_only = f.get("header_only", f.get("HeaderOnly"))
+        expected = (f.get("fingerprint") or "").lower()
+        header_only = f.get("header_only")
         actual = hashlib.sha256(_header(path)[1]).hexdigest() if header_only else _sha256_file(path)
         if expected and actual != expected:
             raise EngineError("source_changed", "%s changed since it was linked." % name)
@@ -391,7 +387,7 @@ def _check_files(folder, files, ctx):
 def _tensor_index(folder):
     """name -> (path, payload start, info) over model.safetensors or the index's shards."""
     index = os.path.join(folder, "model.safetensors.index.json")
-    shards = sorted(set(_read_json(index)["weight_map"].values())) if os.path.isfile(index) else ["model.safetensors"]
+    shards = sorted(set(_tok.read_json(index)["weight_map"].values())) if os.path.isfile(index) else ["model.safetensors"]
     found = {}
     for shard in shards:
         path = os.path.join(folder, shard)
@@ -405,10 +401,10 @@ def _tensor_index(folder):
 @job("external.load")
 def external_load(params, ctx):
     source = param(params, "source", dict)
-    folder = source.get("folder") or source.get("Folder") or ""
-    source_id = source.get("id") or source.get("Id") or ""
-    fingerprint = source.get("fingerprint") or source.get("Fingerprint") or ""
-    files = source.get("files") or source.get("Files") or []
+    folder = source.get("folder") or ""
+    source_id = source.get("id") or ""
+    fingerprint = source.get("fingerprint") or ""
+    files = source.get("files") or []
     if not os.path.isdir(folder):
         raise EngineError("not_found", "The linked folder %s is gone." % folder)
     started = time.time()
@@ -419,7 +415,7 @@ def external_load(params, ctx):
                 state="loading", stage="files")
     try:
         _check_files(folder, files, ctx)
-        config = _read_json(os.path.join(folder, "config.json"))
+        config = _tok.read_json(os.path.join(folder, "config.json"))
         tensors = _tensor_index(folder)
         embed = tensors.get("model.embed_tokens.weight")
         if embed is None:
@@ -429,7 +425,7 @@ def external_load(params, ctx):
         vocab = _Vocabulary(folder, outputs.rows)
         chat = os.path.isfile(os.path.join(folder, "chat_template.jinja"))
         try:
-            chat = chat or isinstance(_read_json(os.path.join(folder, "tokenizer_config.json")).get("chat_template"), str)
+            chat = chat or isinstance(_tok.read_json(os.path.join(folder, "tokenizer_config.json")).get("chat_template"), str)
         except (OSError, ValueError, AttributeError):
             pass
     except BaseException:
@@ -498,35 +494,6 @@ def _distribution(weights, context_ids, rng_ids):
     return candidates, [e / total for e in exps]
 
 
-def _filtered(ids, probs, options):
-    """What sampling keeps after temperature, top-k, top-p and min-p: {id: probability}."""
-    temperature = float(options.get("temperature", 0.8) or 0.0)
-    if temperature <= 0:
-        best = max(range(len(ids)), key=lambda i: probs[i])
-        return {ids[best]: 1.0}
-    weighted = [p ** (1.0 / temperature) for p in probs]
-    total = sum(weighted)
-    order = sorted(range(len(ids)), key=lambda i: -weighted[i])
-    top_k = options.get("top_k")
-    if top_k:
-        order = order[:int(top_k)]
-    top_p = options.get("top_p")
-    if top_p:
-        kept, mass = [], 0.0
-        for i in order:
-            kept.append(i)
-            mass += weighted[i] / total
-            if mass >= float(top_p):
-                break
-        order = kept
-    min_p = options.get("min_p")
-    if min_p:
-        floor = float(min_p) * weighted[order[0]]
-        order = [i for i in order if weighted[i] >= floor]
-    mass = sum(weighted[i] for i in order)
-    return {ids[i]: weighted[i] / mass for i in order}
-
-
 def _render(messages):
     return "".join("%s: %s\n" % (m.get("role", "user"), m.get("content", "")) for m in messages) + "assistant: "
 
@@ -538,22 +505,19 @@ def _generate(params, ctx, chat):
         raise EngineError("not_loaded", "No outside model is loaded under session %s." % session_id)
     weights, session = held["weights"], held["session"]
     vocab = weights["vocab"]
-    options = params.get("options") or {}
+    options = _options(params)
     prompt = _render(param(params, "messages", list)) if chat else (params.get("prompt") or "")
     alternatives = int(params.get("alternatives") or 0)
     limit = held.get("context_limit") or 2048
     ids = vocab.encode(prompt)
     prompt_tokens = len(ids)
-    seed = options.get("seed")
-    rng = random.Random(seed if seed is not None else time.time_ns())
+    rng = random.Random(options["seed"] if options["seed"] is not None else time.time_ns())
     rng_ids = random.Random(held["source_fingerprint"])
-    stops = [s for s in options.get("stop") or [] if s]
-    max_new = int(options.get("max_new_tokens") or 200)
     text, tokens, stop_reason = "", [], "length"
     started = time.time()
     _state.update(state="generating", context_used=prompt_tokens)
     try:
-        for _ in range(max_new):
+        for _ in range(options["max_new_tokens"]):
             if ctx.cancelled:
                 stop_reason = "cancelled"
                 break
@@ -561,10 +525,10 @@ def _generate(params, ctx, chat):
                 stop_reason = "context"
                 break
             candidates, probs = _distribution(weights, ids, rng_ids)
-            kept = _filtered(candidates, probs, options)
+            kept = {c: q for c, q in zip(candidates, _filter(probs, options)) if q > 0}
             choice = rng.choices(list(kept), weights=list(kept.values()))[0]
             raw_p = dict(zip(candidates, probs))
-            if options.get("stop_at_eot", True) and choice in weights["eos"]:
+            if options["stop_at_eot"] and choice in weights["eos"]:
                 stop_reason = "end_of_text"
                 break
             ids.append(choice)
@@ -580,7 +544,7 @@ def _generate(params, ctx, chat):
             telemetry = {"context_limit": limit, "context_used": len(ids), "context_remaining": limit - len(ids),
                          "memory": {"process_working_set_bytes": None, "system_available_bytes": _meminfo("MemAvailable")}}
             ctx.progress(text=text, telemetry=telemetry)
-            hit = next((s for s in stops if s in text), None)
+            hit = next((s for s in options["stop"] if s in text), None)
             if hit is not None:
                 text = text[:text.index(hit)]
                 stop_reason = "stop_sequence"
@@ -711,7 +675,7 @@ def _source(root, entry):
 def _listing_entry(root, entry):
     source = _source(root, entry)
     files = [{"name": n, "size_bytes": os.path.getsize(p), "sha256": _sha256_file(p)} for n, p in _files_under(source)]
-    config = _read_json(os.path.join(source, "config.json"))
+    config = _tok.read_json(os.path.join(source, "config.json"))
     target = os.path.join(root, entry["model_id"])
     present = 0
     complete = True

@@ -32,6 +32,7 @@ import time
 
 from ..core import BadParams, EngineError, JobCancelled, job, method, param
 from . import _ngram, _tok
+from .residency import _working_set
 
 KEEP_CHECKPOINTS = 3
 LOSS_SAMPLE_TOKENS = 4096
@@ -48,14 +49,6 @@ DEFAULT_OPTIMIZER = {"learning_rate": 6e-4, "min_learning_rate": 6e-5, "warmup_s
 
 def _now():
     return datetime.datetime.now(datetime.timezone.utc).strftime("%Y-%m-%dT%H:%M:%SZ")
-
-
-def _first(params, names, kind=str, default=None):
-    """The first of several spellings of a parameter that is present."""
-    for name in names:
-        if params.get(name) is not None:
-            return param(params, name, kind)
-    return default
 
 
 def _need_dir(path, what):
@@ -242,9 +235,7 @@ def _list_checkpoints(output_dir):
 
 @method("checkpoint.list")
 def checkpoint_list(params):
-    output_dir = _first(params, ("output_dir", "run_dir", "run_directory"))
-    if output_dir is None:
-        raise BadParams("Missing parameter 'output_dir'.")
+    output_dir = param(params, "output_dir", str, None) or param(params, "run_dir", str)
     checkpoints = _list_checkpoints(output_dir) if os.path.isdir(output_dir) else []
     return {"output_dir": os.path.abspath(output_dir), "root": os.path.abspath(_checkpoint_root(output_dir)),
             "count": len(checkpoints), "total_bytes": sum(c["size_bytes"] for c in checkpoints),
@@ -344,7 +335,7 @@ def _load_tokenizer(folder):
 
 @method("sft.preview")
 def sft_preview(params):
-    tokenizer = _load_tokenizer(_first(params, ("tokenizer_dir", "tokenizer")))
+    tokenizer = _load_tokenizer(param(params, "tokenizer_dir", str))
     template = _template(params.get("template"))
     system = param(params, "system", str, "")
     messages = ([{"role": "system", "content": system}] if system.strip() else []) + \
@@ -354,7 +345,7 @@ def sft_preview(params):
 
 @method("dpo.preview")
 def dpo_preview(params):
-    tokenizer = _load_tokenizer(_first(params, ("tokenizer_dir", "tokenizer")))
+    tokenizer = _load_tokenizer(param(params, "tokenizer_dir", str))
     template = _template(params.get("template"))
     context = [m for m in param(params, "context", list, []) if isinstance(m, dict)]
     return {side: _preview(tokenizer, template, context, param(params, side, str, ""), params.get("block_size"))
@@ -443,48 +434,64 @@ def _split_flags(count, fraction):
 
 
 def _prepare_params(params):
-    output = _first(params, ("output_dir", "directory"))
-    tokenizer = _first(params, ("tokenizer_dir", "tokenizer"))
-    files = _first(params, ("files", "sources"), list)
-    if not output or not tokenizer or not files:
-        raise BadParams("output_dir, tokenizer_dir and files are required.")
-    _need_dir(tokenizer, "tokenizer")
+    output = param(params, "output_dir", str)
+    tokenizer = _need_dir(param(params, "tokenizer_dir", str), "tokenizer")
+    files = param(params, "files", list)
+    if not files:
+        raise BadParams("Parameter 'files' names no file.")
     for f in files:
         if not isinstance(f, str) or not os.path.isfile(f):
             raise EngineError("not_found", "The file does not exist: %s" % f)
     return {"output": output, "tokenizer": tokenizer, "files": files,
-            "dataset_id": _first(params, ("dataset_id", "name"), str, os.path.basename(output)),
-            "block_size": _first(params, ("block_size",), int, 256),
-            "validation_fraction": _first(params, ("validation_fraction",), float, 0.05),
+            "dataset_id": param(params, "dataset_id", str, os.path.basename(output)),
+            "block_size": param(params, "block_size", int, 256),
+            "validation_fraction": param(params, "validation_fraction", float, 0.05),
             "template": _template(params.get("template"))}
+
+
+def _prepare(params, ctx, convert, no_items, rows_file, row):
+    """What sft.prepare and dpo.prepare share: each line of the files goes through
+    convert(tokenizer, line) -> (item or a problem text, whether it was cut); rows_file gets one
+    line per item, row(item) with its split. Returns (tokenizer, items, validation flags,
+    problems, truncated count)."""
+    tokenizer = _load_tokenizer(params["tokenizer"])
+    problems, items, truncated = [], [], 0
+    for path, number, line in _read_jsonl(params["files"], problems):
+        ctx.check()
+        item, cut = convert(tokenizer, line)
+        truncated += cut
+        if isinstance(item, str):
+            problems.append("%s:%d: %s" % (os.path.basename(path), number, item))
+            continue
+        items.append(item)
+        ctx.progress(stage="tokenizing", documents=len(items))
+    if not items:
+        raise EngineError(no_items[0], no_items[1] + " " + "; ".join(problems[:3]))
+    held = _split_flags(len(items), params["validation_fraction"])
+    os.makedirs(params["output"], exist_ok=True)
+    with open(os.path.join(params["output"], rows_file), "w", encoding="utf-8") as f:
+        for item, val in zip(items, held):
+            f.write(json.dumps(dict({"split": "val" if val else "train"}, **row(*item))) + "\n")
+    return tokenizer, items, held, problems, truncated
 
 
 @job("sft.prepare", check=_prepare_params)
 def sft_prepare(params, ctx):
-    tokenizer = _load_tokenizer(params["tokenizer"])
     template, block = params["template"], params["block_size"]
-    problems, examples, truncated = [], [], 0
-    for path, number, row in _read_jsonl(params["files"], problems):
-        ctx.check()
-        messages = _sft_conversation(row)
+
+    def convert(tokenizer, line):
+        messages = _sft_conversation(line)
         if messages is None:
-            problems.append("%s:%d: needs a prompt and a response (or messages ending with the assistant)" % (os.path.basename(path), number))
-            continue
+            return "needs a prompt and a response (or messages ending with the assistant)", False
         ids, targets, _, _ = _render(tokenizer, template, messages)
         ids, targets, cut = _fit(ids, targets, block)
-        truncated += cut
         if sum(targets[1:]) == 0:
-            problems.append("%s:%d: nothing of the answer fits in %d tokens" % (os.path.basename(path), number, block))
-            continue
-        examples.append((ids, targets))
-        ctx.progress(stage="tokenizing", documents=len(examples))
-    if not examples:
-        raise EngineError("no_examples", "No usable conversation was found. " + "; ".join(problems[:3]))
-    held = _split_flags(len(examples), params["validation_fraction"])
-    os.makedirs(params["output"], exist_ok=True)
-    with open(os.path.join(params["output"], "examples.jsonl"), "w", encoding="utf-8") as f:
-        for (ids, targets), val in zip(examples, held):
-            f.write(json.dumps({"split": "val" if val else "train", "ids": ids, "targets": targets}) + "\n")
+            return "nothing of the answer fits in %d tokens" % block, cut
+        return (ids, targets), cut
+
+    tokenizer, examples, held, problems, truncated = _prepare(
+        params, ctx, convert, ("no_examples", "No usable conversation was found."), "examples.jsonl",
+        lambda ids, targets: {"ids": ids, "targets": targets})
     lengths = [len(ids) for ids, _ in examples]
     total_targets = sum(sum(t) for _, t in examples)
     info = {"dataset_id": params["dataset_id"], "tokenizer_id": tokenizer.info.get("tokenizer_id", ""),
@@ -501,15 +508,12 @@ def sft_prepare(params, ctx):
 
 @job("dpo.prepare", check=_prepare_params)
 def dpo_prepare(params, ctx):
-    tokenizer = _load_tokenizer(params["tokenizer"])
     template, block = params["template"], params["block_size"]
-    problems, pairs, truncated = [], [], 0
-    for path, number, row in _read_jsonl(params["files"], problems):
-        ctx.check()
-        pair = _preference_pair(row)
+
+    def convert(tokenizer, line):
+        pair = _preference_pair(line)
         if pair is None:
-            problems.append("%s:%d: needs a shared context and two different answers, chosen and rejected" % (os.path.basename(path), number))
-            continue
+            return "needs a shared context and two different answers, chosen and rejected", False
         context, chosen, rejected = pair
         prompt, _, _, _ = _render(tokenizer, template, context)
         prompt += tokenizer.encode(template["assistant_prefix"])
@@ -519,16 +523,11 @@ def dpo_prepare(params, ctx):
         if cut:
             answers = [a[:block] for a in answers]
             prompt = prompt[-max(1, block + 1 - max(len(a) for a in answers)):]
-        truncated += cut
-        pairs.append((prompt, answers[0], answers[1]))
-        ctx.progress(stage="tokenizing", documents=len(pairs))
-    if not pairs:
-        raise EngineError("no_pairs", "No usable preference pair was found. " + "; ".join(problems[:3]))
-    held = _split_flags(len(pairs), params["validation_fraction"])
-    os.makedirs(params["output"], exist_ok=True)
-    with open(os.path.join(params["output"], "pairs.jsonl"), "w", encoding="utf-8") as f:
-        for (prompt, chosen, rejected), val in zip(pairs, held):
-            f.write(json.dumps({"split": "val" if val else "train", "prompt": prompt, "chosen": chosen, "rejected": rejected}) + "\n")
+        return (prompt, answers[0], answers[1]), cut
+
+    tokenizer, pairs, held, problems, truncated = _prepare(
+        params, ctx, convert, ("no_pairs", "No usable preference pair was found."), "pairs.jsonl",
+        lambda prompt, chosen, rejected: {"prompt": prompt, "chosen": chosen, "rejected": rejected})
     info = {"dataset_id": params["dataset_id"], "tokenizer_id": tokenizer.info.get("tokenizer_id", ""),
             "block_size": block, "created_utc": _now(), "pair_count": len(pairs),
             "train_pairs": len(pairs) - sum(held), "val_pairs": sum(held),
@@ -565,7 +564,7 @@ def dpo_info(params):
 # ---------- Runs ----------
 
 def _run_params(params):
-    """Reads a run start (either spelling of the folder names); errors answer the start."""
+    """Reads a run start; errors answer the start."""
     kind = param(params, "kind", str, "pretrain")
     run = {
         "run_id": param(params, "run_id", str),
@@ -573,15 +572,13 @@ def _run_params(params):
         "kind": kind,
         "model": _model(params),
         "optimizer": _optimizer(params),
-        "dataset_dir": _need_dir(_first(params, ("dataset_dir", "dataset_directory", "fine_tune_directory", "preference_directory")), "dataset"),
-        "tokenizer_dir": _need_dir(_first(params, ("tokenizer_dir", "tokenizer_directory")), "tokenizer"),
-        "output_dir": _first(params, ("output_dir", "output_directory")),
-        "resume_from": _first(params, ("resume_from",), str, "") or "",
-        "init_from": _first(params, ("init_from", "base_model_directory"), str, "") or "",
+        "dataset_dir": _need_dir(param(params, "dataset_dir", str), "dataset"),
+        "tokenizer_dir": _need_dir(param(params, "tokenizer_dir", str), "tokenizer"),
+        "output_dir": param(params, "output_dir", str),
+        "resume_from": param(params, "resume_from", str, ""),
+        "init_from": param(params, "init_from", str, ""),
         "dpo": params.get("dpo") or {}, "orpo": params.get("orpo") or {},
     }
-    if not run["output_dir"]:
-        raise BadParams("Missing parameter 'output_dir'.")
     if params.get("training_capture"):
         raise EngineError("capture_unavailable", "The stand-in engine has no neural network whose training step could be "
                           "recorded; start the run without a training capture.")
@@ -637,7 +634,7 @@ class _Run:
             "train_loss": train_loss, "val_loss": val_loss, "best_val_loss": self.best_val,
             "learning_rate": lr, "grad_norm": None, "tokens_per_second": tokens / seconds if seconds > 0 else 0.0,
             "achieved_tflops": 0.0, "peak_tflops": None, "utilisation": None,
-            "vram_bytes": 0, "vram_reserved_bytes": 0, "host_rss_bytes": _rss(),
+            "vram_bytes": 0, "vram_reserved_bytes": 0, "host_rss_bytes": (_working_set() or 0),
             "elapsed_seconds": self.elapsed, "session_seconds": time.monotonic() - self.session_start,
             "eta_seconds": remaining * seconds if seconds > 0 else None, "tokens_seen": self.tokens_seen,
             "micro_batch_size": self.opt["micro_batch_size"], "gradient_accumulation_steps": self.accumulation,
@@ -704,16 +701,8 @@ class _Run:
                 "tokens_per_second": tokens_seen_session / session if session > 0 else 0.0, "utilisation": None,
                 "peak_tflops": None, "elapsed_seconds": elapsed, "elapsed": _duration(elapsed),
                 "data_position": self.data_position, "micro_batch_size": self.opt["micro_batch_size"],
-                "out_of_memory_events": 0, "vram_bytes": 0, "vram_reserved_bytes": 0, "host_rss_bytes": _rss(),
+                "out_of_memory_events": 0, "vram_bytes": 0, "vram_reserved_bytes": 0, "host_rss_bytes": (_working_set() or 0),
                 "device": DEVICE, "dtype": "float32"}
-
-
-def _rss():
-    try:
-        with open("/proc/self/statm") as f:
-            return int(f.read().split()[1]) * os.sysconf("SC_PAGE_SIZE")
-    except (OSError, ValueError, AttributeError, IndexError):
-        return 0
 
 
 def _duration(seconds):

@@ -21,7 +21,6 @@ order 3 counted from the text it is given, over the linked folder's tokenizer vo
 External brain recordings are JSON files <store_root>/<recording_id>.json.
 """
 
-import json
 import math
 import os
 import random
@@ -31,6 +30,7 @@ import uuid
 
 from ..core import method, job, param, EngineError, BadParams
 from . import _ngram, _tok, _state
+from .sampling import _filter as _sampler, _options
 
 SHOWN = 8
 MAX_ROUNDS = 64
@@ -169,47 +169,6 @@ def _session(session_id):
     return held
 
 
-def _external_text_side(folder):
-    """(vocab_size, piece, encode, n_layer, n_head, block_size) for a linked folder."""
-    config = {}
-    try:
-        config = _tok.read_json(os.path.join(folder, "config.json"))
-    except (OSError, ValueError, TypeError):
-        pass
-    layers = config.get("num_hidden_layers") or config.get("n_layer") or 2
-    heads = config.get("num_attention_heads") or config.get("n_head") or 2
-    block = min(512, config.get("max_position_embeddings") or config.get("n_positions") or 512)
-    vocab = None
-    try:
-        vocab = ((_tok.read_json(os.path.join(folder, "tokenizer.json")).get("model") or {}).get("vocab"))
-    except (OSError, ValueError, TypeError, AttributeError):
-        pass
-    if isinstance(vocab, dict) and vocab:
-        pieces = {i: p for p, i in vocab.items() if isinstance(i, int)}
-        size = max(pieces) + 1
-        table = {p.replace("\u0120", " ").replace("\u010a", "\n").replace("\u2581", " "): i for i, p in pieces.items()}
-        longest = max(len(p) for p in table)
-
-        def encode(text):
-            ids, i = [], 0
-            while i < len(text):
-                for n in range(min(longest, len(text) - i), 0, -1):
-                    if text[i:i + n] in table:
-                        ids.append(table[text[i:i + n]])
-                        i += n
-                        break
-                else:
-                    i += 1  # a character the vocabulary cannot spell is dropped
-            return ids
-
-        def piece(token_id):
-            p = pieces.get(token_id, "")
-            return p.replace("\u0120", " ").replace("\u010a", "\n").replace("\u2581", " ")
-        return size, piece, encode, layers, heads, block
-    return (256, lambda t: bytes([t]).decode("latin-1") if 0 <= t < 256 else "",
-            lambda text: list(text.encode("utf-8")), layers, heads, block)
-
-
 def _cache_model(side, ids):
     """The external stand-in's model for one text: an order-3 n-gram counted from that text."""
     size, piece, encode, layers, heads, block = side
@@ -314,10 +273,10 @@ def _pass(snapshot_id):
     return found
 
 
-def _position(p, params, name="position"):
-    position = param(params, name, int, p.count - 1)
+def _position(p, params):
+    position = param(params, "position", int, p.count - 1)
     if p.count == 0 or not 0 <= position < p.count:
-        raise BadParams("%s %s is outside the %d recorded tokens" % (name, position, p.count))
+        raise BadParams("position %s is outside the %d recorded tokens" % (position, p.count))
     return position
 
 
@@ -356,39 +315,10 @@ def _capture(model, text, keep=(), snapshot_id=None):
 # --- sampling ------------------------------------------------------------------------------
 
 def _filter(probs, options):
-    """(sampling probabilities, how many in play) after temperature, top-k, top-p and min-p."""
-    options = options or {}
-    temperature = options.get("temperature", 1.0)
-    temperature = 1.0 if temperature is None else float(temperature)
-    order = sorted(range(len(probs)), key=lambda w: -probs[w])
-    if temperature <= 0:
-        keep = {order[0]}
-        weights = {order[0]: 1.0}
-    else:
-        weights = {w: probs[w] ** (1.0 / temperature) for w in order if probs[w] > 0}
-        total = sum(weights.values())
-        weights = {w: v / total for w, v in weights.items()}
-        keep = list(order)
-        top_k = options.get("top_k")
-        if top_k and top_k > 0:
-            keep = keep[:top_k]
-        top_p = options.get("top_p")
-        if top_p is not None and 0 < top_p < 1:
-            running, cut = 0.0, []
-            for w in keep:
-                cut.append(w)
-                running += weights.get(w, 0.0)
-                if running >= top_p:
-                    break
-            keep = cut
-        min_p = options.get("min_p")
-        if min_p:
-            floor = min_p * max(weights.get(w, 0.0) for w in keep)
-            keep = [w for w in keep if weights.get(w, 0.0) >= floor]
-        keep = set(keep)
-    total = sum(weights.get(w, 0.0) for w in keep)
-    sampled = {w: weights.get(w, 0.0) / total for w in keep} if total else {}
-    return sampled, len(keep)
+    """(sampling probabilities of the tokens left in play, how many) under sampling.py's filter."""
+    sampled = _sampler(probs, _options({"options": options}))
+    kept = {w: q for w, q in enumerate(sampled) if q > 0}
+    return kept, len(kept)
 
 
 def _sampling(model, context, options, candidates, snapshot_id="", position=0):
@@ -453,7 +383,7 @@ def trace_attention(params):
 @method("trace.sample")
 def trace_sample(params):
     p = _pass(param(params, "snapshot_id", str))
-    candidates = param(params, "candidates", int, param(params, "limit", int, 12))
+    candidates = param(params, "candidates", int, 12)
     return _sampling(p.model, p.ids, param(params, "options", dict, {}), candidates, p.snapshot_id,
                      max(0, p.count - 1))
 
@@ -470,7 +400,7 @@ def trace_release(params):
 
 def _explorer(p, params):
     layer, head = _layer(p, params), _head(p, params)
-    rows = param(params, "max_rows", int, param(params, "limit", int, p.count))
+    rows = param(params, "max_rows", int, p.count)
     overview = p.overview(layer)
     return {"snapshot_id": p.snapshot_id, "layer": layer, "head": head, "layer_count": p.model.n_layer,
             "n_head": p.model.n_head, "tokens": p.tokens(),
@@ -592,10 +522,11 @@ def _runs(recording, head=0):
     return {"version": 2, "recording_id": recording["recording_id"], "head": head, "runs": runs}
 
 
-def _scene(recording, params, name="scene"):
-    scene = param(params, name, int, param(params, "side", int, 0))
+def _scene(recording, params):
+    """The scene named by "scene" (external.brain_*) or "side" (trace.generation_detail)."""
+    scene = param(params, "scene", int, param(params, "side", int, 0))
     if not 0 <= scene < len(recording["scenes"]):
-        raise BadParams("%s %d is not in the recording" % (name, scene))
+        raise BadParams("scene %d is not in the recording" % scene)
     return scene, recording["scenes"][scene]
 
 
@@ -629,8 +560,7 @@ def _detail(recording, params):
     r = _round(scene, params)
     p = _round_pass(recording, scene, r)
     layer, head = _layer(p, params), _head(p, params)
-    given = params.get("position")
-    i = p.count - 1 if given is None else _position(p, params)
+    i = _position(p, params)
     overview = p.overview(layer)
     return {"recording_id": recording["recording_id"], "scene": s, "round": r, "layer": layer, "head": head,
             "position": i, "token": p.model.piece(p.ids[i]), "attention": _weights(p, layer, head, i),
@@ -648,15 +578,14 @@ def _plan(model, prompts):
 
 
 def _prompts(params):
-    prompts = params.get("prompts") or params.get("texts")
+    prompts = params.get("prompts")
     if not isinstance(prompts, list) or len(prompts) != 2 or not all(isinstance(t, str) for t in prompts):
         raise BadParams("prompts must be two texts")
     return prompts
 
 
 def _local_params(params):
-    return (params.get("checkpoint_dir") or params.get("ckpt_dir") or "",
-            params.get("tokenizer_dir") or params.get("tok_dir") or "")
+    return params.get("checkpoint_dir") or "", params.get("tokenizer_dir") or ""
 
 
 @method("trace.generation_plan")
@@ -693,7 +622,15 @@ def trace_generation_detail(params):
 # --- external.* ----------------------------------------------------------------------------
 
 def _external_side(session):
-    return _external_text_side(session.get("folder") or (session.get("source") or {}).get("folder") or "")
+    """(vocab_size, piece, encode, n_layer, n_head, block_size) of the loaded session: its
+    vocabulary as external.load read it, the shape from its config.json."""
+    try:
+        config = _tok.read_json(os.path.join(session["folder"], "config.json"))
+    except (OSError, ValueError):
+        config = {}
+    vocab = session["weights"]["vocab"]
+    return (vocab.size, vocab.text, vocab.encode, config.get("num_hidden_layers") or 2,
+            config.get("num_attention_heads") or 2, min(512, config.get("max_position_embeddings") or 512))
 
 
 @method("external.explorer_capture")
@@ -718,8 +655,7 @@ def external_explorer_sample(params):
 
 
 def _store(params):
-    root = param(params, "store_root", str, None) or param(params, "output_root", str)
-    return root
+    return param(params, "store_root", str)
 
 
 def _recording_path(root, recording_id):
@@ -728,8 +664,8 @@ def _recording_path(root, recording_id):
     return os.path.join(root, recording_id + ".json")
 
 
-def _load_recording(params, name="recording_id"):
-    path = _recording_path(_store(params), param(params, name, str))
+def _load_recording(params):
+    path = _recording_path(_store(params), param(params, "recording_id", str))
     try:
         return _tok.read_json(path)
     except (OSError, ValueError):
@@ -867,7 +803,7 @@ def external_brain_examples(params):
 
 @method("external.brain_example")
 def external_brain_example(params):
-    recording = _load_recording(params, "recording_id" if params.get("recording_id") else "anchor_recording")
+    recording = _load_recording(params)
     return _detail(recording, params)
 
 
