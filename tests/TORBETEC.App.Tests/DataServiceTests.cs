@@ -125,6 +125,7 @@ public class DataServiceTests
         Assert.Contains("not an http or https address", refused.Message);
         Assert.Contains("Allow at least one page.", refused.Message);
         Assert.False(Directory.Exists(data.CorpusRoot));
+        Assert.Equal(EngineStatus.NotStarted, host.Get<EngineService>().Status);
     }
 
     [Theory]

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
 using TORBETEC.App.Services;
-using TORBETEC.Core.Data;
-using TORBETEC.Core.Runs;
 using TORBETEC.Engine.Client;
 
 namespace TORBETEC.App.Tests;
@@ -95,22 +93,5 @@ public class EngineErrorTests
         }
 
         Assert.False(engine.IsBusy);
-    }
-
-    [Fact]
-    public async Task InvalidRunConfigAndCrawlSettingsAreRefusedBeforeTheEngineIsAsked()
-    {
-        await using var host = new AppHost();
-        var config = new RunConfig { Name = "" };
-        var data = host.Get<DataService>();
-
-        await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            host.Get<RunService>().StartPretrainAsync(config, new DatasetInfo(), new TokenizerInfo()));
-        await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            data.StartCrawlAsync("bad", new CrawlSettings { Seeds = ["ftp://127.0.0.1/"] }));
-
-        Assert.Equal(EngineStatus.NotStarted, host.Get<EngineService>().Status);
-        Assert.False(Directory.Exists(host.Get<TORBETEC.Core.AppPaths>().ProjectFolder(config.RunId)));
-        Assert.False(Directory.Exists(data.CorpusRoot));
     }
 }

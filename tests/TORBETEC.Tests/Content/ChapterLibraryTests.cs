@@ -1,4 +1,5 @@
 using TORBETEC.Core.Learn;
+using TORBETEC.Tests.Core;
 
 namespace TORBETEC.Tests.Content;
 
@@ -17,26 +18,19 @@ public class ChapterLibraryTests
     [Fact]
     public void AFolderOfChaptersPicksTheReadersLanguageThenEnglishAndOrdersByNumber()
     {
-        var folder = Directory.CreateTempSubdirectory("torbetec-chapters-").FullName;
-        try
-        {
-            void Write(string file, string number, string title) => File.WriteAllText(Path.Combine(folder, file),
-                $"---\nnumber: {number}\ntitle: {title}\nsummary: s\nstatus: ready\n---\nText.\n");
-            Write("b.en.md", "1", "B english");
-            Write("a.en.md", "2", "A english");
-            Write("a.de.md", "2", "A deutsch");
+        using var temp = new TempFolder();
+        void Write(string file, string number, string title) => File.WriteAllText(temp.File(file),
+            $"---\nnumber: {number}\ntitle: {title}\nsummary: s\nstatus: ready\n---\nText.\n");
+        Write("b.en.md", "1", "B english");
+        Write("a.en.md", "2", "A english");
+        Write("a.de.md", "2", "A deutsch");
 
-            var german = ChapterLibrary.FromDirectory(folder, "de-AT").Chapters;
-            var romanian = ChapterLibrary.FromDirectory(folder, "ro").Chapters;
+        var german = ChapterLibrary.FromDirectory(temp.Path, "de-AT").Chapters;
+        var romanian = ChapterLibrary.FromDirectory(temp.Path, "ro").Chapters;
 
-            Assert.Equal(["B english", "A deutsch"], german.Select(chapter => chapter.Title));
-            Assert.Equal(["b", "a"], german.Select(chapter => chapter.Id));
-            Assert.Equal(["B english", "A english"], romanian.Select(chapter => chapter.Title));
-        }
-        finally
-        {
-            Directory.Delete(folder, recursive: true);
-        }
+        Assert.Equal(["B english", "A deutsch"], german.Select(chapter => chapter.Title));
+        Assert.Equal(["b", "a"], german.Select(chapter => chapter.Id));
+        Assert.Equal(["B english", "A english"], romanian.Select(chapter => chapter.Title));
     }
 
     [Fact]
