@@ -45,6 +45,7 @@ from collections import Counter
 
 from ..core import EngineError, JobCancelled, job, method, param
 from . import _tok
+from .models import _sha256_file
 
 TEXT_EXTENSIONS = (".txt", ".text", ".jsonl", ".ndjson", ".md")
 CATALOG_SETTING = "TORBETEC_CATALOG_URL"
@@ -573,11 +574,7 @@ def catalog_download(params, ctx):
         if entry.get("sha256"):
             ctx.progress(force=True, stage="verifying", bytes_downloaded=os.path.getsize(partial),
                          bytes_total=os.path.getsize(partial))
-            digest = hashlib.sha256()
-            with open(partial, "rb") as f:
-                for block in iter(lambda: f.read(1 << 20), b""):
-                    digest.update(block)
-            if digest.hexdigest().lower() != entry["sha256"].lower():
+            if _sha256_file(partial) != entry["sha256"].lower():
                 os.remove(partial)
                 raise EngineError("checksum_mismatch", "The download of %s does not match the catalogue's "
                                                        "SHA-256; it was removed." % entry.get("name", entry["dataset_id"]))

@@ -16,8 +16,8 @@ positions is a softmax that favours the distance its block reads (sharper for hi
 tokens the model has seen often as a context.
 
 External sessions (no weights the stand-in can run): the model is a cache model, an n-gram of
-order 3 counted from the text it is given, over the linked folder's tokenizer vocabulary
-(tokenizer.json "model.vocab") or over bytes; layers and heads come from its config.json.
+order 3 counted from the text it is given, over the vocabulary external.load read from the
+linked folder (models._Vocabulary); layers and heads come from its config.json.
 External brain recordings are JSON files <store_root>/<recording_id>.json.
 """
 

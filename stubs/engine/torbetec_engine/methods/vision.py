@@ -45,6 +45,8 @@ import zipfile
 import zlib
 
 from ..core import EngineError, job, method, param
+from . import _tok
+from .models import _sha256_file
 
 # ----------------------------------------------------------------------------- palette, captions
 
@@ -571,9 +573,7 @@ def recording_of(plan, model, grid, evaluation=None):
 
 def write_json(path, value):
     os.makedirs(os.path.dirname(path), exist_ok=True)
-    with open(path + ".tmp", "w", encoding="utf-8") as f:
-        json.dump(value, f, ensure_ascii=False)
-    os.replace(path + ".tmp", path)
+    _tok.write_json(path, value)
 
 
 def run_generate(plan):
@@ -861,11 +861,7 @@ def download_files(entry, folder, report, cancelled=lambda: False):
                     report(downloaded_bytes=done + have, total_bytes=total, file=f["name"])
         except OSError as e:
             raise EngineError("download_failed", "Downloading %s failed: %s" % (f["name"], e))
-        digest = hashlib.sha256()
-        with open(part, "rb") as data:
-            for block in iter(lambda: data.read(1 << 20), b""):
-                digest.update(block)
-        if have != f["size_bytes"] or digest.hexdigest() != f["sha256"]:
+        if have != f["size_bytes"] or _sha256_file(part) != f["sha256"]:
             os.remove(part)
             raise EngineError("download_corrupt", "%s does not match its pinned size and hash." % f["name"])
         os.replace(part, target)
