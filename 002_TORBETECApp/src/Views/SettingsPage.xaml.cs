@@ -104,7 +104,7 @@ public sealed partial class SettingsPage : Page
         CpuInferenceSwitch.IsEnabled = false;
         try { await _engine.SelectInferenceProfileAsync(CpuInferenceSwitch.IsOn, CancellationToken.None); }
         catch (Exception exception) when (exception is EngineStartException or EngineGoneException or EngineCallException
-            or InvalidOperationException or IOException)
+            or InvalidOperationException or IOException or InvalidDataException)
         {
             DemoStatus.Text = exception.Message;
         }

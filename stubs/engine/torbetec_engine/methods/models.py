@@ -16,7 +16,7 @@ really checks the linked files (size, and the SHA-256 of small files and of safe
 headers), reads config.json and the safetensors headers, and holds the session in _state.py.
 Generation then samples from something computed from the files, kept small: the next-token
 scores are dot products between the last token's row of the embedding matrix
-(model.embed_tokens.weight) and the output rows (lm_head.weight, or the embedding when tied),
+(model.embed_tokens.weight), plus the mean of the whole context's rows, and the output rows (lm_head.weight, or the embedding when tied),
 over at most MAX_CANDIDATES tokens and the first MAX_DIMS components of each row. Tokens come
 from the folder's tokenizer.json vocabulary (greedy longest match; "Ġ"/"Ċ"/"▁" read as space,
 newline, space) or, without one, from bytes. Chat prompts are rendered as "role: content"
@@ -482,6 +482,9 @@ def _distribution(weights, context_ids, rng_ids):
     inputs, outputs = weights["inputs"], weights["outputs"]
     last = context_ids[-1] if context_ids else 0
     h = inputs.row(last % inputs.rows)
+    if context_ids:  # the whole context weighs in: the mean of its rows is added to the last token's
+        rows = [inputs.row(i % inputs.rows) for i in context_ids]
+        h = [a + sum(column) / len(rows) for a, column in zip(h, zip(*rows))]
     if outputs.rows <= MAX_CANDIDATES:
         candidates = list(range(outputs.rows))
     else:

@@ -1,8 +1,9 @@
 """Stand-in engine methods for sampling and chat (the real engine runs a GPT in PyTorch; it is not
 in this repository): sample.model, sample.next, sample.generate (a job), sample.score,
 sample.unload, chat.prompt and chat.turn (a job). The model is the checkpoint's count-based n-gram
-model (_ngram.py, written by the run jobs in runs.py), so every probability here is the one that
-model really gives, and a seed makes a generation repeatable.
+model (_ngram.py, written by the run jobs in runs.py); for the next token after a prompt the prompt's
+own tokens weigh in too (_next), so a reply depends on the whole prompt, not only on the n-gram's
+few last tokens. A seed makes a generation repeatable.
 
 Sampling options (SamplingOptions, snake_case; a null the app leaves out means off):
     max_new_tokens, temperature (0 = greedy), top_k, top_p, min_p, seed, stop [], stop_at_eot
@@ -25,6 +26,7 @@ from . import _ngram, _state, _tok
 from .runs import DEVICE, _need_dir, _render, _template, parameter_count
 
 ALTERNATIVES = 12
+PROMPT_WEIGHT = 0.25
 
 _lock = threading.Lock()
 _loaded = {}
@@ -145,6 +147,18 @@ def _context(model, ids):
     return ids[-(model.ngram.order - 1):] if model.ngram.order > 1 else []
 
 
+def _next(model, prompt, context):
+    """Next-token probabilities after `context`: the n-gram's, with the prompt's own tokens (unk
+    aside) weighing in (PROMPT_WEIGHT spread over them), so what follows depends on the whole prompt."""
+    probs = model.ngram.distribution(_context(model, context))
+    prompt = [i for i in prompt if 0 <= i < len(probs) and i != model.tokenizer.unk_id]
+    if prompt:
+        probs = [p * (1 - PROMPT_WEIGHT) for p in probs]
+        for i in prompt:
+            probs[i] += PROMPT_WEIGHT / len(prompt)
+    return probs
+
+
 def _generate(model, ids, options, alternatives, ctx, stops):
     """Draws tokens after `ids` until a stop; streams run.sample {text, token_id, probability}.
     Returns (tokens, text, stop_reason, stop_sequence, seconds)."""
@@ -157,7 +171,7 @@ def _generate(model, ids, options, alternatives, ctx, stops):
         if ctx.cancelled:
             stop_reason = "cancelled"
             break
-        probs = model.ngram.distribution(_context(model, context))
+        probs = _next(model, ids, context)
         sampled = _filter(probs, options)
         token_id = rng.choices(range(len(sampled)), weights=sampled)[0]
         if token_id == eot:
@@ -197,7 +211,7 @@ def sample_next(params):
     n = param(params, "n", int, 12)
     options = _options(params)
     ids = model.tokenizer.encode(prompt)
-    probs = model.ngram.distribution(_context(model, ids))
+    probs = _next(model, ids, ids)
     sampled = _filter(probs, options)
     candidates = _top(model, probs, sampled, n)
     return {"prompt_tokens": len(ids),
@@ -234,6 +248,8 @@ def sample_score(params):
     ids = model.tokenizer.encode(param(params, "text", str))
     truncated = len(ids) > model.block_size
     ids = ids[:model.block_size]
+    if len(ids) < 2:
+        raise EngineError("too_short", "Scoring needs at least two tokens; the text has %d." % len(ids))
     tokens, total = [], 0.0
     for i, token_id in enumerate(ids):
         row = {"token_id": token_id, "text": model.tokenizer.piece(token_id)}
