@@ -46,6 +46,31 @@ public sealed class VisionServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task DownloadsACatalogueModelInstallsItsRuntimeAndPaintsAPrompt()
+    {
+        await using var host = new AppHost();
+        var vision = await ReadyAsync(host);
+        Lock(VisionRuntimeLock.FileName(VisionRuntimeProfile.Generation), "diffusers==0.35.1");
+        await vision.RefreshCatalogAsync(CancellationToken.None);
+        await vision.DownloadModelAsync(Assert.Single(vision.Catalog), true, true, null, _ => { }, CancellationToken.None);
+        await vision.InstallRuntimeAsync(null, CancellationToken.None, VisionRuntimeProfile.Generation);
+        var model = Assert.Single(vision.Catalog);
+        var request = new VisionRunRequest(model, "", model.Name, vision.Devices()[0], "red circle top left", 3, 20, 7.5, 64);
+
+        var files = await host.Get<VisionRunCoordinator>().RunAsync([request], _ => Task.FromResult(true), null,
+            CancellationToken.None);
+
+        Assert.True(model.Downloaded && vision.IsReady(model));
+        using var recording = JsonDocument.Parse(File.ReadAllText(Assert.Single(files!)));
+        var png = Convert.FromBase64String(recording.RootElement.GetProperty("final_image").GetString()!
+            ["data:image/png;base64,".Length..]);
+        // The PNG header's width and height: the size asked for.
+        Assert.Equal([0, 0, 0, 64, 0, 0, 0, 64], png[16..24]);
+        Assert.Equal(["red", "circle", "top", "left"], recording.RootElement.GetProperty("known_tokens").EnumerateArray()
+            .Select(t => t.GetString()));
+    }
+
+    [Fact]
     public async Task CaptionsAPickedPictureFromItsShapesAndColours()
     {
         await using var host = new AppHost();

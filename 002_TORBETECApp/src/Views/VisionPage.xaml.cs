@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TORBETEC.App.Localisation;
 using TORBETEC.App.Services;
+using TORBETEC.Bootstrap.Provisioning;
 using TORBETEC.Core.Localisation;
 using TORBETEC.Core.Models;
 using TORBETEC.Core.Vision;
@@ -129,6 +130,28 @@ public sealed partial class VisionPage : Page
 
     void OnStop(object sender, RoutedEventArgs e) => _active?.Cancel();
 
+    /// <summary>Installs the image runtime a catalogue model runs on, once asked; true when it is there.</summary>
+    async Task<bool> EnsureGenerationRuntimeAsync()
+    {
+        if (_vision.HasGenerationRuntime) return true;
+        var dialog = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = Strings["Vision.ReviewPlan"],
+            Content = new TextBlock { Text = Strings["Vision.InstallRuntime"], TextWrapping = TextWrapping.Wrap },
+            PrimaryButtonText = Strings["Vision.ConfirmRun"],
+            CloseButtonText = Strings["Vision.CancelRun"],
+            DefaultButton = ContentDialogButton.Close
+        };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return false;
+        await Run(async ct =>
+        {
+            await _vision.InstallRuntimeAsync(null, ct, VisionRuntimeProfile.Generation);
+            StatusText.Text = Strings["Vision.RuntimeReady"];
+        });
+        return _vision.HasGenerationRuntime;
+    }
+
     async void OnRefresh(object sender, RoutedEventArgs e) => await RefreshAsync();
 
     async void OnAddImages(object sender, RoutedEventArgs e)
@@ -216,6 +239,7 @@ public sealed partial class VisionPage : Page
                 Progress.Value = progress.GetProperty("downloaded_bytes").GetInt64();
             }), ct));
         await RefreshAsync();
+        if (_vision.Catalog.Any(m => m.ModelId == model.ModelId && m.Downloaded)) await EnsureGenerationRuntimeAsync();
     }
 
     async void OnRun(object sender, RoutedEventArgs e)
@@ -230,6 +254,7 @@ public sealed partial class VisionPage : Page
             ShowError(new InvalidOperationException(Strings["Vision.Device"]));
             return;
         }
+        if (model.Catalog is not null && !await EnsureGenerationRuntimeAsync()) return;
         IReadOnlyList<string>? files = null;
         await Run(async ct =>
         {

@@ -3,6 +3,9 @@ worker runs diffusers/PyTorch pipelines in the vision runtime and is not in this
 Python 3 standard library only.
 
 Engine methods: vision.catalog_list {root} and the job vision.catalog_download {model_id, root}.
+The catalogues (vision_catalog.json, caption_catalog.json in ../catalog/) list the stand-in's own
+tiny image model and captioner, whose files lie beside them in <folder_name>/ and are copied from
+there (an entry without them is fetched from its pinned revision); a relative card_url names a file there.
 
 Worker: VisionService runs `python -m torbetec_engine.methods.vision <operation> <request json>`
 in the engine root. Every output line on stdout is one JSON object: {"progress": {...}} while
@@ -20,7 +23,9 @@ working, then {"result": ...}; a failure writes {"error": {"code", "message"}} a
                         generate: samples the image cell row by row -> {path: recording}
     catalog-plan {model, folder, device, prompt, seed, steps, width, height, latent_channels,
                   guidance, recording}                                           -> plan
-    catalog-run {plan}                           fails: no diffusion pipeline in the stand-in
+    catalog-run {plan}   no diffusion pipeline: the downloaded model file is a counting image model
+                         (as shapes-run trains) that paints the plan's prompt with its seed at its
+                         size (width) -> {path: recording}
     caption {image, language}                    finds the palette shapes in a PNG -> {caption, objects}
     caption-train {images: [{path, caption}], steps, seed}
                                                  three count-based captioners (arms), validation
@@ -33,12 +38,14 @@ import hashlib
 import json
 import math
 import os
+import pathlib
 import random
 import re
 import shutil
 import struct
 import sys
 import time
+import urllib.parse
 import urllib.request
 import uuid
 import zipfile
@@ -658,6 +665,8 @@ def catalog_plan(request):
     measured = (model.get("measurement") or {}).get("vram_bytes")
     return sealed({
         "version": 1, "operation": "catalog-generate", "model_id": model["model_id"], "folder": folder,
+        "checkpoint": os.path.join(folder, model["files"][0]["name"]), "tokens": tokens(request["prompt"]),
+        "temperature": 1.0, "size": int(request["width"]),
         "revision": model.get("revision", ""), "device": request["device"], "prompt": request["prompt"],
         "seed": int(request["seed"]), "steps": int(request["steps"]), "width": int(request["width"]),
         "height": int(request["height"]), "latent_channels": int(request["latent_channels"]),
@@ -668,8 +677,7 @@ def catalog_plan(request):
 
 def catalog_run(request):
     check_seal(request["plan"])
-    raise EngineError("VISION_PIPELINE_MISSING",
-                      "The stand-in vision worker has no diffusion pipeline to run catalogue models.")
+    return run_generate(request["plan"])
 
 
 # ----------------------------------------------------------------------------- captions
@@ -804,12 +812,18 @@ def caption_train(request):
 
 # ----------------------------------------------------------------------------- downloads
 
+CATALOG = os.path.join(os.path.dirname(os.path.dirname(os.path.abspath(__file__))), "catalog")
+
+
 def _catalogue(name):
-    path = os.path.join(os.path.dirname(os.path.abspath(__file__)), name)
+    path = os.path.join(CATALOG, name)
     if not os.path.isfile(path):
         return None
     with open(path, encoding="utf-8") as f:
-        return json.load(f)
+        catalogue = json.load(f)
+    for entry in catalogue.get("models", []) + catalogue.get("entries", []):
+        entry["card_url"] = urllib.parse.urljoin(pathlib.Path(path).as_uri(), entry.get("card_url", ""))
+    return catalogue
 
 
 def _local_state(entry, root):
@@ -848,8 +862,14 @@ def download_files(entry, folder, report, cancelled=lambda: False):
         have = os.path.getsize(part) if os.path.isfile(part) else 0
         url = "https://huggingface.co/%s/resolve/%s/%s" % (entry["repo"], entry["revision"], f["name"])
         request = urllib.request.Request(url, headers={"Range": "bytes=%d-" % have} if have else {})
+        local = os.path.join(CATALOG, entry.get("folder_name") or "", f["name"])
         try:
-            with urllib.request.urlopen(request, timeout=60) as response, open(part, "ab" if have else "wb") as out:
+            if os.path.isfile(local):
+                response = open(local, "rb")
+                response.seek(have)
+            else:
+                response = urllib.request.urlopen(request, timeout=60)
+            with response, open(part, "ab" if have else "wb") as out:
                 while True:
                     if cancelled():
                         return False
