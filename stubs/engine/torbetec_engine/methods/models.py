@@ -16,9 +16,9 @@ really checks the linked files (size, and the SHA-256 of small files and of safe
 headers), reads config.json and the safetensors headers, and holds the session in _state.py.
 Generation then samples from something computed from the files, kept small: the next-token
 scores are dot products between the last token's row of the embedding matrix
-(model.embed_tokens.weight), plus the mean of the whole context's rows, and the output rows (lm_head.weight, or the embedding when tied),
-over at most MAX_CANDIDATES tokens and the first MAX_DIMS components of each row. Tokens come
-from the folder's tokenizer.json vocabulary (greedy longest match; "Ġ"/"Ċ"/"▁" read as space,
+(model.embed_tokens.weight), plus the mean of the whole context's rows, and the output rows
+(lm_head.weight, or the embedding when tied), over at most MAX_CANDIDATES tokens and the first
+MAX_DIMS components of each row. Tokens come from the folder's tokenizer.json vocabulary (greedy longest match; "Ġ"/"Ċ"/"▁" read as space,
 newline, space) or, without one, from bytes. Chat prompts are rendered as "role: content"
 lines; a Jinja chat template is not run.
 
