@@ -19,8 +19,8 @@ scores are dot products between the last token's row of the embedding matrix
 (model.embed_tokens.weight), plus the mean of the whole context's rows, and the output rows
 (lm_head.weight, or the embedding when tied), over at most MAX_CANDIDATES tokens and the first
 MAX_DIMS components of each row. Tokens come from the folder's tokenizer.json vocabulary (greedy
-longest match; "Ġ"/"Ċ"/"▁" read as space, newline, space) or, without one, from bytes. Chat prompts are rendered as "role: content"
-lines; a Jinja chat template is not run.
+longest match; "Ġ"/"Ċ"/"▁" read as space, newline, space) or, without one, from bytes. Chat
+prompts are rendered as "role: content" lines; a Jinja chat template is not run.
 
 The catalogue (external.catalog_list/catalog_download) is built in and needs no network: two
 tiny models (a Llama and a Qwen2 layout, random float32 weights from a fixed seed) that the
