@@ -311,7 +311,12 @@ public sealed class ChapterRenderer
             return entry;
         }
 
-        Hyperlink hyperlink = new() { NavigateUri = new Uri(link.Url) };
+        if (!Uri.TryCreate(link.Url, UriKind.Absolute, out Uri? target))
+        {
+            return new Run { Text = link.Text };
+        }
+
+        Hyperlink hyperlink = new() { NavigateUri = target };
         hyperlink.Inlines.Add(new Run { Text = link.Text });
         return hyperlink;
     }
