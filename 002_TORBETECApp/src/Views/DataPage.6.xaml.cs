@@ -114,7 +114,7 @@ public sealed partial class DataPage : Page
             FilesStatus.Text = _strings.Format("Data.Files.Summary", _files.Count, FormatBytes(bytes));
             ApplyBusy();
         }
-        catch (Exception ex) when (ex is EngineCallException or EngineGoneException)
+        catch (Exception ex) when (ex is EngineCallException or EngineGoneException or EngineStartException)
         {
             FilesStatus.Text = "Could not read those files: " + ex.Message;
             UpdateEmptyStates();
