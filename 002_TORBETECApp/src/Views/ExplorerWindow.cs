@@ -1396,8 +1396,11 @@ public sealed partial class ExplorerWindow : Window
             {
                 // The id is not assigned yet, so Handle could not match the event. It is kept and
                 // replayed after StartJobAsync returns.
-                if (_generationJob is null) pending.Add(value);
-                else Handle(value);
+                lock (pending)
+                {
+                    if (_generationJob is null) pending.Add(value);
+                    else Handle(value);
+                }
             }
         }
         // Resetting these before the job starts makes a cancel request that arrives during
@@ -1411,10 +1414,14 @@ public sealed partial class ExplorerWindow : Window
             // CancellationToken.None keeps the start call from being abandoned halfway, which
             // could leave a job running whose id is never known. Window closing is handled by the
             // wait below.
-            _generationJob = await _engine.StartJobAsync(
+            var started = await _engine.StartJobAsync(
                 jobMethod, parameters, CancellationToken.None, "trace");
-            foreach (var value in pending) Handle(value);
-            pending.Clear();
+            lock (pending)
+            {
+                _generationJob = started;
+                foreach (var value in pending) Handle(value);
+                pending.Clear();
+            }
             // A cancel request that arrived before the id existed could not be forwarded at that
             // time, so it is sent now unless the job has already finished.
             if (_generationCancelRequested && !completion.Task.IsCompleted)
