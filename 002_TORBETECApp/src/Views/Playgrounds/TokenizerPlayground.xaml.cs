@@ -93,6 +93,7 @@ public sealed partial class TokenizerPlayground : UserControl, IPlaygroundPanel
         // With nothing to encode, the chips and stats are cleared at once, with no delay.
         if (TokenizerBox.SelectedItem is not TokenizerInfo tokenizer || InputBox.Text.Length == 0)
         {
+            _pending?.Cancel();
             _chips.Clear();
             StatsText.Text = string.Empty;
             return;
