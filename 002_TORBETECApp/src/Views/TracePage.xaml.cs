@@ -63,6 +63,7 @@ public sealed partial class TracePage : Page
 
 	private TraceScaling _scaling;
 	private bool _ready;
+	private int _predictionRequest;
 
 	public TracePage()
 	{
@@ -699,6 +700,7 @@ public sealed partial class TracePage : Page
 
 	private async Task ShowPredictionAsync(bool unfiltered)
 	{
+		int request = ++_predictionRequest;
 		_candidates.Clear();
 		try
 		{
@@ -713,7 +715,7 @@ public sealed partial class TracePage : Page
 
 			// Asks for 20 candidates. A null result leaves the list cleared.
 			TraceSampling? sampling = await _trace.SampleAsync(options, 20, snapshot.SnapshotId);
-			if (sampling == null)
+			if (sampling == null || request != _predictionRequest)
 				return;
 
 			foreach (TraceCandidate candidate in sampling.Candidates)
