@@ -96,7 +96,8 @@ public sealed class AnswerComparisonStore
             // Each file is fully read and validated. Newest comes first, and a missing side shows
             // "—".
             return Directory.EnumerateFiles(Folder, "*.json", SearchOption.TopDirectoryOnly)
-                .Select(path => Read(Path.GetFileNameWithoutExtension(path)))
+                .Select(path => TryRead(Path.GetFileNameWithoutExtension(path)))
+                .OfType<AnswerComparisonDocument>()
                 .OrderByDescending(item => item.CreatedUtc)
                 .Select(item => new AnswerComparisonSummary(
                     item.Id, item.CreatedUtc, item.Mode, item.Status,
@@ -104,6 +105,12 @@ public sealed class AnswerComparisonStore
                     item.Results.ElementAtOrDefault(1)?.Model.Name ?? "—"))
                 .ToArray();
         }
+    }
+
+    private AnswerComparisonDocument? TryRead(string id)
+    {
+        try { return Read(id); }
+        catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException) { return null; }
     }
 
     private static void Validate(AnswerComparisonDocument value, bool allowMissingIdentity = false)

@@ -33,6 +33,7 @@ public class AnswerComparisonStoreTests
 
         var older = store.Save(Document(Result("A", "base"), Result("B", "tuned")) with { CreatedUtc = DateTimeOffset.UtcNow.AddDays(-1) });
         var newer = store.Save(Document(Result("A", "only")) with { Status = "partial" });
+        File.WriteAllText(Path.Combine(temp.Path, "library", "comparisons", Guid.NewGuid().ToString("N") + ".json"), "{");
 
         Assert.Matches("^[0-9a-f]{32}$", newer.Id);
         Assert.NotEqual(default, newer.CreatedUtc);
