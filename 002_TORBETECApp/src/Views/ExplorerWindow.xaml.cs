@@ -1564,8 +1564,11 @@ public sealed class ExplorerWindow : Window
                 || value.Method is not ("job.completed" or "job.failed" or "job.cancelled")) return;
             // The engine can report a job's end before StartJobAsync has returned its ID. Terminal
             // events for this method are therefore held here and replayed once the ID is known.
-            if (_generationJob is null) pending.Add(value);
-            else Handle(value);
+            lock (pending)
+            {
+                if (_generationJob is null) pending.Add(value);
+                else Handle(value);
+            }
         }
 
         _generationActive = true;
@@ -1576,12 +1579,16 @@ public sealed class ExplorerWindow : Window
         {
             // Starting the job is not tied to window closing. Closing is observed by the waits
             // below, and the catch then cancels the started job.
-            _generationJob = await _engine.StartJobAsync(jobMethod, parameters,
+            var started = await _engine.StartJobAsync(jobMethod, parameters,
                 CancellationToken.None, "trace");
             // Handle filters the held events by the now-known job ID, so a terminal event from
             // another job of the same method is dropped here.
-            foreach (var value in pending) Handle(value);
-            pending.Clear();
+            lock (pending)
+            {
+                _generationJob = started;
+                foreach (var value in pending) Handle(value);
+                pending.Clear();
+            }
             // A cancel request that arrived while the ID was still unknown only set the flag. It
             // is carried out here, unless the job has already finished.
             if (_generationCancelRequested && !completion.Task.IsCompleted)
