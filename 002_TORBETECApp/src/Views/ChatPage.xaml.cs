@@ -779,6 +779,7 @@ public sealed partial class ChatPage : Page
         // for example right after a reply with an empty message box.
         if (turns.Count == 0 || turns[^1].IsAssistant)
         {
+            _promptDebounce?.Cancel();
             ShowTranscript(null, _strings["Chat.Transcript.AwaitingMessage"]);
             return;
         }
