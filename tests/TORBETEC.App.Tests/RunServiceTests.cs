@@ -116,7 +116,7 @@ public class RunServiceTests
         runs.SetSftSource([file]);
 
         var prepared = await Workspace.RunJobAsync(host, async () =>
-            (await runs.StartFineTuneDataAsync("chats", ws.Tokenizer.Directory, runs.SftSourceFiles, ws.Config.Model.BlockSize)).Directory);
+            (await runs.StartFineTuneDataAsync("chats", ws.Tokenizer.Directory, runs.SftSourceFiles, ws.Config.Model.BlockSize)).JobId);
         runs.SetPreparedSft(prepared.GetProperty("directory").GetString()!);
         var data = await runs.InspectFineTuneDataAsync(runs.PreparedSftDirectory!);
         var config = FineTune(ws, RunKind.Sft);
@@ -144,7 +144,7 @@ public class RunServiceTests
         runs.SetPreferenceSource([file]);
 
         var prepared = await Workspace.RunJobAsync(host, async () =>
-            (await runs.StartPreferenceDataAsync("preferences", ws.Tokenizer.Directory, runs.PreferenceSourceFiles, ws.Config.Model.BlockSize)).Directory);
+            (await runs.StartPreferenceDataAsync("preferences", ws.Tokenizer.Directory, runs.PreferenceSourceFiles, ws.Config.Model.BlockSize)).JobId);
         runs.SetPreparedPreference(prepared.GetProperty("directory").GetString()!);
         var data = await runs.InspectPreferenceDataAsync(runs.PreparedPreferenceDirectory!);
         var config = FineTune(ws, RunKind.Dpo);

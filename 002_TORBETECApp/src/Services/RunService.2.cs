@@ -373,7 +373,7 @@ public sealed class RunService
     /// engine renders them with the given chat template and keeps
     /// <paramref name="validationFraction"/> of them for evaluation.
     /// </summary>
-    public async Task<(string Directory, string Name)> StartFineTuneDataAsync(string name,
+    public async Task<(string JobId, string Name)> StartFineTuneDataAsync(string name,
         string tokenizerDirectory, IReadOnlyList<string> files, int blockSize,
         double validationFraction = 0.05, ChatTemplate? template = null,
         CancellationToken cancellationToken = default)
@@ -387,8 +387,7 @@ public sealed class RunService
             new { directory = target, name = displayName, sources = files,
                   tokenizer = tokenizerDirectory, blockSize, validationFraction,
                   template }, cancellationToken).ConfigureAwait(false);
-        // This returns whatever the engine gave back as the job result, which is not necessarily
-        // the same as target.
+        // This returns the engine's job id; the prepared data lands in target.
         return (result, displayName);
     }
     public Task<SftDatasetInfo?> InspectFineTuneDataAsync(string directory,
@@ -483,7 +482,7 @@ public sealed class RunService
     /// Prepares a preference set from chosen/rejected records, in a new
     /// time-stamped folder under <see cref="PreferenceFolder"/>.
     /// </summary>
-    public async Task<(string Directory, string Name)> StartPreferenceDataAsync(string name,
+    public async Task<(string JobId, string Name)> StartPreferenceDataAsync(string name,
         string tokenizerDirectory, IReadOnlyList<string> files, int blockSize,
         double validationFraction = 0.05,
         CancellationToken cancellationToken = default)

@@ -378,7 +378,7 @@ public sealed class RunService
     /// <summary>Start the prepare job for a conversation-source file list.
     /// This only prepares the data; StartFineTuneAsync runs the stage
     /// itself.</summary>
-    public async Task<(string Directory, string DisplayName)> StartFineTuneDataAsync(
+    public async Task<(string JobId, string DisplayName)> StartFineTuneDataAsync(
         string name, string tokenizerDirectory, IReadOnlyList<string> files, int blockSize,
         double validationFraction = 0.05, ChatTemplate? template = null,
         CancellationToken cancellationToken = default)
@@ -449,7 +449,7 @@ public sealed class RunService
     /// <summary>The DPO and ORPO passes' shared prepared-data folder.</summary>
     public string PreferenceFolder => Path.Combine(paths.Datasets, "preferences");
 
-    public async Task<(string Directory, string DisplayName)> StartPreferenceDataAsync(
+    public async Task<(string JobId, string DisplayName)> StartPreferenceDataAsync(
         string name, string tokenizerDirectory, IReadOnlyList<string> files, int blockSize,
         double validationFraction = 0.05, CancellationToken cancellationToken = default)
     {

@@ -4,7 +4,7 @@ using TORBETEC.Core.Runs;
 namespace TORBETEC.Core.Sampling;
 
 /// <summary>
-/// Honest lineage-plus-state identification of the checkpoint a prediction came from (task 17) -
+/// Honest lineage-plus-state identification of the checkpoint a prediction came from -
 /// the one shape every model-state caption surface reads, so "which model is this?" has one
 /// answer everywhere, not three independently-derived ones. Deliberately does not pretend a
 /// differently-trained checkpoint is "the same model": a run id, a save step, an architecture,
