@@ -321,15 +321,15 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
                     return;
                 }
 
-                var prepared2 = prepared.Contact;
+                var contact = prepared.Contact;
                 var rel = prepared.AnchorRelativeBounds;
                 var exact = prepared.IdealWindowBounds;
                 var origin = prepared.IdealOrigin;
                 PlaceLog(
                     $"[Place V3] TRY {candidate.Stage} {candidate.Pose} at={candidate.ContactKind} " +
-                    $"track={prepared2.Track} rightHand={prepared2.RightHand} time={prepared2.Time:0.000} " +
+                    $"track={contact.Track} rightHand={contact.RightHand} time={contact.Time:0.000} " +
                     $"target=({candidate.Target.X:0.###},{candidate.Target.Y:0.###}) " +
-                    $"anchorLocal=({prepared2.LocalTip.X:0.###},{prepared2.LocalTip.Y:0.###}) " +
+                    $"anchorLocal=({contact.LocalTip.X:0.###},{contact.LocalTip.Y:0.###}) " +
                     $"anchorOffsetsLTRB=[{rel.Left:0.###},{rel.Top:0.###} .. {rel.Right:0.###},{rel.Bottom:0.###}] " +
                     $"idealRectLTRB=[{exact.Left:0.###},{exact.Top:0.###} .. {exact.Right:0.###},{exact.Bottom:0.###}] " +
                     $"idealOrigin=({origin.X:0.###},{origin.Y:0.###}) " +
