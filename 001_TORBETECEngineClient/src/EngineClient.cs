@@ -280,8 +280,7 @@ public sealed class EngineClient : IAsyncDisposable
         var pending = Jobs.Starting(method, ownerTag);
         if (pending is null)
         {
-            var current = Jobs.Current;
-            throw new EngineCallException(method, new EngineError("busy", $"The engine is busy: {current?.Label ?? "another job"} is under way."));
+            throw new EngineCallException(method, new EngineError("busy", $"The engine is busy: {Jobs.Current?.Label ?? "another job"} is under way."));
         }
 
         string jobId;

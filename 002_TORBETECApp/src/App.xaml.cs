@@ -92,24 +92,24 @@ public partial class App : Application
         services.AddSingleton<WikiModeService>();
         services.AddSingleton<Views.Playgrounds.PlaygroundHost>();
 
-        // E4: Data / Run / SFT editors
+        // Data / Run / SFT editors
         services.AddSingleton<DataService>();
         services.AddSingleton<RunService>();
         services.AddSingleton<SftEditorService>();
         services.AddSingleton<DpoEditorService>();
         services.AddSingleton<SampleService>();
 
-        // E5: Trace, Explorer, Vision
+        // Trace, Explorer, Vision
         services.AddSingleton<TraceService>();
         services.AddSingleton<ExplorerWindowService>();
         services.AddSingleton<VisionService>();
         services.AddSingleton<VisionRunCoordinator>();
 
-        // E6: GPU status, session chat
+        // GPU status, session chat
         services.AddSingleton<GpuStatusService>();
         services.AddSingleton<ChatService>();
 
-        // E7: Library, onboarding and guide
+        // Library, onboarding and guide
         services.AddSingleton<LibraryService>();
         services.AddSingleton<OnboardingService>();
         services.AddSingleton<ToerkenGuideService>();

@@ -330,9 +330,9 @@ public sealed partial class MainWindow : Window
     {
         // When the variable is "1", the check that the plan's next step belongs to the current
         // page is skipped, so a suggestion is shown on any page that has one.
-        var verifyPageRule = Environment.GetEnvironmentVariable("TORBETEC_VERIFY_WORKFLOW_MATRIX") == "1";
+        var verifyWorkflowMatrix = Environment.GetEnvironmentVariable("TORBETEC_VERIFY_WORKFLOW_MATRIX") == "1";
         if (_navigation.CurrentTag is not { } page
-            || (!verifyPageRule && plan.Next is { } next && next.PageTag != page)
+            || (!verifyWorkflowMatrix && plan.Next is { } next && next.PageTag != page)
             || _workflow.Next(page) is not { } suggestion)
             return false;
         _guidedStep = null;
@@ -342,7 +342,7 @@ public sealed partial class MainWindow : Window
         GlobalToerkenTip.IsOpen = true;
         await _toerken.PointAtAsync(FindPaneItem(page) ?? (FrameworkElement)ToerkenNextStepButton,
             GlobalToerkenTip);
-        if (verifyPageRule)
+        if (verifyWorkflowMatrix)
             _log.Write(Microsoft.Extensions.Logging.LogLevel.Information,
                 $"Workflow matrix suggested '{suggestion.MessageKey}' for '{page}'"
                 + (suggestion.Field is null ? "." : $" at '{suggestion.Field}'."));
@@ -483,7 +483,7 @@ public sealed partial class MainWindow : Window
         // Unsubscribed at once so startup runs only on the first Loaded.
         RootGrid.Loaded -= OnRootLoaded;
         ApplyCaptionButtonColours();
-        HoldTheWindowOpen();
+        TrackMinimumWidth();
         // First-run setup replaces normal start navigation entirely.
         if (_theme.Settings.NeedsFirstRunSetup)
         {
@@ -502,7 +502,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Apply the minimum width and refresh it and the caption actions when the XamlRoot changes.</summary>
-    private void HoldTheWindowOpen()
+    private void TrackMinimumWidth()
     {
         ApplyMinimumWidth();
         if (RootGrid.XamlRoot is { } xamlRoot) xamlRoot.Changed += (_, _) =>
@@ -538,18 +538,18 @@ public sealed partial class MainWindow : Window
             // Actions sit on the right whenever the system buttons occupy the right (a nonzero
             // right inset), and also when neither inset is reported. They only move left when the
             // right inset is zero and the left inset is positive, as in a right-to-left layout.
-            var align = rightInset > 0 || leftInset <= 0;
+            var alignRight = rightInset > 0 || leftInset <= 0;
             // A correction measured for one side does not apply to the other, so reset it when the side changes.
-            if (_captionCorrectionForRight != align)
+            if (_captionCorrectionForRight != alignRight)
             {
-                _captionCorrectionForRight = align;
+                _captionCorrectionForRight = alignRight;
                 _captionInsetCorrection = 0;
             }
-            CaptionActions.HorizontalAlignment = align ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+            CaptionActions.HorizontalAlignment = alignRight ? HorizontalAlignment.Right : HorizontalAlignment.Left;
             // The correction is subtracted from the inset-plus-gap margin and the result is
             // clamped at zero, so a large accumulated correction can never produce a negative
             // margin.
-            CaptionActions.Margin = align
+            CaptionActions.Margin = alignRight
                 ? new Thickness(0, 0, Math.Max(0, rightInset + CaptionActionGap - _captionInsetCorrection), 0)
                 : new Thickness(Math.Max(0, leftInset + CaptionActionGap - _captionInsetCorrection), 0, 0, 0);
             CaptionHost.UpdateLayout();
@@ -561,12 +561,12 @@ public sealed partial class MainWindow : Window
             Rect ButtonBounds() => CaptionActions.TransformToVisual(null)
                 .TransformBounds(new Rect(0, 0, CaptionActions.ActualWidth, CaptionActions.ActualHeight));
             var measured = ButtonBounds();
-            var target = align ? client.Right - rightInset - CaptionActionGap
+            var target = alignRight ? client.Right - rightInset - CaptionActionGap
                 : client.Left + leftInset + CaptionActionGap;
             // The sign makes a positive error mean the panel sits too far from the system buttons
             // on either side. On the right: target 1000, measured right edge 997 gives +3, so the
             // margin shrinks by 3 on the next pass.
-            var error = align ? target - measured.Right : measured.Left - target;
+            var error = alignRight ? target - measured.Right : measured.Left - target;
             // Errors of 0.25 DIP or less count as converged. Errors of 32 DIP or more are treated
             // as a transient layout rather than drift and are not folded into the correction,
             // which keeps one bad measurement from throwing the panel far off.
@@ -607,9 +607,9 @@ public sealed partial class MainWindow : Window
                 && Environment.GetEnvironmentVariable("TORBETEC_VERIFY_TOERKEN_CAPTION_LAYOUT") == "1")
             {
                 _captionGeometryLogged = true;
-                var edge = align ? measured.Right : measured.Left;
-                var systemEdge = align ? client.Right - rightInset : client.Left + leftInset;
-                var padding = align ? systemEdge - edge : edge - systemEdge;
+                var edge = alignRight ? measured.Right : measured.Left;
+                var systemEdge = alignRight ? client.Right - rightInset : client.Left + leftInset;
+                var padding = alignRight ? systemEdge - edge : edge - systemEdge;
                 _log.Write(Microsoft.Extensions.Logging.LogLevel.Information,
                     $"Caption actions positioned with {padding:0.###} DIP padding to the system caption inset "
                     + $"and {Math.Abs(target - edge):0.###} DIP target error "
@@ -643,11 +643,11 @@ public sealed partial class MainWindow : Window
     private void ApplyCaptionButtonColours()
     {
         var titleBar = AppWindow.TitleBar;
-        var ink = RootGrid.ActualTheme == ElementTheme.Light;
-        var glyph = ink ? Color.FromArgb(255, 26, 26, 26) : Color.FromArgb(255, 234, 234, 234);
-        var inactive = ink ? Color.FromArgb(255, 153, 153, 153) : Color.FromArgb(255, 119, 119, 119);
-        var hover = ink ? Color.FromArgb(20, 0, 0, 0) : Color.FromArgb(20, 255, 255, 255);
-        var pressed = ink ? Color.FromArgb(10, 0, 0, 0) : Color.FromArgb(10, 255, 255, 255);
+        var isLightTheme = RootGrid.ActualTheme == ElementTheme.Light;
+        var glyph = isLightTheme ? Color.FromArgb(255, 26, 26, 26) : Color.FromArgb(255, 234, 234, 234);
+        var inactive = isLightTheme ? Color.FromArgb(255, 153, 153, 153) : Color.FromArgb(255, 119, 119, 119);
+        var hover = isLightTheme ? Color.FromArgb(20, 0, 0, 0) : Color.FromArgb(20, 255, 255, 255);
+        var pressed = isLightTheme ? Color.FromArgb(10, 0, 0, 0) : Color.FromArgb(10, 255, 255, 255);
         var clear = Color.FromArgb(0, 0, 0, 0);
         titleBar.ButtonBackgroundColor = clear;
         titleBar.ButtonInactiveBackgroundColor = clear;

@@ -35,7 +35,7 @@ public static class CpuInferenceProvisioner
             var env = PrivateRuntime.Variables(paths);
             // The destination is checked again just before creation, since links may have appeared
             // after the preview.
-            if (!File.Exists(python)) { CheckDestination(paths, preview.EnvironmentPath); var create = await ProcessRunner.RunAsync(uv.ExecutablePath, ["venv", preview.EnvironmentPath, "--python", "3.13"], engineRoot, env, progress, TimeSpan.FromMinutes(15), cancellationToken).ConfigureAwait(false); if (!create.Ok) throw new InvalidOperationException(create.Diagnostic()); }
+            if (!File.Exists(python)) { CheckDestination(paths, preview.EnvironmentPath); var create = await ProcessRunner.RunAsync(uv.ExecutablePath, ["venv", preview.EnvironmentPath, "--python", PackageIndexes.PythonVersion], engineRoot, env, progress, TimeSpan.FromMinutes(15), cancellationToken).ConfigureAwait(false); if (!create.Ok) throw new InvalidOperationException(create.Diagnostic()); }
             CheckDestination(paths, python);
             var marker = Path.Combine(preview.EnvironmentPath, "inference-ready.json");
             // A not-ready marker is written before installing, so a failed or cancelled run leaves

@@ -27,8 +27,7 @@ public sealed record SetupPreview(
     public static SetupPreview Create(string environmentPath, string lockPath)
     {
         var lockFile = RequirementsLock.Load(lockPath);
-        var check = lockFile.Validate();
-        if (!check.IsValid)
+        if (!lockFile.Validate().IsValid)
             throw new InvalidDataException("The package list is not fully pinned and hash-verifiable.");
 
         // The full path is resolved first so a relative environment path measures the volume it

@@ -111,7 +111,7 @@ public sealed class MascotOverlay : IDisposable
     {
         // A null duration means 1.6 seconds; zero is accepted, while negative, NaN and infinite
         // values throw.
-        var seconds = duration?.TotalSeconds ?? 1.6;
+        var seconds = duration?.TotalSeconds ?? Motion.PresenceMotion.DefaultDuration;
         if (!double.IsFinite(seconds) || seconds < 0)
             throw new ArgumentOutOfRangeException(nameof(duration));
         return seconds;

@@ -63,7 +63,7 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
     private float _holdTime;
 
     /// <summary>キャンバス中心。</summary>
-    private (double X, double Y) _anchor;
+    private (double X, double Y) _canvasCenter;
 
     /// <summary>指先の関節番号。-1 は未解決。</summary>
     private int _skinJointL = -1;
@@ -112,7 +112,7 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
         _activePlacement = null;
         _width = width;
         _height = height;
-        _anchor = (width / 2.0, height / 2.0);
+        _canvasCenter = (width / 2.0, height / 2.0);
 
         var sw = Stopwatch.StartNew();
         void Mark(string step) { _ = step; sw.Restart(); }
@@ -203,7 +203,7 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
         _activePlacement = null;
         // The target is the canvas center, so half the canvas size is subtracted to get the window
         // origin.
-        _mover.MoveTo(screenX - _anchor.X, screenY - _anchor.Y, seconds);
+        _mover.MoveTo(screenX - _canvasCenter.X, screenY - _canvasCenter.Y, seconds);
     }
 
     /// <summary>キャンバス中心を指定点へ即座に移す。</summary>
@@ -213,7 +213,7 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
         _pointing = false;
         _pointingLimits = null;
         _activePlacement = null;
-        _mover.Snap(screenX - _anchor.X, screenY - _anchor.Y);
+        _mover.Snap(screenX - _canvasCenter.X, screenY - _canvasCenter.Y);
     }
 
     public void PointAtRect(ScreenRect target, double seconds)
@@ -765,8 +765,8 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
         var result = SolvePlacement(target, work, avoid, avoidanceGap);
         var plan = result.Plan ?? throw new InvalidOperationException($"Cannot place mascot: {result.Failure}");
         LastPlacement = PublicPlacement(plan);
-        var presence = GetPresenceRig();
-        var selectedPose = presence.RestPose;
+        var rig = GetPresenceRig();
+        var selectedPose = rig.RestPose;
         if (pointAfterArrival)
         {
             // The probe instance is used so the live instance's pose stays untouched while the
@@ -791,7 +791,7 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
         _presenceFresh = true;
         _presenceOpacity = 0;
         _visible = true;
-        presence.Apply(PresenceKind.Enter, _presence.Frame, null, selectedPose);
+        rig.Apply(PresenceKind.Enter, _presence.Frame, null, selectedPose);
     }
 
     /// <summary>
@@ -822,13 +822,13 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
             completion.TrySetResult(true);
             return;
         }
-        var presence = GetPresenceRig();
+        var rig = GetPresenceRig();
         bool interrupting = _presence is not null;
         // The pose is cloned because LastUnscaledPose belongs to the rig and is rewritten on later
         // Apply calls.
-        var from = interrupting ? (PresenceRig.LocalPose[])presence.LastUnscaledPose.Clone() : presence.Capture();
-        float scale = interrupting ? presence.LastFrame.Scale : 1;
-        float yaw = interrupting ? presence.LastFrame.Yaw : 0;
+        var from = interrupting ? (PresenceRig.LocalPose[])rig.LastUnscaledPose.Clone() : rig.Capture();
+        float scale = interrupting ? rig.LastFrame.Scale : 1;
+        float yaw = interrupting ? rig.LastFrame.Yaw : 0;
         float opacity = interrupting ? _presenceOpacity : 1;
         // The interrupted values are read before CancelPresence, which clears the timeline and
         // resets opacity to 1.
@@ -846,7 +846,7 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
         // CancelPresence set opacity to 1, so the captured value is restored for the first frame
         // of the exit.
         _presenceOpacity = opacity;
-        presence.Apply(PresenceKind.Exit, _presence.Frame, from, null);
+        rig.Apply(PresenceKind.Exit, _presence.Frame, from, null);
     }
 
     private static void ValidatePresenceDuration(double seconds)
@@ -987,7 +987,7 @@ internal sealed class GlbFrameSource : IFrameSource, IDisposable
         foreach (var kind in new[] { PresenceKind.Enter, PresenceKind.Exit })
         for (int s = 0; s <= 48; s++)
         {
-            var frame = PresenceMotion.Sample(kind, s / 30.0, 1.6, 1, 0, 1);
+            var frame = PresenceMotion.Sample(kind, s / 30.0, PresenceMotion.DefaultDuration, 1, 0, 1);
             rig.Apply(kind, frame, null, null);
             foreach (var node in _placementProbe!.Armature.LogicalNodes)
             {
