@@ -3,18 +3,18 @@ using System.IO;
 
 namespace TORBETEC.Core;
 
-/// <summary>Where every tool is pointed while the app is running (CDC S44, rec-9, a).</summary>
+/// <summary>Where every tool is pointed while the app is running.</summary>
 /// <remarks>
 /// Every variable is set unconditionally, so a value inherited from the person's own shell can
 /// never redirect a cache, an installed Python or a tool's binary out of the managed root. What is
 /// private is the locations and the environment, not the network: name matching and the resolver
-/// probe stay online, as the measured offline failures require (CDC S47, rec-12).
+/// probe stay online, as the measured offline failures require.
 /// </remarks>
 public static class PrivateRuntime
 {
     /// <summary>The environment each child process starts from. Ambient PATH entries are still
     /// confined to managed locations by <see cref="PythonEnvironment.ExecutableExists"/>'s ancestry
-    /// check; these are the interpreter's own variables, which that check cannot police (CDC S48).
+    /// check; these are the interpreter's own variables, which that check cannot police.
     /// </summary>
     public static IReadOnlyDictionary<string, string> Variables(AppPaths paths)
     {
@@ -38,7 +38,7 @@ public static class PrivateRuntime
             ["UV_CACHE_DIR"] = Path.Combine(cache, "uv"),
             ["UV_PYTHON_NO_REGISTRY"] = "1",
             ["UV_PYTHON_INSTALL_DIR"] = Path.Combine(paths.Tools, "python"),
-            // Ignore any interpreter already on the machine (CDC repair S50, rec-5). uv prefers an
+            // Ignore any interpreter already on the machine. uv prefers an
             // installed interpreter by default, so without this a machine that already has Python
             // would quietly hand the work to the HOST's interpreter instead of this app's managed
             // one. `UV_NO_CONFIG` keeps a person's own config file from overriding that choice.

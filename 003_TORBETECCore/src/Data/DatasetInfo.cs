@@ -44,7 +44,7 @@ public sealed record DatasetInfo
     /// </summary>
     public string TokenizerId { get; init; } = "";
 
-    /// <summary>One of <c>uint16</c> / <c>uint32</c> (ADR 0001). Always the same on every platform.</summary>
+    /// <summary>One of <c>uint16</c> / <c>uint32</c>. Always the same on every platform.</summary>
     public string Dtype { get; init; } = "uint16";
 
     /// <summary>When tokenization finished, UTC, ISO-8601 (TORBETEC's <c>created_utc</c>).</summary>
@@ -91,7 +91,7 @@ public sealed record DatasetInfo
     /// <summary>
     /// Characters of included text per token. Context, not the ratio that matters, and not the
     /// ratio Svelak's <c>GB_PER_MILLION_TOKENS</c> names: that divides by one million tokens
-    /// <em>and by 2³⁰ bytes</em> (roughly 931, see Svelak EVAL §5.5), whereas this is plain
+    /// <em>and by 2³⁰ bytes</em> (roughly 931), whereas this is plain
     /// characters per token. Characters count codepoints, not bytes; at a couple of characters
     /// per token a codepoint is within a byte or two of everyday prose's bytes per character
     /// anyway, so this is a <i>good enough estimate</i>, and the shell says so where it shows it.

@@ -5,8 +5,7 @@ namespace TORBETEC.Core.Data;
 /// Svelak's <c>list_manifests</c> is the same shape: each directory <em>either</em> becomes a
 /// dataset entry (manifest valid) or a broken-entry note (shards inconsistent with it), never
 /// both and never silence. Listing is a console operation—a stray folder is the user's local
-/// mess to fix—while tokenizing, materializing and packing are production paths that refuse;
-/// that split is EVAL §2.5's decision.
+/// mess to fix—while tokenizing, materializing and packing are production paths that refuse.
 /// </remarks>
 public sealed record DatasetListing
 {

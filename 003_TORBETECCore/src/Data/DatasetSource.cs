@@ -56,7 +56,7 @@ public sealed record DatasetSource
     /// cause. Here SentencePiece's C# encoder collapses every refusal into one "this sentence
     /// could not be encoded" answer, so there is nothing more specific to map to. If the
     /// bundled model is ever replaced by one with a real pipeline, this should become the
-    /// variant split. See EVAL §2.3 and §4.3.
+    /// variant split.
     /// </remarks>
     public long SkippedRecords { get; init; }
 

@@ -15,9 +15,9 @@ public sealed record TokenizeResult
     /// <summary>
     /// Characters of included text per token (<c>characters included ÷ tokens</c>).
     /// Context, not a contract, and not Svelak's <c>GB_PER_MILLION_TOKENS</c> which
-    /// also divides by 2³⁰ bytes (EVAL §5.5). Characters are codepoints rather than bytes; at a
+    /// also divides by 2³⁰ bytes. Characters are codepoints rather than bytes; at a
     /// couple of characters per token that is a good estimate, not a
-    /// different number. Ratios in this ecosystem use bytes per token (ADR 0001), and the shell
+    /// different number. Ratios in this ecosystem use bytes per token, and the shell
     /// says so where it shows ratios; this one is labelled for what it is.
     /// </summary>
     public double CharactersPerToken { get; init; }

@@ -255,9 +255,8 @@ public static class ChapterParser
 		var anchor = Anchor(text);
 		if (explicitIndex >= 0 && text.EndsWith('}'))
 		{
-			var raw = text;
 			const int prefix = 3;
-			anchor = raw[(explicitIndex + prefix)..^1];
+			anchor = text[(explicitIndex + prefix)..^1];
 			text = text[..explicitIndex];
 
 			// The explicit anchor allows only ASCII letters, digits and '-'. It is still used when
@@ -325,9 +324,9 @@ public static class ChapterParser
 			return index + 1;
 		}
 
-		var space = opening.Split(' ', 2, StringSplitOptions.TrimEntries);
-		var name = space[0].ToLowerInvariant();
-		var rest = space.Length > 1 ? space[1] : string.Empty;
+		var parts = opening.Split(' ', 2, StringSplitOptions.TrimEntries);
+		var name = parts[0].ToLowerInvariant();
+		var rest = parts.Length > 1 ? parts[1] : string.Empty;
 
 		var end = FindDirectiveEnd(lines, index, to);
 		if (end < 0)

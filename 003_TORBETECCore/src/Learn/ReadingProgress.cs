@@ -98,11 +98,11 @@ public sealed record ReadingProgress
         // A blank fingerprint throws. A blank or one-letter language is stored under "en".
         ArgumentException.ThrowIfNullOrWhiteSpace(fingerprint);
         // A copy, so the record this came from keeps its own fingerprints.
-        var marks = new Dictionary<string, string>(ContentFingerprints, StringComparer.Ordinal)
+        var fingerprints = new Dictionary<string, string>(ContentFingerprints, StringComparer.Ordinal)
         {
             [NormalizeLanguage(language)] = fingerprint,
         };
-        return this with { ContentFingerprints = marks };
+        return this with { ContentFingerprints = fingerprints };
     }
 
     /// <summary>

@@ -19,9 +19,9 @@ public sealed class ExternalLinkStore
     /// reentrant, which lets List call History and Change call Get while the lock is already held.
     /// </summary>
     private static readonly object Gate = new();
-    private AppPaths p;
-    public ExternalLinkStore(AppPaths paths) => p = paths;
-    private string FilePath => Path.Combine(p.Root, "library", "external-links.jsonl");
+    private AppPaths _paths;
+    public ExternalLinkStore(AppPaths paths) => _paths = paths;
+    private string FilePath => Path.Combine(_paths.Root, "library", "external-links.jsonl");
 
     public IReadOnlyList<ExternalLinkEvent> History()
     {

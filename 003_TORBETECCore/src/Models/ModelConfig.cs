@@ -101,7 +101,7 @@ public sealed record ModelConfig
             $"Embedding width {NEmbd} is not divisible by {NHead} heads.");
         result.AddIf(BlockSize < 8, "block_size", "Context length must be at least 8 tokens.");
         result.AddIf(BlockSize > 8192, "block_size", "Context lengths above 8192 are not supported.");
-        result.AddIf(VocabSize < 8, "vocab_size", $"Vocabulary must cover at least {MinimumVocabSize} tokens.");
+        result.AddIf(VocabSize < MinimumVocabSize, "vocab_size", $"Vocabulary must cover at least {MinimumVocabSize} tokens.");
         result.AddIf(Dropout is < 0 or >= 1, "dropout", "Dropout must be in [0, 1).");
         return result;
     }

@@ -39,10 +39,10 @@ public sealed record ModelLibrary
     /// is ordered newest first.
     /// </summary>
     public static ModelLibrary Build(
-        IEnumerable<(CheckpointInfo Info, string ManifestPath)> trained,
+        IEnumerable<(CheckpointInfo Info, string Project)> trained,
         IEnumerable<ImportedModel>? imported = null)
     {
-        var entries = trained.Select(static pair => LibraryEntry.FromCheckpoint(pair.Info, pair.ManifestPath))
+        var entries = trained.Select(static pair => LibraryEntry.FromCheckpoint(pair.Info, pair.Project))
                              .Concat((imported ?? []).Select(LibraryEntry.FromImport))
                              .ToList();
 

@@ -18,7 +18,7 @@ public sealed record DpoLessonFile(
 			throw new InvalidDataException(nameof(Line));
 		using FileStream stream = File.OpenRead(path);
 		// Limit the file to 64 MiB before reading any of it.
-		if (stream.Length > 64L * 1024 * 1024)
+		if (stream.Length > DpoDocument.MaxBytes)
 			throw new InvalidDataException("FileSize");
 		using StreamReader reader = new(stream, new UTF8Encoding(false, true), true);
 		string? text = null;
@@ -31,7 +31,7 @@ public sealed record DpoLessonFile(
 
 	public static DpoLessonFile Parse(string path, int line, string text)
 	{
-		if (text.Length > 1024 * 1024)
+		if (text.Length > DpoDocument.MaxLine)
 			throw new InvalidDataException("LineSize");
 		DpoExample example = DpoExample.Parse(text);
 		// Each context message and each answer may be at most 8192 characters.

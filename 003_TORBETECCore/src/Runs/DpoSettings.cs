@@ -23,9 +23,8 @@ public sealed record DpoSettings
 			problems.Add("The loss must be sigmoid or hinge.");
 		if (ChosenWeight < 0)
 			problems.Add("The weight on the preferred answer cannot be negative.");
-		// The beta variable now holds the smoothing value, which must be in [0, 0.5).
-		beta = LabelSmoothing;
-		if (beta < 0 || beta >= 0.5)
+		// Label smoothing must be in [0, 0.5).
+		if (LabelSmoothing < 0 || LabelSmoothing >= 0.5)
 			problems.Add("Label smoothing must be at least 0 and below 0.5.");
 		return problems;
 	}

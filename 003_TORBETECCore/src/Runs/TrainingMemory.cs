@@ -14,8 +14,8 @@ public sealed record TrainingMemory(
         var model = config.Model;
         // Zero microbatch counts as 1. Microbatch 4 × context 64 = 256 tokens.
         var tokens = (double)Math.Max(1, config.Optimizer.MicroBatchSize) * model.BlockSize;
-        var precision = config.Optimizer.Precision == Precision.Float32 ? 4 : 2;
-        var activations = tokens * ((double)model.NLayer * model.NEmbd * 34 * precision +
+        var bytesPerValue = config.Optimizer.Precision == Precision.Float32 ? 4 : 2;
+        var activations = tokens * ((double)model.NLayer * model.NEmbd * 34 * bytesPerValue +
             model.VocabSize * 8d);
         if (config.Kind == RunKind.Dpo)
             activations = activations * 2 + tokens * model.VocabSize * 8;

@@ -47,14 +47,14 @@ public readonly record struct ContextUse(
     /// prompt alone as "P tokens" when the space is not known.
     /// </summary>
     public string Label => IsKnown
-        ? PromptPlusNeededDetail
+        ? PromptAgainstSpaceDetail
         : PromptTokens.ToString("N0", CultureInfo.InvariantCulture) + " tokens";
 
     /// <summary>
     /// Only the prompt against the space; the reply limit is not in this text. PromptTokens 1234
     /// and BlockSize 4096 give "1,234 of 4,096 tokens".
     /// </summary>
-    private string PromptPlusNeededDetail =>
+    private string PromptAgainstSpaceDetail =>
         PromptTokens.ToString("N0", CultureInfo.InvariantCulture) + " of "
         + BlockSize.ToString("N0", CultureInfo.InvariantCulture) + " tokens";
     /// <summary>

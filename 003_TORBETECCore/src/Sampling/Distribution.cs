@@ -24,7 +24,7 @@ public sealed record TokenCandidate
 
     /// <summary>
     /// Whether <see cref="Text"/> was cut off at <c>PredictionPanel</c>'s display cap, so its length
-    /// no longer predicts how many characters the appended text runs to (F-119).
+    /// no longer predicts how many characters the appended text runs to.
     /// </summary>
     public bool TextTruncated { get; init; }
 
@@ -42,12 +42,12 @@ public sealed record TokenCandidate
 
     /// <summary>
     /// The token's exact spelling in the model's own vocabulary alphabet - the raw bytes the
-    /// tokenizer holds for it, before any byte-fallback decoding kicks in (learning-mode.md §7,
-    /// C-04). Equal to <see cref="Text"/> whenever the token is ordinary UTF-8 text; differs for
+    /// tokenizer holds for it, before any byte-fallback decoding kicks in.
+    /// Equal to <see cref="Text"/> whenever the token is ordinary UTF-8 text; differs for
     /// the spliced halves of a single multi-byte rune, whose <see cref="Text"/> would otherwise be
     /// a U+FFFD that hides which byte of the rune this is. Empty, not <see langword="null"/>, when
-    /// every step of the tokenize chain could not supply the tokenizer alphabet (blanket C-04
-    /// sweep): the honest "we don't know" is an empty string, never a fabricated copy of
+    /// every step of the tokenize chain could not supply the tokenizer alphabet:
+    /// the honest "we don't know" is an empty string, never a fabricated copy of
     /// <see cref="Text"/>.
     /// </summary>
     public string Raw { get; init; } = string.Empty;
@@ -67,7 +67,7 @@ public sealed record TokenCandidate
     /// <see cref="Text"/> with the model's own spacing marks visible (a space rendered as
     /// <c>␣</c>, a newline as <c>↵</c>), so leading-space tokens read honestly. The remaining
     /// unfixable lie - a bare space separating two tokens, as many SentencePiece models emit it -
-    /// is knowingly accepted, see spec/risks.md R-43.
+    /// is knowingly accepted.
     /// </summary>
     [JsonIgnore]
     public string Display => Text switch
@@ -194,7 +194,7 @@ public sealed record NextTokenDistribution
 
     /// <summary>
     /// Honest lineage-plus-state identification of the checkpoint these candidates were predicted
-    /// from, surfaced underneath every prediction at any model state (T-INSTANCE-1, tasks 14/17).
+    /// from, surfaced underneath every prediction at any model state.
     /// </summary>
     public LoadedModelInfo Model { get; init; }
 

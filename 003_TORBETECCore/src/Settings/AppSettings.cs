@@ -5,7 +5,7 @@ using TORBETEC.Core.Localisation;
 
 namespace TORBETEC.Core.Settings;
 // The one menu the user controls — appearance, language, the bits of
-// behaviour they've opted into. [A1.2] Plain record so the whole thing
+// behaviour they've opted into. Plain record so the whole thing
 // serialises straight through the shared JSON file store.
 public sealed record AppSettings
 {
@@ -17,7 +17,7 @@ public sealed record AppSettings
     public AppLanguage Language { get; init; }
 
     /// <summary>
-    /// [A0.4] True until the operator completes (or explicitly skips)
+    /// True until the operator completes (or explicitly skips)
     /// the first-run pathway. Brand-new installs read this as <c>true</c>
     /// from the record's default initialiser; every prior user's saved
     /// blob deserialises with the missing field falling back to the same
@@ -27,7 +27,7 @@ public sealed record AppSettings
     public bool NeedsFirstRunSetup { get; init; } = true;
 
     /// <summary>
-    /// [A2.1a] The last Studio route the operator visited, so the next
+    /// The last Studio route the operator visited, so the next
     /// launch reopens the workbench they left rather than always
     /// landing on Home. A null or empty value means no preference (first
     /// run or after a settings reset) — the shell falls back to its home
@@ -72,7 +72,7 @@ public sealed record AppSettings
     public ReadingProgress Reading { get; init; } = new();
 
     /// <summary>
-    /// [A1.2] Versioned shell-settings schema, starting at 1. A legacy
+    /// Versioned shell-settings schema, starting at 1. A legacy
     /// settings file has no <c>schemaVersion</c> field — deserialisation
     /// falls back to this same <c>1</c> initialiser, so old files read as
     /// schema 1 rather than as an error, and omitted-because-default and

@@ -13,7 +13,7 @@ public sealed class SftDocument {
     public static SftDocument Empty()=>new(Array.Empty<SftExample>(),null);
     public static SftDocument FromFile(string path,IEnumerable<SftExample> rows)=>new(rows,path);
     internal static SftDocument FromRecovery(SftDocumentRecovery recovery){
-        if(recovery.SchemaVersion!=1||recovery.Rows==null||recovery.SavedBaseline==null||recovery.Rows.Count>100000||recovery.SavedBaseline.Count>100000)throw new InvalidDataException("Invalid SFT recovery draft.");
+        if(recovery.SchemaVersion!=1||recovery.Rows==null||recovery.SavedBaseline==null||recovery.Rows.Count>SftJsonlStore.MaxExamples||recovery.SavedBaseline.Count>SftJsonlStore.MaxExamples)throw new InvalidDataException("Invalid SFT recovery draft.");
         // The recovered baseline replaces the one built from Rows, so edits made before the
         // interruption still show as unsaved.
         var document=new SftDocument(recovery.Rows,recovery.FilePath){_savedBaseline=recovery.SavedBaseline.Select(r=>(r.Prompt,r.Answer)).ToList()};

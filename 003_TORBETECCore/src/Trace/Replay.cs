@@ -33,22 +33,22 @@ public static class BrainReplayFile
             var recording = root.GetProperty("recording");
             var anchor = recording.GetProperty("data");
             ValidateData(anchor);
-            if (root.TryGetProperty("views", out var versions))
+            if (root.TryGetProperty("views", out var views))
             {
                 // The cap of 256 matches the 256 possible heads, 0 to 255.
-                Require(versions.ValueKind == JsonValueKind.Array && versions.GetArrayLength() <= 256);
-                foreach (var version in versions.EnumerateArray())
+                Require(views.ValueKind == JsonValueKind.Array && views.GetArrayLength() <= 256);
+                foreach (var view in views.EnumerateArray())
                 {
-                    ValidateData(version);
+                    ValidateData(view);
                     // ValidateData has already guaranteed exactly two runs per view. A view must
                     // keep the anchor's id and, in both lanes, its prompt and round count.
-                    Require(Id(version) == Id(anchor));
+                    Require(Id(view) == Id(anchor));
                     for (var lane = 0; lane < 2; lane++)
                     {
                         var originalRun = anchor.GetProperty("runs")[lane];
-                        var versionRun = version.GetProperty("runs")[lane];
-                        Require(originalRun.GetProperty("prompt").GetString() == versionRun.GetProperty("prompt").GetString()
-                            && originalRun.GetProperty("rounds").GetArrayLength() == versionRun.GetProperty("rounds").GetArrayLength());
+                        var viewRun = view.GetProperty("runs")[lane];
+                        Require(originalRun.GetProperty("prompt").GetString() == viewRun.GetProperty("prompt").GetString()
+                            && originalRun.GetProperty("rounds").GetArrayLength() == viewRun.GetProperty("rounds").GetArrayLength());
                     }
                 }
             }

@@ -20,7 +20,7 @@ public sealed class WikiTermMatcher
     /// are acronyms.
     /// </summary>
     private void Add(string phrase,string topicId)
-    { MatchCollection collection=Words.Matches(phrase); if(collection.Count is 0 or>5) return; if(collection.Count==1&&collection[0].Length<4&&!IsAcronym(collection[0].Value)) return; string normalised=string.Join(' ',collection.Select(word=>Stem(word.Value))); if(!_aliases.TryGetValue(normalised,out List<Alias>? topics)) _aliases[normalised]=topics=[]; topics.Add(new(topicId,collection.Count==1&&IsAcronym(phrase))); _maxWords=Math.Max(_maxWords,collection.Count); }
+    { MatchCollection collection=Words.Matches(phrase); if(collection.Count is 0 or>5) return; if(collection.Count==1&&collection[0].Length<4&&!IsAcronym(collection[0].Value)) return; string normalised=string.Join(' ',collection.Select(word=>Stem(word.Value))); if(!_aliases.TryGetValue(normalised,out List<Alias>? aliases)) _aliases[normalised]=aliases=[]; aliases.Add(new(topicId,collection.Count==1&&IsAcronym(phrase))); _maxWords=Math.Max(_maxWords,collection.Count); }
     public IReadOnlyList<TermMatch> FindMatches(string text,string? key=null)
     {
         if(string.IsNullOrEmpty(text)||_aliases.Count==0)return Array.Empty<TermMatch>(); MatchCollection collection=Words.Matches(text); var found=new List<TermMatch>();
@@ -28,7 +28,7 @@ public sealed class WikiTermMatcher
             // Tries the longest span first. A phrase is skipped when the topics applying to the
             // key are not exactly one, or when only an acronym alias fits and the text is not all
             // upper case, so "api" misses "API".
-            for(int candidate=Math.Min(_maxWords,collection.Count-offset);candidate>0;candidate--){ if(!HasPhraseSeparators(text,collection,offset,candidate))continue; string phrase=string.Join(' ',Enumerable.Range(offset,candidate).Select(index=>Stem(collection[index].Value))); if(!_aliases.TryGetValue(phrase,out List<Alias>? topics))continue; string[] ids=topics.Select(alias=>alias.TopicId).Distinct(StringComparer.Ordinal).Where(id=>_topics[id].AppliesTo(key)).ToArray(); if(ids.Length!=1)continue; string id=ids[0]; int start=collection[offset].Index,end=collection[offset+candidate-1].Index+collection[offset+candidate-1].Length; string matchedText=text[start..end]; if(!topics.Any(alias=>alias.TopicId==id&&(!alias.CaseSensitive||matchedText==matchedText.ToUpperInvariant())))continue; match=new(start,end-start,matchedText,id); length=candidate;break; }
+            for(int candidate=Math.Min(_maxWords,collection.Count-offset);candidate>0;candidate--){ if(!HasPhraseSeparators(text,collection,offset,candidate))continue; string phrase=string.Join(' ',Enumerable.Range(offset,candidate).Select(index=>Stem(collection[index].Value))); if(!_aliases.TryGetValue(phrase,out List<Alias>? aliases))continue; string[] ids=aliases.Select(alias=>alias.TopicId).Distinct(StringComparer.Ordinal).Where(id=>_topics[id].AppliesTo(key)).ToArray(); if(ids.Length!=1)continue; string id=ids[0]; int start=collection[offset].Index,end=collection[offset+candidate-1].Index+collection[offset+candidate-1].Length; string matchedText=text[start..end]; if(!aliases.Any(alias=>alias.TopicId==id&&(!alias.CaseSensitive||matchedText==matchedText.ToUpperInvariant())))continue; match=new(start,end-start,matchedText,id); length=candidate;break; }
             // Jumps past a matched phrase so matches never overlap; otherwise it moves on one
             // word.
             if(match!=null)found.Add(match); offset+=length==0?1:length;
