@@ -463,7 +463,7 @@ public sealed class AnswerComparisonService
                     source,
                     messages,
                     options,
-                    12,
+                    ChatService.DefaultAlternatives,
                     CancellationToken.None,
                     "answer-comparison"),
                 ct);

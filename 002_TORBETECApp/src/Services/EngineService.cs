@@ -484,8 +484,7 @@ public sealed class EngineService
 
     private EngineCallException Busy(string method)
     {
-        var current = CurrentJob;
-        return new EngineCallException(method, new EngineError("busy", $"The engine is busy: {current?.Label ?? "another job"} is under way."));
+        return new EngineCallException(method, new EngineError("busy", $"The engine is busy: {CurrentJob?.Label ?? "another job"} is under way."));
     }
 
     private sealed class Reservation(EngineService engine, EngineJob job) : IDisposable

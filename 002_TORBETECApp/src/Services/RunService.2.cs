@@ -383,12 +383,12 @@ public sealed class RunService
         // form, so repeated preparations of the same name land in separate folders.
         string displayName = $"{name}-{DateTime.UtcNow:yyyyMMdd-HHmmss}";
         string target = Path.Combine(FineTuneFolder, displayName);
-        string result = await engine.StartJobAsync("sft.prepare",
+        string jobId = await engine.StartJobAsync("sft.prepare",
             new { directory = target, name = displayName, sources = files,
                   tokenizer = tokenizerDirectory, blockSize, validationFraction,
                   template }, cancellationToken).ConfigureAwait(false);
         // This returns the engine's job id; the prepared data lands in target.
-        return (result, displayName);
+        return (jobId, displayName);
     }
     public Task<SftDatasetInfo?> InspectFineTuneDataAsync(string directory,
         CancellationToken cancellationToken = default)
@@ -492,11 +492,11 @@ public sealed class RunService
         string target = Path.Combine(PreferenceFolder, displayName);
         // This is the same naming and folder scheme as the conversation sets, but under
         // PreferenceFolder and without a chat template.
-        string result = await engine.StartJobAsync("dpo.prepare",
+        string jobId = await engine.StartJobAsync("dpo.prepare",
             new { directory = target, name = displayName, sources = files,
                   tokenizer = tokenizerDirectory, blockSize, validationFraction },
             cancellationToken).ConfigureAwait(false);
-        return (result, displayName);
+        return (jobId, displayName);
     }
     public Task<PreferenceDatasetInfo?> InspectPreferenceDataAsync(string directory,
         CancellationToken cancellationToken = default)
@@ -722,15 +722,15 @@ public sealed class RunService
             return Array.Empty<string>();
         }
 
-        var paths = new List<string>();
+        var names = new List<string>();
         foreach (JsonElement element in removed.EnumerateArray())
         {
-            string? path = element.GetString();
-            if (path is not null)
+            string? name = element.GetString();
+            if (name is not null)
             {
-                paths.Add(path);
+                names.Add(name);
             }
         }
-        return paths;
+        return names;
     }
 }
