@@ -293,12 +293,12 @@ public sealed partial class ChatPage : Page
     {
         var busy = _engine.IsBusy || _externalRun != null;
         // Any selection counts, checkpoint or external.
-        var hasTemplate = CheckpointBox.SelectedItem != null;
+        var hasModel = CheckpointBox.SelectedItem != null;
         BrowseModelsButton.IsEnabled = !busy;
-        TrainModelButton.Visibility = hasTemplate ? Visibility.Collapsed : Visibility.Visible;
+        TrainModelButton.Visibility = hasModel ? Visibility.Collapsed : Visibility.Visible;
         TrainModelButton.IsEnabled = !busy;
-        SwitchModeButton.Visibility = hasTemplate ? Visibility.Visible : Visibility.Collapsed;
-        SwitchModeButton.IsEnabled = !busy && hasTemplate;
+        SwitchModeButton.Visibility = hasModel ? Visibility.Visible : Visibility.Collapsed;
+        SwitchModeButton.IsEnabled = !busy && hasModel;
         ToolTipService.SetToolTip(SwitchModeButton, _strings["Workflow.SwitchHint"]);
     }
 
@@ -481,30 +481,30 @@ public sealed partial class ChatPage : Page
                 _externalDeviceTarget = requestedExternal.DeviceTarget;
                 _externalDeviceTargetSourceId = requestedExternal.Model.Id;
             }
-            List<CheckpointInfo> templates;
+            List<CheckpointInfo> checkpoints;
             // A failed checkpoint listing still lets external models be offered.
-            try { templates = [.. await _chat.ListCheckpointsAsync()]; }
+            try { checkpoints = [.. await _chat.ListCheckpointsAsync()]; }
             catch (Exception ex)
             {
-                templates = [];
+                checkpoints = [];
                 Notify(InfoBarSeverity.Warning, _strings["Unified.NativeListUnavailable"], Describe(ex));
             }
-            if (requested is not null && !templates.Any(c => string.Equals(c.Directory, requested.Directory, StringComparison.OrdinalIgnoreCase)))
-                templates.Add(requested);
+            if (requested is not null && !checkpoints.Any(c => string.Equals(c.Directory, requested.Directory, StringComparison.OrdinalIgnoreCase)))
+                checkpoints.Add(requested);
             if (requested is not null)
             {
-                var index = templates.FindIndex(c => string.Equals(c.Directory, requested.Directory, StringComparison.OrdinalIgnoreCase));
+                var index = checkpoints.FindIndex(c => string.Equals(c.Directory, requested.Directory, StringComparison.OrdinalIgnoreCase));
                 // The index is always found, because a missing requested checkpoint was appended
                 // just above. The display name from the request replaces the listed one.
-                templates[index] = templates[index] with { DisplayName = requested.DisplayName };
+                checkpoints[index] = checkpoints[index] with { DisplayName = requested.DisplayName };
             }
             // A selection that is not listed survives a refresh only while its checkpoint and
             // tokenizer folders still exist.
             if (requested is null && CheckpointBox.SelectedItem is CheckpointInfo retained
                 && Directory.Exists(retained.Directory) && Directory.Exists(retained.TokenizerDir)
-                && !templates.Any(c => string.Equals(c.Directory, retained.Directory, StringComparison.OrdinalIgnoreCase))) templates.Add(retained);
+                && !checkpoints.Any(c => string.Equals(c.Directory, retained.Directory, StringComparison.OrdinalIgnoreCase))) checkpoints.Add(retained);
             var externalModels = new ExternalLinkStore(App.Services.GetRequiredService<AppPaths>()).List();
-            var choices = templates.Cast<object>().Concat(externalModels.Select(model => new ExternalModelChoice(model, _strings["Models.External.Title"]))).ToArray();
+            var choices = checkpoints.Cast<object>().Concat(externalModels.Select(model => new ExternalModelChoice(model, _strings["Models.External.Title"]))).ToArray();
             CheckpointBox.ItemsSource = choices;
             // Priority: a checkpoint request, then an external request, then the previous
             // selection, then the model key from the draft.
@@ -793,8 +793,7 @@ public sealed partial class ChatPage : Page
         {
             // This is a 250 ms debounce. A newer call cancels the delay, which ends this one in
             // the catch.
-            var delay = Task.Delay(250, cancellation.Token);
-            await delay;
+            await Task.Delay(250, cancellation.Token);
             var prompt = await _chat.PromptAsync(checkpoint, turns, CurrentOptions(), cancellation.Token);
             // This is checked again after PromptAsync, because a newer call may have cancelled
             // this one while the render was in flight.

@@ -350,11 +350,11 @@ public sealed partial class DataPage : Page
         if (tokenizer is null) { DatasetSample.Text = _strings["Data.Dataset.TokenizerGone"]; return; }
         try
         {
-            var warning = await _data.InspectDatasetAsync(dataset.Directory);
+            var inspection = await _data.InspectDatasetAsync(dataset.Directory);
             // The await above can outlast a selection change; writing now would show another
             // dataset's sample, so stop unless the same item is still selected.
             if (!ReferenceEquals(DatasetList.SelectedItem, dataset)) return;
-            if (warning is not null && !warning.IsUsable) { DatasetSample.Text = "This dataset is not usable: " + warning.FirstProblem; return; }
+            if (inspection is not null && !inspection.IsUsable) { DatasetSample.Text = "This dataset is not usable: " + inspection.FirstProblem; return; }
             // Asks for a 300-token sample from the start of the dataset.
             var result = await _data.SampleDatasetAsync(dataset.Directory, tokenizer.Directory, 300, 0L);
             // Same check after the second await: only the still-selected dataset may fill the

@@ -84,11 +84,10 @@ namespace TORBETEC.App.Views
                 // no new dataset is expected. A message that is JSON null still produces "Failed:
                 // " with nothing after it.
                 case "job.failed":
-                    var failed = false;
                     var text = engineEvent.Params.TryGetProperty("message", out var reason)
                         ? "Failed: " + reason.GetString()
                         : "Failed.";
-                    this.SetJobRunning(failed, text);
+                    this.SetJobRunning(false, text);
                     break;
             }
         }
@@ -271,7 +270,7 @@ namespace TORBETEC.App.Views
         /// TorbetecJson.File options. The tokenizer id falls back to a pending restored id when the list
         /// has not loaded yet, and to an empty string after that.
         /// </summary>
-        private global::System.Collections.Generic.IReadOnlyDictionary<string, string> RestoreFileState()
+        private global::System.Collections.Generic.IReadOnlyDictionary<string, string> CaptureFileState()
         {
             return new global::System.Collections.Generic.Dictionary<string, string>
             {

@@ -392,8 +392,7 @@ public sealed partial class DataPage : Page
         {
             // The listing replaces the old one only when the call succeeds; on an engine failure
             // the last listing stays and only the status text changes.
-            var listing = await _data.ListCatalogAsync();
-            _catalogListing = listing;
+            _catalogListing = await _data.ListCatalogAsync();
             // Languages are filled before the catalogue is shown, because the shown entries depend
             // on the chosen language.
             FillCatalogLanguages();

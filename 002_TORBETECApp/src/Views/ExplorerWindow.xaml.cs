@@ -78,7 +78,7 @@ public sealed class ExplorerWindow : Window
     private CancellationTokenSource? _downloadCancel;
     private (string LoadedKey, string? Device)? _loadedDevice;
     private IReadOnlyList<string> _shapesList = Array.Empty<string>();
-    private IReadOnlyList<(string Path, string View)> _visionList = Array.Empty<(string, string)>();
+    private IReadOnlyList<(string Path, string Kind)> _visionList = Array.Empty<(string, string)>();
     private IReadOnlyList<VisionChoice> _visionModels = Array.Empty<VisionChoice>();
     private IReadOnlyList<VisionDevice> _visionDevices = Array.Empty<VisionDevice>();
     private CancellationTokenSource? _visionCancel;
@@ -107,7 +107,7 @@ public sealed class ExplorerWindow : Window
         return null;
     }
 
-    /// <summary>The current profile's CA1-verified brain recordings.</summary>
+    /// <summary>The current profile's brain recordings.</summary>
     private string StoreRoot => App.Services.GetRequiredService<TORBETEC.Core.AppPaths>().BrainRecordings;
 
     /// <summary>Opens the window and focuses one concept.</summary>
@@ -596,15 +596,14 @@ public sealed class ExplorerWindow : Window
                 {
                     EnsureIdle();
                     var payloadCompare = root.GetProperty("payload");
-                    var comparedBrain = payloadCompare.GetProperty("snapshot_ids").EnumerateArray()
+                    var snapshotIds = payloadCompare.GetProperty("snapshot_ids").EnumerateArray()
                         .Select(x => x.GetString()).ToArray();
                     // Only the current baseline and current recording, in that order, are
                     // accepted. Any other pair means the page holds an older comparison.
-                    if (comparedBrain.Length != 2 || _trace.Baseline?.SnapshotId != comparedBrain[0]
-                        || _selected?.SnapshotId != comparedBrain[1]) throw new InvalidOperationException("STALE_RECORDING");
-                    var comparisonResult = await _engine.CallAsync<JsonElement>("trace.brain",
-                        new { snapshot_ids = comparedBrain, head = payloadCompare.GetProperty("head").GetInt32() }, _closed.Token);
-                    result = comparisonResult;
+                    if (snapshotIds.Length != 2 || _trace.Baseline?.SnapshotId != snapshotIds[0]
+                        || _selected?.SnapshotId != snapshotIds[1]) throw new InvalidOperationException("STALE_RECORDING");
+                    result = await _engine.CallAsync<JsonElement>("trace.brain",
+                        new { snapshot_ids = snapshotIds, head = payloadCompare.GetProperty("head").GetInt32() }, _closed.Token);
                     break;
                 }
                 case "brain-generation":
@@ -657,7 +656,7 @@ public sealed class ExplorerWindow : Window
                     var head = payloadView.GetProperty("head").GetInt32();
                     if (string.IsNullOrEmpty(_externalRecording) || recordingId != _externalRecording)
                         throw new InvalidOperationException("STALE_RECORDING");
-                    if (head is < 0 or > 1024) throw new InvalidOperationException("INVALID_REQUEST");
+                    if (head is < 0 or > MaxQueryHead) throw new InvalidOperationException("INVALID_REQUEST");
                     var externalView = await _engine.CallAsync<JsonElement>("external.brain_view",
                         new { store_root = StoreRoot, recording_id = recordingId, head }, _closed.Token);
                     result = new { data = externalView };
@@ -681,7 +680,7 @@ public sealed class ExplorerWindow : Window
                     // All bounds are inclusive: side is 0 or 1, layer runs up to MaxRecordedLayer,
                     // kv_head up to 1024 and position up to 4096.
                     if (side is < 0 or > 1 || layer is < 0 or > MaxRecordedLayer
-                        || kvHead is < 0 or > 1024 || position is < 0 or > 4096)
+                        || kvHead is < 0 or > 1024 || position is < 0 or > MaxRecordedPosition)
                         throw new InvalidOperationException("INVALID_REQUEST");
                     result = await _engine.CallAsync<JsonElement>("external.brain_kv", new
                     {
@@ -700,7 +699,7 @@ public sealed class ExplorerWindow : Window
                     if (string.IsNullOrEmpty(_externalRecording) || recordingId != _externalRecording)
                         throw new InvalidOperationException("STALE_RECORDING");
                     if (side is < 0 or > 1 || layer is < 0 or > MaxRecordedLayer
-                        || position is < 0 or > 4096)
+                        || position is < 0 or > MaxRecordedPosition)
                         throw new InvalidOperationException("INVALID_REQUEST");
                     result = await _engine.CallAsync<JsonElement>("external.brain_heads", new
                     {
@@ -718,7 +717,7 @@ public sealed class ExplorerWindow : Window
                     var layerStart = payload.GetProperty("layer_start").GetInt32();
                     if (string.IsNullOrEmpty(_externalRecording) || recordingId != _externalRecording)
                         throw new InvalidOperationException("STALE_RECORDING");
-                    if (side is < 0 or > 1 || round is < 0 or > 4096 || position is < 0 or > 4096
+                    if (side is < 0 or > 1 || round is < 0 or > MaxRound || position is < 0 or > MaxRecordedPosition
                         || layerStart is < 0 or > MaxRecordedLayer)
                         throw new InvalidOperationException("INVALID_REQUEST");
                     result = await _engine.CallAsync<JsonElement>("external.brain_finder", new
@@ -735,7 +734,7 @@ public sealed class ExplorerWindow : Window
                     var offset = payload.GetProperty("offset").GetInt32();
                     if (string.IsNullOrEmpty(_externalRecording) || anchor != _externalRecording)
                         throw new InvalidOperationException("STALE_RECORDING");
-                    if (offset is < 0 or > 65536) throw new InvalidOperationException("INVALID_REQUEST");
+                    if (offset is < 0 or > MaxExampleOffset) throw new InvalidOperationException("INVALID_REQUEST");
                     result = await _engine.CallAsync<JsonElement>("external.brain_examples",
                         new { store_root = StoreRoot, anchor_recording = anchor, offset, page_size = 8 }, _closed.Token);
                     break;
@@ -755,9 +754,9 @@ public sealed class ExplorerWindow : Window
                         ? p.GetInt32() : null;
                     if (string.IsNullOrEmpty(_externalRecording) || anchor != _externalRecording)
                         throw new InvalidOperationException("STALE_RECORDING");
-                    if (!IsRecordingId(recording) || side is < 0 or > 1 || round is < 0 or > 4096
-                            || layer is < 0 or > MaxRecordedLayer || head is < 0 or > 1024
-                            || position is < 0 or > 4096)
+                    if (!IsRecordingId(recording) || side is < 0 or > 1 || round is < 0 or > MaxRound
+                            || layer is < 0 or > MaxRecordedLayer || head is < 0 or > MaxQueryHead
+                            || position is < 0 or > MaxRecordedPosition)
                         throw new InvalidOperationException("INVALID_REQUEST");
                     result = await _engine.CallAsync<JsonElement>("external.brain_example", new
                     {
@@ -776,8 +775,8 @@ public sealed class ExplorerWindow : Window
                     var head = payload.GetProperty("head").GetInt32();
                     if (string.IsNullOrEmpty(_externalRecording) || recording != _externalRecording)
                         throw new InvalidOperationException("STALE_RECORDING");
-                    if (side is < 0 or > 1 || round is < 0 or > 4096 || layer is < 0 or > MaxRecordedLayer
-                            || head is < 0 or > 1024)
+                    if (side is < 0 or > 1 || round is < 0 or > MaxRound || layer is < 0 or > MaxRecordedLayer
+                            || head is < 0 or > MaxQueryHead)
                         throw new InvalidOperationException("INVALID_REQUEST");
                     // Unlike the neighbouring queries, which pass only the store root, the
                     // intervention needs the loaded session with verified files and runs through
@@ -802,7 +801,7 @@ public sealed class ExplorerWindow : Window
                     if (string.IsNullOrEmpty(_externalRecording) || recording != _externalRecording)
                         throw new InvalidOperationException("STALE_RECORDING");
                     // The temperature must be finite and within 0 to 5 inclusive.
-                    if (side is < 0 or > 1 || round is < 0 or > 4096 || !double.IsFinite(temperature)
+                    if (side is < 0 or > 1 || round is < 0 or > MaxRound || !double.IsFinite(temperature)
                             || temperature < 0 || temperature > 5)
                         throw new InvalidOperationException("INVALID_REQUEST");
                     // top_k and top_p are forwarded only when they are JSON numbers. Absence or
@@ -874,7 +873,7 @@ public sealed class ExplorerWindow : Window
                     if (ExternalSnapshotId is { } externalId)
                     {
                         if (externalId != snapshotId) throw new InvalidOperationException("STALE_RECORDING");
-                        var external = action == "detail"
+                        result = action == "detail"
                             ? await _engine.CallAsync<JsonElement>("external.explorer_detail",
                                 new { snapshot_id = snapshotId,
                                       layer = root.GetProperty("payload").GetProperty("layer").GetInt32(),
@@ -884,12 +883,11 @@ public sealed class ExplorerWindow : Window
                                 new { snapshot_id = snapshotId,
                                       options = root.GetProperty("payload").GetProperty("options"),
                                       candidates = 12 }, _closed.Token);
-                        result = external;
                         break;
                     }
                     if (_selected is null || _selected.SnapshotId != snapshotId)
                         throw new InvalidOperationException("STALE_RECORDING");
-                    var traced = action == "detail"
+                    result = action == "detail"
                         ? await _engine.CallAsync<JsonElement>("trace.explorer", new
                         {
                             snapshot_id = snapshotId,
@@ -902,7 +900,6 @@ public sealed class ExplorerWindow : Window
                             options = root.GetProperty("payload").GetProperty("options"),
                             candidates = 12
                         }, _closed.Token);
-                    result = traced;
                     break;
                 }
                 case "learning":
@@ -918,7 +915,7 @@ public sealed class ExplorerWindow : Window
                     var experiment = root.GetProperty("payload").GetProperty("experiment").GetString();
                     if (experiment is not ("embeddings" or "ablation"))
                         throw new InvalidOperationException("INVALID_REQUEST");
-                    var learning = await _engine.CallAsync<JsonElement>("trace.learning", new
+                    result = await _engine.CallAsync<JsonElement>("trace.learning", new
                     {
                         snapshot_id = learningSnapshotId,
                         experiment,
@@ -926,7 +923,6 @@ public sealed class ExplorerWindow : Window
                         layer = root.GetProperty("payload").GetProperty("layer").GetInt32(),
                         head = root.GetProperty("payload").GetProperty("head").GetInt32()
                     }, _closed.Token);
-                    result = learning;
                     break;
                 }
                 case "vision-recordings":
@@ -1657,12 +1653,12 @@ public sealed class ExplorerWindow : Window
     private async Task<object> SaveReplayAsync(JsonElement payload)
     {
         var recordingId = payload.GetProperty("recording_id").GetString() ?? "";
-        // head is true when the payload has no head property, and that selects the training
+        // isTraining is true when the payload has no head property, and that selects the training
         // envelope. When a head is given, the brain replay is cut to that head by
         // BrainReplayFile.SelectHead.
-        var head = !payload.TryGetProperty("head", out var headElement);
+        var isTraining = !payload.TryGetProperty("head", out var headElement);
         JsonElement source;
-        if (head)
+        if (isTraining)
         {
             if (_trainingEnvelope is not { } training) throw new InvalidOperationException("NO_RECORDING");
             if (TrainingReplayFile.Id(training) != recordingId) throw new InvalidOperationException("STALE_RECORDING");
@@ -1680,8 +1676,8 @@ public sealed class ExplorerWindow : Window
         if (Encoding.UTF8.GetByteCount(json) > 64 * 1024 * 1024) throw new InvalidDataException("REPLAY_TOO_LARGE");
         var picker = new Windows.Storage.Pickers.FileSavePicker
         {
-            FileTypeChoices = { { head ? "Training Explorer" : "Brain Explorer", new List<string> { ".json" } } },
-            SuggestedFileName = head ? "training-step" : "brain-recording"
+            FileTypeChoices = { { isTraining ? "Training Explorer" : "Brain Explorer", new List<string> { ".json" } } },
+            SuggestedFileName = isTraining ? "training-step" : "brain-recording"
         };
         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
         var file = await picker.PickSaveFileAsync();

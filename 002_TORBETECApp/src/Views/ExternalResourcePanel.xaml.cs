@@ -58,9 +58,9 @@ public sealed class ExternalResourcePanel : UserControl
             {
                 // Snapshot the shared fields before awaiting so the comparison after the read
                 // checks against the state the request was made for.
-                var version = _version; var source = _sourceId; var fingerprint = _fingerprint;
+                var version = _version; var sourceId = _sourceId; var fingerprint = _fingerprint;
                 var job = engine.CurrentJob?.JobId;
-                if (source is not null && fingerprint is not null)
+                if (sourceId is not null && fingerprint is not null)
                 {
                     try
                     {
@@ -78,7 +78,7 @@ public sealed class ExternalResourcePanel : UserControl
                         {
                             // A reading for another source or fingerprint hides the panel rather
                             // than showing foreign figures.
-                            if (reading?.Matches(source, fingerprint) == true) Render(reading);
+                            if (reading?.Matches(sourceId, fingerprint) == true) Render(reading);
                             else _body.Visibility = Visibility.Collapsed;
                         }
                     }
@@ -123,10 +123,10 @@ public sealed class ExternalResourcePanel : UserControl
             text += $"\n{Strings[$"Telemetry.{label}"]}: {Size(reading.Bytes(key))}";
         // Only German gets a comma separator; every other language uses a dot, e.g. 1.25 shows as
         // "1,3" or "1.3" after rounding to one decimal.
-        var age = new NumberFormatInfo { NumberDecimalSeparator = Strings.Language == "de" ? "," : "." };
+        var format = new NumberFormatInfo { NumberDecimalSeparator = Strings.Language == "de" ? "," : "." };
         // NaN, infinity and negative ages render as a dash.
-        var f = reading.SnapshotAgeSeconds is { } raw && double.IsFinite(raw) && raw >= 0 ? raw.ToString("0.0", age) : "—";
-        text += $"\n{Strings.Format("Resources.Age", f)}\n{Strings["Resources.Note"]}";
+        var age = reading.SnapshotAgeSeconds is { } raw && double.IsFinite(raw) && raw >= 0 ? raw.ToString("0.0", format) : "—";
+        text += $"\n{Strings.Format("Resources.Age", age)}\n{Strings["Resources.Note"]}";
         _text.Text = text;
         _body.Visibility = Visibility.Visible;
     }

@@ -840,9 +840,9 @@ public sealed partial class FineTuningPage : Page
             ? Math.Max(1, (int)TargetTokensBox.Value)
             : _model.BlockSize;
         var baseOptimizer = CudaRequirements.RecommendedOptimizer(_gpu);
-        // Learning rates are divided by weightDecayScale: 8 for SFT, 12 for ORPO and 20 for DPO. A
+        // Learning rates are divided by learningRateDivisor: 8 for SFT, 12 for ORPO and 20 for DPO. A
         // base rate of 0.0006 becomes 0.000075, 0.00005 and 0.00003.
-        var weightDecayScale = kind == RunKind.Sft ? 8d : kind == RunKind.Orpo ? 12d : 20d;
+        var learningRateDivisor = kind == RunKind.Sft ? 8d : kind == RunKind.Orpo ? 12d : 20d;
         // Schedules scale with the step count. With 200 steps there are 4 warmup steps, an
         // evaluation every 20 steps and a checkpoint and a sample every 100. With 1 step warmup is
         // 0 and every interval is 1, so warmup stays below the step count.
@@ -855,8 +855,8 @@ public sealed partial class FineTuningPage : Page
             EvalEverySteps = Math.Max(1, steps / 10),
             CheckpointEverySteps = Math.Max(1, steps / 2),
             SampleEverySteps = Math.Max(1, steps / 2),
-            LearningRate = baseOptimizer.LearningRate / weightDecayScale,
-            MinLearningRate = baseOptimizer.MinLearningRate / weightDecayScale,
+            LearningRate = baseOptimizer.LearningRate / learningRateDivisor,
+            MinLearningRate = baseOptimizer.MinLearningRate / learningRateDivisor,
             EarlyStoppingPatience = EarlyStopBox.IsChecked == true && double.IsFinite(EarlyPatienceBox.Value)
                 ? (int)EarlyPatienceBox.Value : 0,
             EarlyStoppingMinDelta = double.IsFinite(EarlyDeltaBox.Value)

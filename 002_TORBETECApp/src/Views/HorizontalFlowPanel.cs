@@ -47,9 +47,9 @@ public sealed class HorizontalFlowPanel : Panel
             {
                 // Offset within the row. With rowHeight 40 and item 24, Bottom gives 16, Center 8,
                 // and Top or Stretch 0.
-                var yy = RowAlignment == VerticalAlignment.Bottom ? rowHeight - item.Height
+                var offset = RowAlignment == VerticalAlignment.Bottom ? rowHeight - item.Height
                     : RowAlignment == VerticalAlignment.Center ? (rowHeight - item.Height) / 2 : 0;
-                item.Element.Arrange(new Rect(item.X, y + yy, item.Width,
+                item.Element.Arrange(new Rect(item.X, y + offset, item.Width,
                     RowAlignment == VerticalAlignment.Stretch ? rowHeight : item.Height));
             }
         }

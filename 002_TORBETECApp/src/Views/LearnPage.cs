@@ -125,10 +125,10 @@ public sealed partial class LearnPage : Page
 			if (previous is { } old && Math.Abs(old.Y - rect.Y) < 2 && double.IsFinite(old.X) &&
 				double.IsFinite(rect.X) && Math.Abs(rect.X - old.X) > 0.25)
 			{
-				var left = new Rect(Math.Min(old.X, rect.X), Math.Min(old.Y, rect.Y), Math.Abs(rect.X - old.X), Math.Max(old.Height, rect.Height));
+				var cell = new Rect(Math.Min(old.X, rect.X), Math.Min(old.Y, rect.Y), Math.Abs(rect.X - old.X), Math.Max(old.Height, rect.Height));
 				// Character rects are relative to the host text element. Mapping them puts every
 				// hit in the same space as the pointer positions read against WikiTextSurface.
-				var mapped = anchor.Host.TransformToVisual(WikiTextSurface).TransformBounds(left);
+				var mapped = anchor.Host.TransformToVisual(WikiTextSurface).TransformBounds(cell);
 				if (mapped.Width > 0 && mapped.Height > 0) list.Add(mapped);
 			}
 			previous = rect;
@@ -304,11 +304,11 @@ public sealed partial class LearnPage : Page
 		// topics.
 		_renderer.WikiMatcher = new WikiTermMatcher(_wiki.Repository.Topics, _wiki.Repository.Language);
 		_pageLanguage = _strings.Language;
-		var anchor = _learn.Progress.LastChapter;
+		var lastChapter = _learn.Progress.LastChapter;
 		RefreshContents();
 		RefreshContentUpdateNotice();
 		// Reopening renders the chapter again with the new strings.
-		if (anchor is not null) Open(_learn.Find(anchor));
+		if (lastChapter is not null) Open(_learn.Find(lastChapter));
 	}
 
 	/// <summary>Shows the first-run overview or the reduced next-steps card.</summary>
@@ -425,9 +425,9 @@ public sealed partial class LearnPage : Page
 		var inset = ToerkenTip.PreferredPlacement switch
 		{
 			TeachingTipPlacementMode.TopLeft or
-			TeachingTipPlacementMode.BottomLeft => -8,
+			TeachingTipPlacementMode.BottomLeft => -ToerkenTipTailInset,
 			TeachingTipPlacementMode.TopRight or
-			TeachingTipPlacementMode.BottomRight => 8,
+			TeachingTipPlacementMode.BottomRight => ToerkenTipTailInset,
 			_ => 0d,
 		};
 		tail.RenderTransform = new TranslateTransform { X = inset };

@@ -127,11 +127,11 @@ internal sealed class ModelChoiceBox
 
         // The closed box shows the selection in its own presenter rather than in a ComboBoxItem,
         // so that copy has to be marked separately.
-        ContentPresenter? header = FindPresenter(_box);
-        object? closed = header?.Content;
-        if (header is not null && closed is not null and not ModelGroupHeader
-            && VisualTreeHelper.GetChildrenCount(header) > 0
-            && VisualTreeHelper.GetChild(header, 0) is StackPanel shown)
+        ContentPresenter? presenter = FindPresenter(_box);
+        object? closed = presenter?.Content;
+        if (presenter is not null && closed is not null and not ModelGroupHeader
+            && VisualTreeHelper.GetChildrenCount(presenter) > 0
+            && VisualTreeHelper.GetChild(presenter, 0) is StackPanel shown)
         {
             Mark(shown, ModelChoiceList.IsResident(closed, _resident));
         }

@@ -110,10 +110,10 @@ public sealed partial class ModelsPage
 {
     private async Task ContinueExternalMemoryAsync(ExternalModelLink source, CancellationToken ct)
     {
-        var device = new ExternalMemoryDialog(XamlRoot, _strings, source, ExternalDeviceTarget.Automatic);
+        var dialog = new ExternalMemoryDialog(XamlRoot, _strings, source, ExternalDeviceTarget.Automatic);
         // A text callback updates ExternalFacts directly, without the dispatcher marshalling used
         // by the other progress callbacks.
-        await device.ShowAsync(false, text => ExternalFacts.Text = text, ct);
+        await dialog.ShowAsync(false, text => ExternalFacts.Text = text, ct);
     }
 }
 

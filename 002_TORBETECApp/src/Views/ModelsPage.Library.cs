@@ -89,9 +89,9 @@ public sealed partial class ModelsPage : Page
             foreach (var pair in catalog.OrderByDescending(p => p.Value.Metadata.CreatedUtc))
             {
                 var cp = pair.Value.Metadata;
-                var displayPair = cp with { DisplayName = names.GetValueOrDefault(pair.Key) ?? "" };
+                var named = cp with { DisplayName = names.GetValueOrDefault(pair.Key) ?? "" };
                 var exists = Directory.Exists(cp.Directory);
-                archive.Add($"{displayPair.SelectionLabel} · {_strings[pair.Value.Deleted ? "Models.Browser.Deleted" : exists ? "Models.Browser.Present" : "Models.Browser.Missing"]}");
+                archive.Add($"{named.SelectionLabel} · {_strings[pair.Value.Deleted ? "Models.Browser.Deleted" : exists ? "Models.Browser.Present" : "Models.Browser.Missing"]}");
                 archive.Add($"{cp.CreatedUtc.ToLocalTime():g} · {cp.Directory}");
                 // Only records without Metadata count as operations. A record matches a checkpoint
                 // either by exact key or because the checkpoint directory lies under its Output

@@ -29,8 +29,7 @@ namespace TORBETEC.App.Views
         private async void ImportPackage_Click(object sender, RoutedEventArgs e)
         {
             var picker = new FileOpenPicker { FileTypeFilter = { ".torbetec" } };
-            var window = WindowNative.GetWindowHandle(App.MainWindow);
-            InitializeWithWindow.Initialize(picker, window);
+            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow));
             var file = await picker.PickSingleFileAsync();
             if (file is null)
                 return;

@@ -31,7 +31,7 @@ using Microsoft.UI.Xaml.Media;
 
 namespace TORBETEC.App.Views;
 
-/// <summary>P5: set up and watch a training run, and pick up a checkpoint later.</summary>
+/// <summary>Sets up and watches a training run, and picks up a checkpoint later.</summary>
 public sealed partial class RunsPage : Page
 {
     private readonly RunService _runs;

@@ -388,15 +388,15 @@ public sealed partial class RunsPage : Page
         _updatingDiagnosis = false;
         var initial = points[(int)DiagnosisSlider.Value];
         var final = points[^1];
-        var number = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
+        var numberFormat = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
         // German uses a decimal comma; every other language uses a point.
-        number.NumberDecimalSeparator = _strings.Language == "de" ? "," : ".";
+        numberFormat.NumberDecimalSeparator = _strings.Language == "de" ? "," : ".";
         static string text(double? number, NumberFormatInfo format)
             => number is not { } value || !double.IsFinite(value) ? "—" : value.ToString("G6", format);
         DiagnosisText.Text = string.Join('\n',
             _strings.Format("Runs.P2.Points", initial.Step, final.Step),
-            $"Training-Loss: {text(initial.TrainLoss, number)} → {text(final.TrainLoss, number)}",
-            $"Validation-Loss: {text(initial.ValLoss, number)} → {text(final.ValLoss, number)}",
+            $"Training-Loss: {text(initial.TrainLoss, numberFormat)} → {text(final.TrainLoss, numberFormat)}",
+            $"Validation-Loss: {text(initial.ValLoss, numberFormat)} → {text(final.ValLoss, numberFormat)}",
             string.Empty,
             _strings[$"Runs.P2.{TrainingInterpretation.Explain(initial, final)}"],
             string.Empty,
@@ -465,10 +465,10 @@ public sealed partial class RunsPage : Page
 
     private string Gib(long bytes)
     {
-        var number = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
-        number.NumberDecimalSeparator = _strings.Language == "de" ? "," : ".";
+        var numberFormat = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
+        numberFormat.NumberDecimalSeparator = _strings.Language == "de" ? "," : ".";
         // 1,610,612,736 bytes show as "1.50 GiB", or "1,50 GiB" in German.
-        return (bytes / 1_073_741_824d).ToString("0.00", number) + " GiB";
+        return (bytes / 1_073_741_824d).ToString("0.00", numberFormat) + " GiB";
     }
 
     private void OnMemoryLegendSizeChanged(object sender, SizeChangedEventArgs e) => ArrangeMemoryLegend();
@@ -878,8 +878,7 @@ public sealed partial class RunsPage : Page
         {
             // The listing and the tokenizers are fetched one after the other, and a failure in
             // either reaches the catch below.
-            var listingTask = _data.ListDatasetsAsync();
-            var datasetListing = await listingTask;
+            var datasetListing = await _data.ListDatasetsAsync();
             var tokenizers = await _data.ListTokenizersAsync();
             // When several Data-page launchers interleave, only the latest request
             // owns the combo box, page metrics, and Start eligibility.

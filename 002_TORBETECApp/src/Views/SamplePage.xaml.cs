@@ -623,16 +623,16 @@ public sealed partial class SamplePage : Page
         ShowOutput(_prompt, string.Empty);
         // Subscribe before the call so nothing the engine reports in between is
         // lost, then bind the job it assigns.
-        var eventScope = _nativeSampleEvents.Begin();
+        var generation = _nativeSampleEvents.Begin();
         try
         {
             // Bind ties the opened scope to the job id, so OnEngineEvent accepts only this job's
             // events. On failure the scope is abandoned, which leaves nothing open.
             var job = await _sampling.StartGenerateAsync(loaded, _prompt, CurrentOptions(), CancellationToken.None, alternatives: RecordingAlternatives);
-            _nativeSampleEvents.Bind(eventScope, job);
+            _nativeSampleEvents.Bind(generation, job);
         }
         catch (Exception error)
-        { _nativeSampleEvents.Abandon(eventScope); Notify(InfoBarSeverity.Error, "Could not start generating", Describe(error)); }
+        { _nativeSampleEvents.Abandon(generation); Notify(InfoBarSeverity.Error, "Could not start generating", Describe(error)); }
         finally { ApplyBusy(); }
     }
     private async void OnStop(object sender, RoutedEventArgs e) 
@@ -762,9 +762,9 @@ public sealed partial class SamplePage : Page
         var key = TORBETEC.Core.Sampling.SampleTimeline.Key(stop.CheckpointId, walk.Prompt, walk.Seed);
         if (_timelineCache.TryGetValue(key, out var cached)) { row.Text = cached; await NextStopAsync(); return; }
         row.IsRunning = true;
-        var eventScope = _nativeSampleEvents.Begin();
-        try { var job = await _sampling.StartGenerateAsync(stop, walk.Prompt, walk.Options, alternatives: RecordingAlternatives); _nativeSampleEvents.Bind(eventScope, job); }
-        catch (Exception error) { _nativeSampleEvents.Abandon(eventScope); row.IsRunning = false; row.Text = Describe(error); _timeline = null; }
+        var generation = _nativeSampleEvents.Begin();
+        try { var job = await _sampling.StartGenerateAsync(stop, walk.Prompt, walk.Options, alternatives: RecordingAlternatives); _nativeSampleEvents.Bind(generation, job); }
+        catch (Exception error) { _nativeSampleEvents.Abandon(generation); row.IsRunning = false; row.Text = Describe(error); _timeline = null; }
         finally { ApplyBusy(); }
     }
     // One run's result. Per-stop.
@@ -893,7 +893,7 @@ public sealed partial class SamplePage : Page
             OutputBlock.Blocks.Add(note);
             paragraph = new Paragraph();
         } // A single reading portion can be large; keep the display responsive.
-        foreach (var token in tokens.Take(512)) paragraph.Inlines.Add(new InlineUIContainer { Child = Chip(token) });
+        foreach (var token in tokens.Take(TokenInspection.Limit)) paragraph.Inlines.Add(new InlineUIContainer { Child = Chip(token) });
         OutputBlock.Blocks.Add(paragraph);
     }
     private FrameworkElement Chip(GeneratedToken token)

@@ -81,7 +81,7 @@ public sealed partial class SetupPage : Page
             PlanSummary.Text = LanguageService.Get("Setup.Review.Plan",
                 preview.EnvironmentPath,
                 (preview.AvailableBytes / 1_073_741_824.0).ToString("0.0"));
-            PlanPackages.Text = "uv 0.12.10\nPython 3.13 (uv managed)\n" +
+            PlanPackages.Text = $"uv {UvTool.PinnedVersion}\nPython {PackageIndexes.PythonVersion} (uv managed)\n" +
                 string.Join('\n', preview.Packages.Select(package => $"{package.Name} {package.Version}")) +
                 "\n\n" + string.Join('\n', preview.Sources) + '\n' + UvTool.DownloadUrl +
                 "\n\nSHA-256: " + preview.RequirementsHash;

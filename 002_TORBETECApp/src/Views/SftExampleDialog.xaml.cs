@@ -90,11 +90,11 @@ public sealed partial class SftExampleDialog : ContentDialog
     {
         // Whitespace-only counts as empty, and both fields are checked before returning so both
         // error labels update in one pass.
-        var missing = string.IsNullOrWhiteSpace(PromptBox.Text);
+        var missingPrompt = string.IsNullOrWhiteSpace(PromptBox.Text);
         var missingAnswer = string.IsNullOrWhiteSpace(AnswerBox.Text);
-        PromptError.Visibility = missing ? Visibility.Visible : Visibility.Collapsed;
+        PromptError.Visibility = missingPrompt ? Visibility.Visible : Visibility.Collapsed;
         AnswerError.Visibility = missingAnswer ? Visibility.Visible : Visibility.Collapsed;
-        if (missing || missingAnswer)
+        if (missingPrompt || missingAnswer)
         {
             // Cancelling the click keeps the dialog open with the typed text intact; Result stays
             // null, so an Apply that never succeeds reads as cancelled.
@@ -126,11 +126,11 @@ public sealed partial class SftExampleDialog : ContentDialog
         // work the button is locked against.
         if (!IsPrimaryButtonEnabled) return;
 
-        var missing = string.IsNullOrWhiteSpace(PromptBox.Text);
+        var missingPrompt = string.IsNullOrWhiteSpace(PromptBox.Text);
         var missingAnswer = string.IsNullOrWhiteSpace(AnswerBox.Text);
-        PromptError.Visibility = missing ? Visibility.Visible : Visibility.Collapsed;
+        PromptError.Visibility = missingPrompt ? Visibility.Visible : Visibility.Collapsed;
         AnswerError.Visibility = missingAnswer ? Visibility.Visible : Visibility.Collapsed;
-        if (missing || missingAnswer) return;
+        if (missingPrompt || missingAnswer) return;
 
         Result = _original with { Prompt = PromptBox.Text, Answer = AnswerBox.Text };
         // Hide ends the dialog without a primary click, so OnPrimary does not run again; Result

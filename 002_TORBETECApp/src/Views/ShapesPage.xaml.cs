@@ -390,12 +390,12 @@ public sealed partial class ShapesPage: Page {
             var json = await File.ReadAllTextAsync(recording, ct);
             using var doc = JsonDocument.Parse(json);
             ShowShapesEvaluation(doc.RootElement);
-            var path = doc.RootElement.GetProperty("final_image").GetString()!;
+            var imageDataUrl = doc.RootElement.GetProperty("final_image").GetString()!;
             using var stream = new InMemoryRandomAccessStream();
             using (var writer = new DataWriter(stream.GetOutputStreamAt(0))) {
                 // The image is a data URL, so everything up to the first comma is dropped. With no
                 // comma, IndexOf gives -1 and the whole string is decoded.
-                writer.WriteBytes(Convert.FromBase64String(path[(path.IndexOf(',') + 1)..]));
+                writer.WriteBytes(Convert.FromBase64String(imageDataUrl[(imageDataUrl.IndexOf(',') + 1)..]));
                 await writer.StoreAsync();
             }
             stream.Seek(0);

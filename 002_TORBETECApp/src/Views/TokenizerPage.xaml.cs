@@ -96,8 +96,7 @@ public sealed partial class TokenizerPage : Page
         };
         UpdateTokenizerHint();
         UpdateEmptyStates();
-        var draft = App.Services.GetRequiredService<DraftRecoveryService>();
-        _draft = draft.Bind(
+        _draft = App.Services.GetRequiredService<DraftRecoveryService>().Bind(
             "tokenizer",
             [TokenizerNameBox, TokenizerKindBox, VocabSizeBox, PlaygroundBox],
             captureExtras: () => new Dictionary<string, string>
@@ -117,7 +116,7 @@ public sealed partial class TokenizerPage : Page
                 }
                 // An empty id matches no listed tokenizer, so the refresh falls back to the first
                 // one.
-                if (extras.TryGetValue("selected_tokenizer_id", out var tokenizer)) _restoredTokenizerId = tokenizer;
+                if (extras.TryGetValue("selected_tokenizer_id", out var tokenizerId)) _restoredTokenizerId = tokenizerId;
             });
         // Restore runs before Loaded is hooked, so restored paths are already in _selectedPaths
         // when OnLoaded decides whether to preview.

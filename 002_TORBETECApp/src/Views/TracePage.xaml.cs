@@ -433,9 +433,9 @@ public sealed partial class TracePage : Page
 		TokenStrip.ItemsSource = snapshot.Tokens;
 		// Average characters per token. 12 characters in 4 tokens shows "3". It reads 0 when there
 		// are no tokens, which avoids dividing by zero.
-		double characters = snapshot.TokenCount > 0 ? (double)snapshot.Text.Length / snapshot.TokenCount : 0;
+		double charactersPerToken = snapshot.TokenCount > 0 ? (double)snapshot.Text.Length / snapshot.TokenCount : 0;
 		TokensText.Text = _strings.Format("Trace.TokensSummary",
-			snapshot.TokenCount, snapshot.Text.Length, characters.ToString("0.#"));
+			snapshot.TokenCount, snapshot.Text.Length, charactersPerToken.ToString("0.#"));
 	}
 
 	// --- embedding ---------------------------------------------------------------

@@ -84,7 +84,7 @@ internal sealed class VisionRunDialog
                 _strings["Vision.Prompt"] + ": " + request.Prompt,
                 $"{_strings["Vision.Seed"]}: {request.Seed} · {_strings["Vision.Steps"]}: {request.Steps}",
                 request.Model is null
-                    ? $"32 × 32 · {_strings["Vision.DeviceCpu"]}"
+                    ? $"{VisionRunCoordinator.OwnModelSize} × {VisionRunCoordinator.OwnModelSize} · {_strings["Vision.DeviceCpu"]}"
                     : request.Size + " × " + request.Size + " · " +
                       (device is { IsGpu: true } ? device.Name : _strings["Vision.DeviceCpu"]) +
                       " · FP32" +

@@ -20,7 +20,7 @@ using Windows.System;
 
 namespace TORBETEC.App.Views;
 
-/// <summary>The shipped wiki (UI.md §7.11).</summary>
+/// <summary>The shipped wiki.</summary>
 public sealed partial class WikiPage : Page
 {
     // Sentinel for the "All" filter (the label is translated, a category name isn't).
@@ -72,7 +72,7 @@ public sealed partial class WikiPage : Page
         ApplyFilter();
         if (_narrow) { _showDetail = true; ArrangePanes(); }
         // True only if the refilled list actually selected the topic.
-        return Topics.SelectedItem is WikiTopic { Id: var id2 } && id2 == topic.Id;
+        return Topics.SelectedItem is WikiTopic { Id: var selectedTopicId } && selectedTopicId == topic.Id;
     }
 
     // A repository reload (e.g. a language switch) rebuilds the bar + panel; posted to the UI thread.
@@ -112,7 +112,7 @@ public sealed partial class WikiPage : Page
             if (element is not Button button) continue;
             // Tag is typed as object, so == would compare references; Equals compares the two
             // strings by value.
-            var selected = Equals(((FrameworkElement)button).Tag, _category);
+            var selected = Equals(button.Tag, _category);
             button.FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal;
             button.BorderBrush = ThemeSwatch.For(selected ? "AccentFillColorDefaultBrush" : "ControlStrokeColorDefaultBrush");
         }

@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace TORBETEC.App.Views.Playgrounds;
 
 /// <summary>
-/// A live parameter calculator (§10.5). The user picks vocabulary, embedding width, block count
+/// A live parameter calculator. The user picks vocabulary, embedding width, block count
 /// and block size, and the model shows where every weight goes and whether the count is enough
 /// for what they have — recomputed on every change, with any validation problem shown above the total.
 /// </summary>

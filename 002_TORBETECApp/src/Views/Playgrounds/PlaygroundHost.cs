@@ -8,11 +8,11 @@ using System.Collections.Generic;
 namespace TORBETEC.App.Views.Playgrounds;
 
 /// <summary>
-/// Builds the right playground for a conformant chapter page's directive (§2.4, FR-4.0b).
+/// Builds the right playground for a conformant chapter page's directive.
 /// </summary>
 public sealed class PlaygroundHost(IServiceProvider services)
 {
-    /// <summary>The recognised kinds (FR-4.0b).</summary>
+    /// <summary>The recognised kinds.</summary>
     public static readonly IReadOnlyList<string> Kinds = ["parameters", "tokenizer", "next-token"];
 
     /// <summary>A playground asked for a page to be opened beside the lesson.</summary>
@@ -44,7 +44,7 @@ public sealed class PlaygroundHost(IServiceProvider services)
                 return Wire(new NextTokenPlayground(block, services.GetRequiredService<SampleService>()));
 
             default:
-                // Unrecognised kind → the block stays a plain code block (FR-4.0b AC-4).
+                // Unrecognised kind → the block stays a plain code block.
                 return null;
         }
     }
@@ -54,8 +54,7 @@ public sealed class PlaygroundHost(IServiceProvider services)
         // Re-raised with the host as sender, so listeners subscribe once here rather than to each
         // panel.
         panel.PageRequested += (_, tag) => PageRequested?.Invoke(this, tag);
-        // Cast through object since the interface isn't a FrameworkElement; it throws for a panel
-        // that isn't one.
-        return (FrameworkElement)(object)panel;
+        // The cast throws for a panel that isn't a FrameworkElement.
+        return (FrameworkElement)panel;
     }
 }
