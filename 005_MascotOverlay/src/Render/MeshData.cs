@@ -1,5 +1,6 @@
 using System.Numerics;
 using SharpGLTF.Schema2;
+using StbImageSharp;
 
 namespace Mascot.Overlay.Render;
 
@@ -148,7 +149,9 @@ internal sealed class MeshData
                 var image = texture.PrimaryImage?.Content;
                 if (image.HasValue)
                 {
-                    return (image.Value.Content.ToArray(), 0, 0, baseColor);
+                    // The image holds the file's PNG or JPEG bytes; decode them to RGBA rows.
+                    var decoded = ImageResult.FromMemory(image.Value.Content.ToArray(), ColorComponents.RedGreenBlueAlpha);
+                    return (decoded.Data, decoded.Width, decoded.Height, baseColor);
                 }
             }
         }

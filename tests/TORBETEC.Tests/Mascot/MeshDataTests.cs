@@ -25,4 +25,21 @@ public sealed class MeshDataTests : IClassFixture<PlaceholderFile>
         Assert.Null(mesh.TextureRgba);
         Assert.Equal(Vector4.One, mesh.BaseColor);
     }
+
+    [Fact]
+    public void Extract_decodes_the_base_colour_texture_to_rgba()
+    {
+        var root = GlbModel.Load(_glb).Root;
+        var material = root.CreateMaterial("Skin");
+        material.InitializePBRMetallicRoughness();
+        // A 2×1 PNG: opaque red, then half-transparent blue.
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAYAAAD0In+KAAAADklEQVR4nGP4z8AAQg0AD3oDfnfpf5cAAAAASUVORK5CYII=");
+        material.FindChannel("BaseColor")!.Value.SetTexture(0, root.UseImage(new SharpGLTF.Memory.MemoryImage(png)));
+        root.LogicalMeshes[0].Primitives[0].Material = material;
+
+        var mesh = Assert.Single(MeshData.Extract(root));
+
+        Assert.Equal((2, 1), (mesh.TextureWidth, mesh.TextureHeight));
+        Assert.Equal(new byte[] { 255, 0, 0, 255, 0, 0, 255, 128 }, mesh.TextureRgba);
+    }
 }
